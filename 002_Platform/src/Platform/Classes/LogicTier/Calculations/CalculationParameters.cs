@@ -1,0 +1,19 @@
+namespace Risk.Platform.Logic
+{
+    /// <summary>
+    /// Object to hold.
+    /// </summary>
+    public struct CalculationParameters {
+        public EnumPeril Peril;
+        public int YearSetId;
+        public int NumYears;
+        public int RefDepths;
+
+        public CalculationParameters(EnumPeril peril, int referenceDepths, int secs, int numYears) {
+            Peril = peril;
+            YearSetId = secs;
+            NumYears = numYears;
+            RefDepths = referenceDepths;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Risk.Platform.DbAccess.Calculators.ML {
+    public enum EnumFeatureType {
+        Numerical = 0,
+        Categorical = 1
+    }
+}

@@ -1,0 +1,6 @@
+namespace Risk.Platform.Logic {
+    internal struct threefry2x64_ctr_t {
+       internal ulong v0;
+       internal ulong v1;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Risk.Platform.EFModel
+{
+    public class BaseCurrency
+    {
+        public string Currency { get; set; }
+        public double Rate { get; set; }
+    }
+}
