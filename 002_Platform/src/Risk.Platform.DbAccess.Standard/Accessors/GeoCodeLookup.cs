@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SqlClient;
-using DocumentFormat.OpenXml.Wordprocessing;
 using NLog;
 using Risk.Platform.DbAccess.Connections;
 using Risk.Platform.Logic;

@@ -515,33 +515,6 @@ namespace Risk.Platform.DbAccess
         public EnumPeril PerilType { get; set; }
     }
 
-    public class CalculationJobSpec
-    {
-        public Portfolio Portfolio { get; set; }
-        public ResultPack ResultPack { get; set; }
-        public StructureAggregate StructureAggregate { get; set; }
-
-        public EnumPeril CalculationType { get; set; }
-        public CalculationParameters Parameters { get; set; }
-        public EventSetDescriptor EventSetDescriptor { get; set; }
-
-        public int NoYears { get; set; }
-        public string ResultsTableTag { get; set; }
-
-        public IProgressActions NotificationObject { get; set; }
-        public int ResultId { get; set; }
-        public ICalculator Calculator { get; set; }
-        public List<int> NotReadyResultaIds { get; set; }
-        public CancellationTokenSource CancelToken { get; set; }
-
-        public bool SingleThreadCalculation { get; set; }
-        public int BatchExposureSize { get; set; }
-        public int MaxDegreeOfParallelism { get; set; }
-        public bool IncludeStructureGroundupRetained { get; set; }
-        public Dictionary<string, List<EnumResolution>> SummariesToGenerate { get; set; }
-        public bool DoNotUseLocalCache { get; set; }
-    }
-
     public class ImportJobSpec
     {
         // Used for imports from open window
