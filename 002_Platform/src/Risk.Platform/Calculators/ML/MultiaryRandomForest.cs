@@ -166,7 +166,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 				var value = xpredicate.Attributes["value"];
 				switch (operatorMode.Value)
 				{
-					case "Equal":
+					case "equal":
 						return new MLPredicate()
 						{
 							Var = MLVulnerability.NormaliseVarName(var.Value),
