@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using Risk.Platform.DbAccess.Accessors;
 using Risk.Platform.Logic;
 
 namespace Risk.Platform.DbAccess.Calculators {
@@ -17,5 +20,16 @@ namespace Risk.Platform.DbAccess.Calculators {
         /// Returns the files that are resulted from the calulcation in the Path folder.
         /// </summary>
         public string[] Files;
+
+        public EnumCalculationResult CompletionStatus;
+        public string ErrorInfo;
+        public EnumPeril PerilType;
+        public int SimulationYears;
+        public string LossTableName;
+        public TimeSpan CalculationDuration;
+        public string ModelVersionInfo;
+        public string OriginatingTreeItemName;
+        public bool IncludedStructureGroundupRetained;
+        public List<AvailableTableInfo> SummariesInfo;
     }
 }
