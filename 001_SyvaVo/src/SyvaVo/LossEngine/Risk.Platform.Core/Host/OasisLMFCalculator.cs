@@ -16,8 +16,8 @@ namespace Risk.Platform.Core.Hosts
             return new OasisLMFParameters
             {
                 Peril = EnumPeril.StormTorHail,
-                ItemConduit = new ConduitService(EnumDbBrand.CommaDelimitedValues, @"D:\OASIS\input\rf\canonical\items.csv"),
-                ResultConduit = new ConduitService(EnumDbBrand.CommaDelimitedValuesOutput, @"D:\OASIS\input\rf\canonical\result.csv")
+                ItemConduit = new ConduitService(EnumDbBrand.FlatFileReader, @"D:\OASIS\input\rf\canonical\items.csv"),
+                ResultConduit = new ConduitService(EnumDbBrand.FlatFileWriter, @"D:\OASIS\input\rf\canonical\result.csv")
             };
         }
 
@@ -38,6 +38,7 @@ namespace Risk.Platform.Core.Hosts
 
         protected override void InitialiseExternalConduits()
         {
+            if (Parameters.ExternalParameters.ResultConduit.DbBrand != EnumDbBrand.Sqlite) return;
             var conStr = new SQLiteConnectionStringBuilder(Parameters.ExternalParameters.ResultConduit.ConnectionString);
             if (Parameters.ExternalParameters.ResultConduit.DbBrand == EnumDbBrand.Sqlite)
             {
