@@ -2,7 +2,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Risk.Platform.DbAccess.Calculators.Obselete
+namespace Risk.Platform.DbAccess.Calculators
 {
 	class RijndaelHelper
 	{
@@ -32,7 +32,7 @@ namespace Risk.Platform.DbAccess.Calculators.Obselete
 			var ms = new MemoryStream(encryptedBytes);
 			var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
 			var result = new byte[encryptedBytes.Length];
-			decryptedCount = cs.Read(result, 0, result.Length);
+			decryptedCount = cs.ReadAtLeast(result, result.Length, false);
 			ms.Close();
 			cs.Close();
 			return result;
