@@ -490,7 +490,7 @@ namespace Risk.Platform.DbAccess.Calculators
 				throw new FileNotFoundException("Could not load FloodAus lookup file");
 			}
 			var sql = "select latitude, longitude, origin_file_line from " + exposureTableName + " where country_code = '" +
-			          EnumCountry.AU + "' and best_res = " + (byte) EnumResolution.LatLong;
+			          "au" + "' and best_res = " + (byte) EnumResolution.LatLong;
 			var inScopeLatLongs = new DataTable("orglines");
 			inScopeLatLongs.Columns.Add("origin_id", typeof (int));
 			using (var cmd = dbConn.GetCommand(trans, sql))
@@ -519,7 +519,7 @@ namespace Risk.Platform.DbAccess.Calculators
 			                               " join " +
 			                               dbConn.MakeMultipartIdentifier(Countries.ModelDb["au"], "floodaus_address_id_scope") +
 			                               " s on e.address_id = s.address_id collate database_default " +
-			                               " where country_code = '" + EnumCountry.AU + "' and best_res = " +
+			                               " where country_code = '" + "au" + "' and best_res = " +
 			                               (byte) EnumResolution.Address + " and e.address_id is not null; ";
 			updateScopethroughTable += "UPDATE e SET modelled = modelled | " + mask + " from " + exposureTableName +
 			                           " e " +
@@ -529,21 +529,21 @@ namespace Risk.Platform.DbAccess.Calculators
 			                           " join " +
 			                           dbConn.MakeMultipartIdentifier(Countries.ModelDb["au"], "floodaus_postcode_scope") +
 			                           " s on pc.postcode = s.postcode " +
-			                           " where country_code = '" + EnumCountry.AU + "' and best_res = " +
+			                           " where country_code = '" + "au" + "' and best_res = " +
 			                           (byte) EnumResolution.Postcode + " and e.med_id is not null; ";
 			updateScopethroughTable += "UPDATE e SET modelled = modelled | " + mask + " from " + exposureTableName +
 			                           " e " +
 			                           " join " +
 			                           dbConn.MakeMultipartIdentifier(Countries.ModelDb["au"], "floodaus_cresta_scope") +
 			                           " s on e.zone_id = s.cresta " +
-			                           " where country_code = '" + EnumCountry.AU + "' and best_res = " +
+			                           " where country_code = '" + "au" + "' and best_res = " +
 			                           (byte) EnumResolution.Cresta + " and e.zone_id is not null; ";
 			updateScopethroughTable += "UPDATE e SET modelled = modelled | " + mask + " from " + exposureTableName +
 			                           " e " +
 			                           " join " +
 			                           dbConn.MakeMultipartIdentifier(Countries.ModelDb["au"], "floodaus_cresta_scope") +
 			                           " s on e.lrg_id = s.cresta " +
-			                           " where country_code = '" + EnumCountry.AU + "' and best_res = " +
+			                           " where country_code = '" + "au" + "' and best_res = " +
 			                           (byte) EnumResolution.IcaZone + " and e.lrg_id is not null; ";
 
 			using (var cmd = dbConn.GetCommand(trans, updateScopethroughTable))

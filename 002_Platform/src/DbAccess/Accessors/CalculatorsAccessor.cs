@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Risk.Platform.DbAccess.Connections;
-using Risk.Platform.DbAccess.Schema;
 using Risk.Platform.Logic;
 
 namespace Risk.Platform.DbAccess.Accessors
@@ -155,7 +154,7 @@ namespace Risk.Platform.DbAccess.Accessors
         public string CreateUniLossTables(string resultsTag)
         {
             var lossTableName = LossTableName(resultsTag);
-            _creator.CreateUniLossTable(lossTableName);
+            _creator?.CreateUniLossTable(lossTableName);
             return lossTableName;
         }
 

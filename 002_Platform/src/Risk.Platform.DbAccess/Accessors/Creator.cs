@@ -60,6 +60,8 @@ namespace Risk.Platform.DbAccess.Accessors
 
         public static Creator Get(ConduitBase dbConn = null)
         {
+            if (dbConn is FileConduit) return null;
+
             if (dbConn.DbConnection is System.Data.SqlClient.SqlConnection)
             {
                 return new CreatorSql(dbConn);

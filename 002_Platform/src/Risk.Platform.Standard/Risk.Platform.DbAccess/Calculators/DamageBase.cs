@@ -84,9 +84,9 @@ namespace Risk.Platform.DbAccess.Calculators
 			foreach (var cover in exposure.Covers)
 			{
 				var damageRatios = CalculateClaimDamageFunc(hazard, exposure, damageParams, cover);
-				var gu = (float)(damageRatios.DamageRatio * cover.Value);
-				var guMean = (float)(damageRatios.AnalyticalDamageRatioMean * cover.Value);
-				var guStd = (float)(Math.Sqrt(damageRatios.AnalyticalDamageRatioVar) * cover.Value);
+				var gu = (float)(damageRatios.DamageRatio * (float)cover.Value);
+				var guMean = (float)(damageRatios.AnalyticalDamageRatioMean * (float)cover.Value);
+				var guStd = (float)(Math.Sqrt(damageRatios.AnalyticalDamageRatioVar) * (double)cover.Value);
 				if (gu <= 0 && guMean <= 0) continue;
 				if (damageParams.AddExtraCosts)
 				{
@@ -160,7 +160,7 @@ namespace Risk.Platform.DbAccess.Calculators
 			foreach (var cover in exposure.Covers)
 			{
 				var cform = CalculateClaimDamage(hazard, exposure, damageParams, cover);
-				var gu = (float)(cform.DamageRatio * cover.Value);
+				var gu = (float)(cform.DamageRatio * (float)cover.Value);
 				if (gu <= 0) continue;
 
 				var extra = ExtraCosts(gu, hazard, exposure, damageParams, cover);

@@ -11,7 +11,6 @@ using Risk.Platform.Logic;
 using System.Data.SQLite;
 using System.IO;
 using System.Threading;
-using Market.Proto.Id;
 using Risk.Platform.Data;
 
 namespace Risk.Platform.DbAccess.Calculators
@@ -287,12 +286,12 @@ namespace Risk.Platform.DbAccess.Calculators
             return grid;
         }
 
-        static Dictionary<int, int> LoadCellIDLookup(SqlConnection conn)
+        internal static Dictionary<int, int> LoadCellIDLookup(ConduitBase conn)
         {
             var ret = new Dictionary<int, int>();
             const string sql = "select * from grid9M_to_wind_vrg_mapping";
-            conn.Open();
-            using (var cmd = new SqlCommand(sql, conn))
+            conn.Open(false);
+            using (var cmd = conn.GetCommand(sql))
             using (var results = cmd.ExecuteReader())
             {
                 while (results.Read())

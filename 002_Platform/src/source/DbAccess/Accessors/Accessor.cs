@@ -18,7 +18,7 @@ namespace Risk.Platform.DbAccess.Accessors
 	/// <summary>
 	/// Handles Database access for session and shared/reference data
 	/// </summary>
-	public class Accessor : AccessorBase, IAccessor
+	public partial class Accessor : AccessorBase, IAccessor
 	{
 		public ExposuresAccessor Exposures;
 		public LicensesAccessor Licenses;
@@ -26,7 +26,6 @@ namespace Risk.Platform.DbAccess.Accessors
 
 		private const int DelayedViewTimeOut = 300;
 		protected const int LongNonQueryTimeout = 10000;
-		protected const int InfoCreationTimeOut = 20;
 
 		private List<string> _coverGrossColumns;
 		internal const string AggEvtCacheSuffix = "_agevtc";
@@ -764,11 +763,6 @@ namespace Risk.Platform.DbAccess.Accessors
 				str = " l JOIN " + userDb + "..result_rates c ON l.currency = c.currency WHERE c.result_id = " + id;
 			}
 			return str;
-		}
-
-		private static string SqlText(string value)
-		{
-			return value?.Replace("'", "''");
 		}
 
 		private static string SqlBracketName(string value)
@@ -2151,46 +2145,6 @@ namespace Risk.Platform.DbAccess.Accessors
 								   DisplayResolution = ResolutionLookup.ToDisplayString(EnumResolution.Cresta)
 							   }
 					   };
-		}
-
-		public static AvailableTableInfo LossTableSummaryInfo(EnumResolution enumResolution, string name,
-													   ConduitBase dbConn)
-		{
-			var sumInfo = new AvailableTableInfo
-			{
-				Resolution = enumResolution,
-				Name = name
-			};
-			var sql = @"SELECT  SUM(p.rows) rows, sum(reserved_page_count) * 8 res_size
-                    FROM sys.partitions AS p
-                    INNER JOIN sys.tables AS t
-                    ON p.[object_id] = t.[object_id]
-                  INNER JOIN sys.schemas AS s
-                  ON t.[schema_id] = s.[schema_id]
-                  join sys.dm_db_partition_stats ps
-                  on p.object_id = ps.object_id
-                  WHERE p.index_id IN (0, 1) --heap or clustered index
-                  AND t.name = N'" + SqlText(name) + @"' AND s.name = N'dbo'";
-			try
-			{
-				using (var command = dbConn.GetCommand(sql))
-				{
-					command.CommandTimeout = InfoCreationTimeOut;
-					using (var reader = command.ExecuteReader())
-					{
-						reader.Read();
-						sumInfo.NumRows = Convert.ToInt64(reader["rows"]);
-						var sizeKb = Convert.ToInt64(reader["res_size"]);
-						sumInfo.Size = sizeKb/1024.0/1024.0;
-					}
-				}
-			}
-			catch (Exception e)
-			{
-				Logger.Error(e, "Error finding Info for loss result tables.");
-				sumInfo.Size = -1;
-			}
-			return sumInfo;
 		}
 	}
 }

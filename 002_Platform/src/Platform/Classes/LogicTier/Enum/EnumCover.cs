@@ -8,7 +8,8 @@ namespace Risk.Platform.Logic
         Building = 1,
         Contents = 2,
         BusinessInterruption = 3,
-        Motor = 4
+        Motor = 4,
+        Additional = 5
     }
     /// <summary>
     /// Enum defing the filter options available on the user interface for filtering down to a given cover type

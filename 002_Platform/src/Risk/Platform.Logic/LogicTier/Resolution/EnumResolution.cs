@@ -8,6 +8,7 @@ namespace Risk.Platform.Logic {
         Postcode = 1,
         Cresta = 2,
         IcaZone = 3,
+        ICA = IcaZone,
         Catchment = 4,
         State = 5,
         Ccd = 6,
@@ -20,6 +21,9 @@ namespace Risk.Platform.Logic {
         VolcanoGrid = 13,
         Country = 14,
         BeeHive = 15,
+        Ward = 16,
+        Territory = 17,
+        Region = 18,
         Undefined = 255,
         LocId = 254,
         All = 253

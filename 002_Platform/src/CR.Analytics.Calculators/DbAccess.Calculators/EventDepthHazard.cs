@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Risk.Platform.DbAccess.Calculators
+{
+	internal class EventDepthHazard : EventHazardBase
+	{
+		public List<DepthFraction> DepthFractions;
+	}
+}
