@@ -7,7 +7,7 @@ namespace Risk.Platform.DbAccess
 {
     public static class CalculationParametersFactory
     {
-        public static CalculationParameters GetCalculationParameters(EnumPeril perilType, DefaultSettings defaults)
+        public static CalculationParameters GetCalculationParameters(EnumPeril perilType, DefaultSettings defaults = null)
         {
             switch (perilType)
             {
@@ -161,6 +161,8 @@ namespace Risk.Platform.DbAccess
 
         [DataMember]
         public bool ReportLossByCover { get; set; }
+        [DataMember]
+        public bool ReportLossTIV { get; set; }
 
         #endregion
 
