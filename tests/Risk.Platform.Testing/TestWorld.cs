@@ -159,5 +159,38 @@ namespace Risk.Platform.Testing
                 .Select(f => (int.Parse(f[0]), f[1], int.Parse(f[2]), double.Parse(f[3], CultureInfo.InvariantCulture)))
                 .ToList();
         }
+
+        /// <summary>
+        /// The HailAUS hazard database, made once: storm 1 centred on -33.87,151.21 (subgrids 7031, 7033, 7034),
+        /// storm 2 far away (subgrids 7031, 7011), storm 3 over postcode 2000 for residential risks; and the cars database
+        /// for motor covers in postcode 2000
+        /// </summary>
+        public static readonly Lazy<ConduitService> HailHazard = new Lazy<ConduitService>(() =>
+        {
+            var cars = new ConduitService(EnumDbBrand.Sqlite, ConnectionString(Path.Combine(HazardPath, "hailaus", "cars_data_hailaus7.s3db")));
+            var hazard = ModelDatabase(ModelDescriptor.HailAUS, @"
+                CREATE TABLE hailaus_info_50k (event_id INTEGER, max_hail_stone_size REAL, footprint_area REAL, orientation INTEGER, lon REAL, lat REAL, l_to_w REAL, year_num INTEGER, lelr REAL, month INTEGER, day INTEGER, hour INTEGER);
+                INSERT INTO hailaus_info_50k VALUES (1, 6, 500, 0, 151.21, -33.87, 2, 10, 0.1, 12, 1, 15), (2, 6, 500, 0, 140.0, -30.0, 2, 11, 0.1, 12, 2, 15), (3, 5, 500, 0, 151.0, -33.9, 2, 12, 0.1, 1, 10, 15);
+                CREATE TABLE nat_grid (nat_grid INTEGER, grid_id INTEGER);
+                INSERT INTO nat_grid VALUES (2308, 7);
+                CREATE TABLE subgrid_evt (subgrid_id INTEGER, event_id INTEGER);
+                INSERT INTO subgrid_evt VALUES (7031, 1), (7031, 2), (7033, 1), (7034, 1), (7011, 2);
+                CREATE TABLE postcode_cvg (postcode INTEGER, lob_id INTEGER, event_id INTEGER, cv_ft_0 REAL, cv_ft_1 REAL, cv_ft_2 REAL);
+                INSERT INTO postcode_cvg VALUES (2000, 1, 3, 0.3, 0.5, 0);");
+            Execute(cars, @"
+                CREATE TABLE postcode_attributes (postcode INTEGER, class_1 INTEGER, class_2 INTEGER, class_3 INTEGER, class_4 INTEGER, class_1_asi REAL, class_2_asi REAL, class_3_asi REAL, class_4_asi REAL, company_adjustment REAL);
+                INSERT INTO postcode_attributes VALUES (2000, 100, 100, 100, 100, 20000, 15000, 10000, 5000, 0.1);
+                CREATE TABLE shelter_factor (postcode INTEGER, type_id INTEGER, sf_id TEXT);
+                INSERT INTO shelter_factor VALUES (2000, 1, 'a'), (2000, 2, 'a'), (2000, 3, 'a');
+                CREATE TABLE sf_distribution (sf_id TEXT, hour INTEGER, factor REAL);
+                CREATE TABLE aec (postcode INTEGER, tag TEXT, num_spaces INTEGER);
+                INSERT INTO aec VALUES (2000, 'mall', 200);
+                CREATE TABLE aec_filling (tag TEXT, season TEXT, is_weekday INTEGER, hour INTEGER, event_chance REAL, filling REAL);
+                INSERT INTO aec_filling VALUES ('mall', 'summer', 0, 15, 1, 0.5);
+                CREATE TABLE aec_seasons (season TEXT, month INTEGER);
+                INSERT INTO aec_seasons VALUES ('summer', 12), ('summer', 1), ('summer', 2);" +
+                string.Concat(Enumerable.Range(0, 24).Select(h => $"INSERT INTO sf_distribution VALUES ('a', {h}, 0.5);")));
+            return hazard;
+        });
     }
 }
