@@ -10,6 +10,8 @@ namespace Risk.Platform.DbAccess.Calculators
 {
 	public class ExposureFileLoader : IExposureLoader
 	{
+		private FileReaderConduit _coverConn;
+
 		public ExposureFileLoader(ConduitService conduit, int chunkSize, CalculationParameters parameters) : base(conduit, parameters)
 		{
 			InputScale = 1.0m;
@@ -33,7 +35,7 @@ namespace Risk.Platform.DbAccess.Calculators
 		{
 			var lineCt = 0; // yr could have gaps so can't go on count of yr.
 			var expConn = (FileReaderConduit)conn;
-			var coverConn = new FileReaderConduit(Path.Combine(Path.GetDirectoryName(conn.ConnectionString), "coverages_rf.csv"));
+			var coverConn = _coverConn ??= new FileReaderConduit(Path.Combine(Path.GetDirectoryName(conn.ConnectionString), "coverages_rf.csv"));
 			while (!expConn.EndOfStream && lineCt < ChunkSize)
 			{
 				var row = expConn.ReadLine();
@@ -41,6 +43,7 @@ namespace Risk.Platform.DbAccess.Calculators
 				if (row.Read())
 				{
 					var exposure = CreateExposureFromReader(row);
+					ApplyCalculationParameters(_parameters, exposure.Props);
 					if (exposure.OriginFileLine > lineCt)
 					{
 						yr.Add(exposure);
@@ -49,11 +52,12 @@ namespace Risk.Platform.DbAccess.Calculators
 					// read CoverCond -- only one cover per exposure in this mode
 					var coverRow = coverConn.ReadLine();
 					var id = Convert.ToInt32(coverRow["origin_file_line"]);
-					var yrExposure = yr.SingleOrDefault(e => e.OriginFileLine == lineCt);
+					var yrExposure = yr.SingleOrDefault(e => e.OriginFileLine == _currentRow);
 					if (yrExposure == null) continue;
 					AddCoverFromReader(coverRow, yrExposure);
 				}
 			}
+			coverConn.Close();
 		}
 	}
 }
