@@ -47,7 +47,7 @@ namespace Risk.Platform.Testing
             // every geographic postcode stands for itself; the delivery postcode 1001 belongs to 2000
             var concordance = new StringBuilder("CREATE TABLE rf_postcode_concordance (postcode_delivery INTEGER, postcode INTEGER);");
             concordance.Append("INSERT INTO rf_postcode_concordance VALUES (1001, 2000)");
-            for (var postcode = 200; postcode < 10000; postcode++) concordance.Append($",({postcode},{postcode})");
+            for (var postcode = 200; postcode < 10000; postcode++) if (postcode != 1001) concordance.Append($",({postcode},{postcode})");
             Execute(Shared, concordance + ";");
         }
 
