@@ -177,7 +177,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
         private float LelrLookup(int eventId)
         {
-            throw new NotImplementedException();
+            return 0f;
         }
 
         private static int YearLookup(int eventId)

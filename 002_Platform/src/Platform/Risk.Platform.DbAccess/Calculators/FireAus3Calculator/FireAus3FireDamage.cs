@@ -1,3 +1,4 @@
+using System.IO;
 using Risk.Platform.DbAccess.Calculators.ML;
 using Risk.Platform.Logic;
 
@@ -9,7 +10,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
         // multiary contract classifier model for vulnerability
         private static readonly MultiaryRandomForest RfVulnerability = new MultiaryRandomForest(
-            @"\\modelserver.example\project-data\Models\FireAUS\Version3\Models\vulnerability_rf_pmml_within_ba_no_x_y_250_trees.pmml",
+            Path.Combine(LocalStorage.LocalBasePath, "fireaus", "vulnerability_rf_pmml_within_ba_no_x_y_250_trees.pmml"),
             FireAus3Calculator.CategorySetToByte);
 
         protected override ClaimDamage CalculateClaimDamage(EventFireHazard hazard, UniExposure exposure,
