@@ -604,7 +604,7 @@ namespace Risk.Platform.DbAccess.Calculators
             // load and decrypt the region for use
 
             int realByteCount;
-            var decryptBytes = RijndaelHelper.DecryptBytes(File.ReadAllBytes(Path.Combine(_basePath, FileName)), p1, s1,
+            var decryptBytes = RijndaelHelper.DecryptBytes(File.ReadAllBytes(Path.Combine(_basePath, FileName.Replace('\\', Path.DirectorySeparatorChar))), p1, s1,
                 out realByteCount);
 
             var bytes = new byte[SnappyCodec.GetUncompressedLength(decryptBytes)];
