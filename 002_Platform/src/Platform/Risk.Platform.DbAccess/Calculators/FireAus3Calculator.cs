@@ -255,6 +255,7 @@ namespace Risk.Platform.DbAccess.Calculators
                     + " c ON a.year_num = c.year_num AND a.fire_id = c.fire_id  "
                     + "WHERE x BETWEEN " + (index[0] - 1) + " AND " + (index[0] + 1)
                     + " AND y BETWEEN " + (index[1] - 1) + " AND " + (index[1] + 1)
+                    + " ORDER BY burnt DESC"
                 );
 
             using (DbCommand cmd = conn.GetCommand(SQL))
@@ -264,7 +265,7 @@ namespace Risk.Platform.DbAccess.Calculators
                     int fire_id = Convert.ToInt32(dr["fire_id"]);
                     int event_id = Convert.ToInt32(dr["event_id"]);
                     bool burnt = Convert.ToBoolean(dr["burnt"]);
-                    if (burnt || state.ToLower() != "qld")
+                    if ((burnt || state.ToLower() != "qld") && hazards.All(h => h.EventId != event_id))
                     {
                         var @event = new EventFireHazard { EventId = event_id, FireId = fire_id, ExposureInBurnArea = burnt };
                         float[] quartiles = new float[20];
