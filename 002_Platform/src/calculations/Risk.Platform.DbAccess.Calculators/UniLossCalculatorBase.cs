@@ -336,6 +336,10 @@ namespace Risk.Platform.DbAccess.Calculators
                     case EnumDbBrand.SqlServer:
                         accessor.CreateUniLossTables(resultTag + tag);
                         break;
+                    case EnumDbBrand.FlatFileWriter:
+                        // a failed run of this process may have left its partial file behind
+                        File.Delete(Path.Combine(FileConduit.GetTempDir(), _tableName));
+                        break;
                     case EnumDbBrand.Sqlite:
                         // the merge attaches each partial as its own database file, named after the result's file plus the tag
                         var builder = new SQLiteConnectionStringBuilder(resultConduit.ConnectionString);
