@@ -75,7 +75,7 @@ namespace Risk.Platform.Testing
                 "CREATE TABLE predictors_others (vrg_id INTEGER, area_tree_100m INTEGER, area_tree_1km INTEGER, area_grass_100m INTEGER, area_grass_1km INTEGER, half_aspect INTEGER, slope REAL, dem_tpi REAL, dem_sv REAL, dem_std REAL);" +
                 "INSERT INTO predictors_others VALUES (1, 10, 100, 0, 0, 90, 20, 0, 0, 0), (4, 10, 100, 0, 0, 0, 20, 0, 0, 0);" +
                 "CREATE TABLE footprint_absolute (year_num INTEGER, fire_id INTEGER, x INTEGER, y INTEGER);" +
-                "INSERT INTO footprint_absolute VALUES (7, 1, 3710, 2388), (7, 1, 3712, 2388), (7, 1, 3714, 2388);" +
+                "INSERT INTO footprint_absolute VALUES (7, 1, 3710, 2388), (7, 1, 3711, 2388), (7, 1, 3712, 2388), (7, 1, 3714, 2388);" +
                 "CREATE TABLE fireaus_event_info (year_num INTEGER, fire_id INTEGER, event_id INTEGER); INSERT INTO fireaus_event_info VALUES (7, 1, 1);" +
                 "CREATE TABLE footprint_metadata (year_num INTEGER, fire_id INTEGER, " + string.Join(", ", Enumerable.Range(1, 20).Select(i => "q" + i + " REAL")) + ");" +
                 "INSERT INTO footprint_metadata VALUES (7, 1" + string.Concat(Enumerable.Repeat(", 0.5", 20)) + ");");
