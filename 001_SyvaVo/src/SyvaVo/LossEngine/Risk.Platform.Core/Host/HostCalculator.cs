@@ -100,7 +100,7 @@ namespace Risk.Platform.Core
             string connectionString = $"Data Source={Path.Join(Parameters.ExternalParameters.RiskPlatformData, Path.Join(hazardFolderName, "hailaus"), hailAUS)};Version=3;DateTimeFormat=Ticks;";
             var hasil = new ConduitService(EnumDbBrand.Sqlite, connectionString);
             Countries.PerilsDatabaseConduit = hasil;
-            Countries.SetSuplementalPerilDatabase("au", EnumPeril.StormTorHail, hailAUS);
+            Countries.SetSuplementalPerilDatabase("au", EnumPeril.Hail, hailAUS);
             Countries.PerilsDependentDatabaseConduits[ModelDescriptor.HailAUS] = hasil;
 
             var exposure = GetExposureConduit();

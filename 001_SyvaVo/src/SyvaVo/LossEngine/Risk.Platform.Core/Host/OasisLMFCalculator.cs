@@ -15,7 +15,7 @@ namespace Risk.Platform.Core.Hosts
         {
             return new OasisLMFParameters
             {
-                Peril = EnumPeril.StormTorHail,
+                Peril = EnumPeril.Hail,
                 ItemConduit = new ConduitService(EnumDbBrand.FlatFileReader, @"D:\OASIS\input\rf\canonical\items.csv"),
                 ResultConduit = new ConduitService(EnumDbBrand.FlatFileWriter, @"D:\OASIS\input\rf\canonical\result.csv")
             };

@@ -1,4 +1,4 @@
-using CommandLine.Options;
+using Mono.Options;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -20,9 +20,9 @@ namespace Risk.Platform.Core
 
         protected static readonly Logger Logger = LogManager.GetLogger("Risk.Platform.Core.Program");
 
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
-            EntryPoint(args);
+            return EntryPoint(args);
         }
 
         private static LoggingConfiguration GetLogConfig(string logFile, bool isDebug)
@@ -32,7 +32,7 @@ namespace Risk.Platform.Core
                 logFile = Path.Combine(Directory.GetCurrentDirectory(), "platformlogs.txt");
             }
             LoggingConfiguration logConfig = new LoggingConfiguration();
-            FileTarget fileTarget = new FileTarget("logfile") { FileName = logFile };
+            FileTarget fileTarget = new FileTarget("logfile") { FileName = Path.GetFullPath(logFile) };
             logConfig.AddRule(isDebug ? LogLevel.Debug : LogLevel.Info, LogLevel.Fatal, fileTarget);
             return logConfig;
         }
