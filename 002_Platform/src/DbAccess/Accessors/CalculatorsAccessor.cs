@@ -257,6 +257,7 @@ namespace Risk.Platform.DbAccess.Accessors
                     while (batchLosses.Read())
                     {
                         cmd.CommandText = $"INSERT INTO {tableName} VALUES (@event_id,@origin_id,@loc_id,@currency,@groundup,@gross,@year_num,@sample_id) ;";
+                        cmd.Parameters.Clear();
                         cmd.Parameters.Add(new SQLiteParameter("@origin_id", batchLosses.GetValue(batchLosses.GetOrdinal("origin_id"))));
                         cmd.Parameters.Add(new SQLiteParameter("@event_id", batchLosses.GetValue(batchLosses.GetOrdinal("event_id"))));
                         cmd.Parameters.Add(new SQLiteParameter("@loc_id", batchLosses.GetValue(batchLosses.GetOrdinal("loc_id"))));

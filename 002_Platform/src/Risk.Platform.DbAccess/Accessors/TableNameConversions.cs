@@ -13,7 +13,7 @@ namespace Risk.Platform.DbAccess
 
         public static string ExposureToCoverTableName(this string exposureTableName)
         {
-            return CoverPrefix + exposureTableName.Substring(ExposurePrefix.Length);
+            return exposureTableName.Replace(ExposurePrefix, CoverPrefix);
         }
 
         /// <summary>

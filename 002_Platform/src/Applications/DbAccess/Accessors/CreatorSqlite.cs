@@ -26,7 +26,7 @@ namespace Risk.Platform.DbAccess.Accessors
 
             var createTableSql =
                 "CREATE TABLE " + tableName + 
-                " ( reg_id INTEGER NOT NULL, event_id INTEGER NOT NULL, currency TEXT NOT NULL, groundup REAL NOT NULL, gross real NOT NULL, year_num int NOT NULL, sample_id INT NOT NULL ";
+                " ( reg_id TEXT NOT NULL, event_id INTEGER NOT NULL, currency TEXT NOT NULL, groundup REAL NOT NULL, gross real NOT NULL, year_num int NOT NULL, sample_id INT NOT NULL ";
 
             createTableSql += ");";
 
@@ -72,7 +72,7 @@ namespace Risk.Platform.DbAccess.Accessors
                 "CREATE TABLE " + tableName + " (" + 
                 "\r\n                    [event_id] INTEGER NOT NULL, " +
                 "\r\n                    [origin_id] INTEGER NOT NULL, " +
-                "\r\n                    [loc_id] INTEGER NOT NULL, " +
+                "\r\n                    [loc_id] TEXT NOT NULL, " +
                 "\r\n                    [currency] TEXT NOT NULL, " +
                 "\r\n                    [groundup] REAL NOT NULL, " +
                 "\r\n                    [gross] REAL NOT NULL, " +
@@ -88,7 +88,7 @@ namespace Risk.Platform.DbAccess.Accessors
         protected override string CreateSummaryTableSql(string lossTable, EnumResolution summaryLevel)
         {
             return "CREATE TABLE " + TableNameConversions.LossToSummaryTableName(lossTable, summaryLevel) +
-                   " ( reg_id TEXT NOT NULL, event_id INTEGER NOT NULL, currency TEXT NOT NULL, groundup REAL NOT NULL, gross REAL NOT NULL, year_num INTEGER NOT NULL, sample_id INTEGER NOT NULL );";
+                   " ( reg_id " + ResolutionLookup.ToDbColumnSqlType(summaryLevel) + ", event_id INTEGER NOT NULL, currency TEXT NOT NULL, groundup REAL NOT NULL, gross REAL NOT NULL, year_num INTEGER NOT NULL, sample_id INTEGER NOT NULL );";
         }
 
         internal override string AccumulationSql(string lossTable, string exposureTable, EnumResolution resolution)

@@ -16,7 +16,7 @@ namespace Risk.Platform.Logic
 
         public static string ToUniScaleId(EnumResolution resolution)
         {
-            return UniScale(resolution) + "_id";
+            return resolution == EnumResolution.State ? "state" : UniScale(resolution) + "_id";
         }
 
         /// <summary>
