@@ -126,10 +126,15 @@ namespace Risk.Platform.DbAccess.Calculators
                 }
 
                 var e = exposure;
+                var hostLossIndicator = false;
                 foreach (var h in hail)
                 {
-                    _damage.SampleForHost(h, e, losses, Parameters);
+                    hostLossIndicator = _damage.SampleForHost(h, e, losses, Parameters) || hostLossIndicator;
                 }
+                if (hostLossIndicator)
+                    HostCalculatorBase.CalcProgress[ModelDescriptor.HailAUS].ProcessedLocations++;
+                else
+                    HostCalculatorBase.CalcProgress[ModelDescriptor.HailAUS].SkippedLocations++;
             }
             conduit.Close();
         }

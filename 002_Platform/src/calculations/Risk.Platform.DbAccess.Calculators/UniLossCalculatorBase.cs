@@ -195,9 +195,7 @@ namespace Risk.Platform.DbAccess.Calculators
         /// </summary>
         public List<LocationLosses> StartForHost(CancellationToken cancelToken)
         {
-            var progress = HostCalculatorBase.CalcProgress.GetOrAdd(ModelDescriptor.InstanceToModel(this), m => new CalculationProgress());
-            progress.StartTime = DateTime.Now;
-            progress.TotalLocations = (int)(_spec.Portfolio?.NoRows ?? 0);
+            HostCalculatorBase.CalcProgress.GetOrAdd(ModelDescriptor.InstanceToModel(this), m => new CalculationProgress());
             if (!InitCalculation())
             {
                 throw new InvalidOperationException(InitErrorMessage ?? Status);
@@ -208,7 +206,6 @@ namespace Risk.Platform.DbAccess.Calculators
                 cancelToken.ThrowIfCancellationRequested();
                 CalculateLossesForHost(batch, losses);
             }
-            progress.StopTime = DateTime.Now;
             return losses;
         }
 
