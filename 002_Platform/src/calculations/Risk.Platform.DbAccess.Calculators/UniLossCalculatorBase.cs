@@ -331,7 +331,8 @@ namespace Risk.Platform.DbAccess.Calculators
                 switch (resultConduit.DbBrand)
                 {
                     case EnumDbBrand.SqlServer:
-                        accessor.CreateUniLossTables(resultTag + tag);
+                        // a connection of the worker's own: a connection serves one thread
+                        _ownAccessor = new CalculatorsAccessor(resultConduit);
                         break;
                     case EnumDbBrand.FlatFileWriter:
                         // a failed run of this process may have left its partial file behind
@@ -344,9 +345,12 @@ namespace Risk.Platform.DbAccess.Calculators
                         _ownFile = builder.DataSource;
                         File.Delete(_ownFile);
                         _ownAccessor = new CalculatorsAccessor(new ConduitService(EnumDbBrand.Sqlite, builder.ConnectionString));
-                        _ownAccessor.CreateUniLossTables(resultTag + tag);
-                        _accessor = _ownAccessor;
                         break;
+                }
+                if (_ownAccessor != null)
+                {
+                    _ownAccessor.CreateUniLossTables(resultTag + tag);
+                    _accessor = _ownAccessor;
                 }
             }
 
