@@ -19,7 +19,7 @@ namespace Risk.Platform.DbAccess.Calculators
     {
 
         private readonly DamageBase<EventWindHazard> _damage;
-        private RandomFuncParams _rf;
+        [ThreadStatic] private static RandomFuncParams _rf; // each batch's own, as batches run in parallel
         private readonly LossModelRandomFunc _randomCcdFunc = new LossModelRandomFunc();
         static readonly Lazy<Dictionary<int, Dictionary<EnumLineOfBusiness, RegionChars>>> PostcodeVrgFractions = new Lazy<Dictionary<int, Dictionary<EnumLineOfBusiness, RegionChars>>>(() => LoadRegionFractions(Countries.SharedDatabaseConduit.GetConduit(), "postcode", "tcvrg"));
         static readonly Lazy<Dictionary<int, Dictionary<EnumLineOfBusiness, RegionChars>>> CrestaVrgFractions = new Lazy<Dictionary<int, Dictionary<EnumLineOfBusiness, RegionChars>>>(() => LoadRegionFractions(Countries.SharedDatabaseConduit.GetConduit(), "cresta", "tcvrg"));
