@@ -139,7 +139,7 @@ namespace Risk.Platform.DbAccess.Accessors
             return result;
         }
 
-        private static void AddParameter(DbCommand cmd, string name, object value)
+        internal static void AddParameter(DbCommand cmd, string name, object value)
         {
             var parameter = cmd.CreateParameter();
             parameter.ParameterName = name;

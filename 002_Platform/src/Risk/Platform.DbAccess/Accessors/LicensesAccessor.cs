@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
@@ -38,7 +37,7 @@ namespace Risk.Platform.DbAccess.Accessors
         {
             using (var command = DbConn.GetCommand("UPDATE info SET last_access = @now"))
             {
-                AddParameter(command, "@now", DateTime.Now);
+                CalculatorsAccessor.AddParameter(command, "@now", DateTime.Now);
                 command.ExecuteNonQuery();
             }
         }
@@ -62,9 +61,9 @@ namespace Risk.Platform.DbAccess.Accessors
             if (HasLicense(licenseTo, licenseKey, version)) return true;
             using (var command = DbConn.GetCommand("INSERT INTO licenses (license_to, license_key, version) VALUES (@to, @key, @version)"))
             {
-                AddParameter(command, "@to", licenseTo);
-                AddParameter(command, "@key", licenseKey);
-                AddParameter(command, "@version", version);
+                CalculatorsAccessor.AddParameter(command, "@to", licenseTo);
+                CalculatorsAccessor.AddParameter(command, "@key", licenseKey);
+                CalculatorsAccessor.AddParameter(command, "@version", version);
                 command.ExecuteNonQuery();
             }
             return true;
@@ -132,14 +131,6 @@ namespace Risk.Platform.DbAccess.Accessors
             {
                 return null;
             }
-        }
-
-        private static void AddParameter(DbCommand command, string name, object value)
-        {
-            var parameter = command.CreateParameter();
-            parameter.ParameterName = name;
-            parameter.Value = value ?? DBNull.Value;
-            command.Parameters.Add(parameter);
         }
     }
 }
