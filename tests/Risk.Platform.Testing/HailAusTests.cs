@@ -1,5 +1,11 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using Risk.Platform.DbAccess;
+using Risk.Platform.DbAccess.Calculators;
+using Risk.Platform.DbAccess.Calculators.Host;
+using Risk.Platform.DbAccess.Connections;
 using Risk.Platform.Logic;
 using Xunit;
 
@@ -50,6 +56,30 @@ namespace Risk.Platform.Testing
             Assert.Equal(3, rows.First(r => r.ItemId == "5").EventId);
             // motor losses come from the cars in the postcode; they have no spread, so every sample is the mean
             Assert.All(rows.Where(r => r.ItemId == "6" && r.Sidx > 0), r => Assert.Equal(Mean("6"), r.Loss, 3));
+        }
+
+        [Fact]
+        public void OasisRerunWritesAfreshAndSqliteResultHoldsTheLosses()
+        {
+            string Items(int count) => Header + string.Concat(Enumerable.Range(1, count).Select(i => $"7,{i},1,-33.87,151.21,au,NSW,,,,,,,,,,,,,\"{{\"\"YearBuilt\"\":1990}}\"\n"));
+            string Covers(int count) => "origin_file_line,peril_id,cover_id,value,deductible,scale_id,limit,currency\n" + string.Concat(Enumerable.Range(1, count).Select(i => $"{i},,1,500000,,1,,AUD\n"));
+            var items = TestWorld.OasisItems(Items(3), Covers(3));
+            Assert.Equal(3, TestWorld.RunOasis(TestWorld.HailHazard.Value, items, TestWorld.Parameters(EnumPeril.Hail)).Select(r => r.ItemId).Distinct().Count());
+
+            // the same folder again with one item: only its own rows remain
+            File.WriteAllText(items, Items(1));
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(items), "coverages_rf.csv"), Covers(1));
+            var rows = TestWorld.RunOasis(TestWorld.HailHazard.Value, items, TestWorld.Parameters(EnumPeril.Hail));
+            Assert.Equal(new[] { "1" }, rows.Select(r => r.ItemId).Distinct());
+
+            // a SQLite result of the flat-file run holds its loss table and no summaries, which need the exposure table
+            var parameters = TestWorld.Parameters(EnumPeril.Hail);
+            var calculator = LossCalculators.GetLossCalculator(TestWorld.HailHazard.Value, new ConduitService(EnumDbBrand.FlatFileReader, items), TestWorld.Spec(ModelDescriptor.HailAUS, parameters));
+            var result = new ConduitService(EnumDbBrand.Sqlite, TestWorld.ConnectionString(Path.Combine(Path.GetDirectoryName(items), "result.db")));
+            calculator.SetResultConduit(result);
+            var output = calculator.Start(CancellationToken.None);
+            Assert.True(output.CompletionStatus == EnumCalculationResult.Success, output.ErrorInfo);
+            Assert.Equal(rows.Sum(r => r.Loss), Convert.ToDouble(TestWorld.Query(result, "SELECT SUM(groundup) FROM u_lossoasis WHERE loc_id = '1'")[0][0]), 0);
         }
 
         [Fact]

@@ -374,7 +374,7 @@ namespace Risk.Platform.DbAccess.Accessors
         {
             var workingDir = Path.GetDirectoryName(_conduit.ConnectionString);
             var tempDir = FileConduit.GetTempDir();
-            using (var output = File.OpenWrite(Path.Combine(workingDir, finalTable)))
+            using (var output = File.Create(Path.Combine(workingDir, finalTable)))
             {
                 MemoryStream ms = new MemoryStream();
                 StreamWriter writer = new StreamWriter(ms);

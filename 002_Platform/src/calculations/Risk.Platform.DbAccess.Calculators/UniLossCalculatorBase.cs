@@ -152,7 +152,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
                 Status = "Combining " + ModelName + " losses";
                 output.LossTableName = accessor.CombinePartialResults(_spec.ResultTag, tags);
-                if (_resultConduit.DbBrand != EnumDbBrand.FlatFileWriter && _spec.SummariesToGenerate != null)
+                if (_resultConduit.DbBrand != EnumDbBrand.FlatFileWriter && !(_loader is ExposureFileLoader) && _spec.SummariesToGenerate != null)
                 {
                     foreach (var summary in _spec.SummariesToGenerate)
                     {
