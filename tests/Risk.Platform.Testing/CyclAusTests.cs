@@ -69,7 +69,8 @@ namespace Risk.Platform.Testing
                              Item("pc", ",", "4810", "", "{'YearBuilt':1970}") +
                              Item("cresta", ",", "", "7", "{'YearBuilt':1970}") +
                              Item("calm", ",", "4000", "", "{'YearBuilt':1970}") +
-                             Item("perth", "-31.95,115.86", "", "", "{'YearBuilt':1970}"), false, samples);
+                             Item("perth", "-31.95,115.86", "", "", "{'YearBuilt':1970}") +
+                             Item("anylob", "-19.26,146.82", "", "", "{}").Replace("anylob,1,", "anylob,0,"), false, samples);
             double Mean(string item, int eventId) => losses.Where(l => l.ItemId == item && l.EventId == eventId).Sum(l => l.Loss) / samples;
 
             // 40, 55, 70 m/s: the mean loss grows with the gust, for both vintages; pre-1981 buildings lose more
@@ -87,7 +88,8 @@ namespace Risk.Platform.Testing
                 Assert.InRange(Mean(item, 1) / Mean(item, 3), 1.2, 1.9);
                 Assert.InRange(Mean(item, 1) / 0.6, 0.7 * Mean("pre", 3), 1.3 * Mean("pre", 3));
             }
-            Assert.DoesNotContain(losses, l => l.ItemId == "calm" || l.ItemId == "perth");
+            // nor for a line of business that has no parameter set
+            Assert.DoesNotContain(losses, l => l.ItemId == "calm" || l.ItemId == "perth" || l.ItemId == "anylob");
         }
 
         [Fact]

@@ -66,7 +66,7 @@ namespace Risk.Platform.Testing
         private static readonly Lazy<ConduitService> Hazard = new Lazy<ConduitService>(() =>
         {
             var sql = new StringBuilder(
-                "CREATE TABLE fireaus_info_50k (event_id INTEGER, year_num INTEGER); INSERT INTO fireaus_info_50k VALUES (1, 7);" +
+                "CREATE TABLE fireaus_info_50k (event_id INTEGER, year_num INTEGER, lelr REAL); INSERT INTO fireaus_info_50k VALUES (1, 7, 0.2);" +
                 "CREATE TABLE bushfire_vrg (cellid TEXT, latitude REAL, longitude REAL, vrg_id INTEGER, size REAL);" +
                 "CREATE TABLE predictors_dist_to_bush (vrg_id INTEGER, sub_id INTEGER, tree_dist REAL, tree_dir INTEGER, within_20m_grass INTEGER);" +
                 "CREATE TABLE predictors_bldg_density (vrg_id INTEGER, bldg_dist REAL);" +
@@ -125,12 +125,13 @@ namespace Risk.Platform.Testing
         }
 
         [Fact]
-        public void DemandSurgeAddsNothing()
+        public void DemandSurgeAddsTheEventsLelr()
         {
             var parameters = TestWorld.Parameters(EnumPeril.Bushfire);
             parameters.IncludePostLossAmplification = true;
             var rows = TestWorld.RunOasis(Hazard.Value, Items(), parameters);
-            Assert.Equal(100000 * 0.6 * 0.5, rows.Single(r => r.ItemId == "1" && r.Sidx == 1).Loss, 0);
+            // item 1 is outside every metropolitan region, so the whole lelr of fire 1 (0.2) adds to its ground-up loss
+            Assert.Equal(100000 * 0.6 * 0.5 * 1.2, rows.Single(r => r.ItemId == "1" && r.Sidx == 1).Loss, 0);
         }
     }
 }

@@ -24,6 +24,12 @@ namespace Risk.Platform.DbAccess.Calculators
                     Countries.ModelDbName(EnumPeril.Bushfire, "au"), "fireaus_info_50k", "year_num")
         );
 
+        private static readonly Lazy<Dictionary<int, float>> EventToLelr = new Lazy<Dictionary<int, float>>(
+            () =>
+                LoadEventProperty<float>(Countries.PerilsDependentDatabaseConduits[ModelDescriptor.FireAUS].GetConduit(),
+                    Countries.ModelDbName(EnumPeril.Bushfire, "au"), "fireaus_info_50k", "lelr")
+        );
+
         private static readonly Lazy<QuadTree> LocationFeatureGrid = new Lazy<QuadTree>(() => LoadFeatureGrid(Countries.PerilsDependentDatabaseConduits[ModelDescriptor.FireAUS].GetConduit()));
 
         private static readonly Lazy<Dictionary<int, TreeDistanceData>> PredictorsDistToBush = new Lazy<Dictionary<int, TreeDistanceData>>(() => LoadPredictorsDistToBush(Countries.PerilsDependentDatabaseConduits[ModelDescriptor.FireAUS].GetConduit()));
@@ -177,7 +183,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
         private float LelrLookup(int eventId)
         {
-            return 0f;
+            return EventToLelr.Value[eventId];
         }
 
         private static int YearLookup(int eventId)

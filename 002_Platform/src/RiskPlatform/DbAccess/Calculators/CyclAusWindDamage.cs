@@ -37,13 +37,19 @@ namespace Risk.Platform.DbAccess.Calculators
         {
             var sampler = new RandomFuncSequence(_randomFunc, new RandomFuncParams(exposure.LocId, cover.CoverId, exposure.LobId,
                 hazard.EventId, EnumPeril.Cyclone, "au", damageParams.Seed));
+            // a cover or line of business without a parameter set takes no damage
+            if (!CyclAusParams.Params.TryGetValue(new CyclAusKey(cover.CoverId, EnumVintage.Pre81, exposure.LobId), out var pre)
+                || !CyclAusParams.Params.TryGetValue(new CyclAusKey(cover.CoverId, EnumVintage.Post80, exposure.LobId), out var post)
+                || !CyclAusParams.WindAdj.TryGetValue(new WindAdjKey(EnumVintage.Pre81, exposure.LobId), out var preAdjs)
+                || !CyclAusParams.WindAdj.TryGetValue(new WindAdjKey(EnumVintage.Post80, exposure.LobId), out var postAdjs))
+            {
+                return new ClaimDamage();
+            }
             var props = exposure.Props;
             var prePostRatio = props.YearBuilt > 0 ? (props.YearBuilt <= 1980 ? 1f : 0f)
                 : props.PrePostRatio >= 0 ? (float)props.PrePostRatio.Value : AnyLocation.PrePostRatio[exposure.LobId];
-            var pre = CyclAusParams.Params[new CyclAusKey(cover.CoverId, EnumVintage.Pre81, exposure.LobId)];
-            var post = CyclAusParams.Params[new CyclAusKey(cover.CoverId, EnumVintage.Post80, exposure.LobId)];
-            var preAdj = CyclAusParams.WindAdj[new WindAdjKey(EnumVintage.Pre81, exposure.LobId)][AnyLocation.WindRegion];
-            var postAdj = CyclAusParams.WindAdj[new WindAdjKey(EnumVintage.Post80, exposure.LobId)][AnyLocation.WindRegion];
+            var preAdj = preAdjs[AnyLocation.WindRegion];
+            var postAdj = postAdjs[AnyLocation.WindRegion];
 
             var result = new ClaimDamage();
             foreach (var wind in hazard.Winds)
