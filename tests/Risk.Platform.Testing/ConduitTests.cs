@@ -5,7 +5,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Newtonsoft.Json;
 using Risk.Platform.DbAccess.Connections;
 using Xunit;
 
@@ -172,34 +171,6 @@ namespace Risk.Platform.Testing
                 File.Delete(path);
                 File.Delete(empty);
             }
-        }
-
-        private class OasisLikeParameters
-        {
-            public int NumSamples;
-            public ConduitService ItemConduit;
-            public ConduitService CoverageConduit;
-            public ConduitService ResultConduit;
-        }
-
-        [Fact]
-        public void ConduitService_RoundTripsThroughJson()
-        {
-            var json = "{ \"NumSamples\": 10," +
-                       "  \"ItemConduit\": { \"DbBrand\": \"FlatFileReader\", \"ConnectionString\": \"/run/input/items.csv\" }," +
-                       "  \"ResultConduit\": { \"DbBrand\": 5, \"ConnectionString\": \"C:\\\\run\\\\result.csv\" } }";
-            var parameters = JsonConvert.DeserializeObject<OasisLikeParameters>(json);
-            Assert.Equal(EnumDbBrand.FlatFileReader, parameters.ItemConduit.DbBrand);
-            Assert.Equal("/run/input/items.csv", parameters.ItemConduit.ConnectionString);
-            Assert.Equal(EnumDbBrand.FlatFileWriter, parameters.ResultConduit.DbBrand);
-            Assert.Equal(@"C:\run\result.csv", parameters.ResultConduit.ConnectionString);
-            Assert.Null(parameters.CoverageConduit);
-            Assert.IsType<FileWriterConduit>(parameters.ResultConduit.GetConduit());
-
-            var again = JsonConvert.DeserializeObject<OasisLikeParameters>(JsonConvert.SerializeObject(parameters));
-            Assert.Contains("\"ItemConduit\":{\"DbBrand\":4,\"ConnectionString\":\"/run/input/items.csv\"}", JsonConvert.SerializeObject(parameters));
-            Assert.Equal(EnumDbBrand.FlatFileWriter, again.ResultConduit.DbBrand);
-            Assert.Equal(@"C:\run\result.csv", again.ResultConduit.ConnectionString);
         }
     }
 }

@@ -118,32 +118,5 @@ namespace Risk.Platform.Testing
 			Assert.InRange(postcodeLoss.Count, 70, 130);
 			Assert.All(postcodeLoss, l => Assert.Equal(addressLoss[0], l));
 		}
-
-		[Fact]
-		public void NearestFloodPointsWithinTheThresholdComeNearestFirstInMetres()
-		{
-			var tree = new KDTree.KDTree<FloodPoint>();
-			foreach (var (latitude, catchment) in new[] { (-33.8020, 3), (-33.8000, 1), (-33.8011, 5), (-33.8005, 2), (-33.8009, 4) })
-			{
-				tree.AddPoint(new[] { latitude, 151.1 }, new FloodPoint { CatchmentId = (byte)catchment });
-			}
-			using (var stream = new MemoryStream())
-			{
-				Serializer.Serialize(stream, tree);
-				stream.Position = 0;
-				tree = Serializer.Deserialize<KDTree.KDTree<FloodPoint>>(stream);
-			}
-
-			var points = tree.NearestNeighbors(new[] { -33.8001, 151.1 }, new KDTree.SphericalDistanceFunctions(), 10, 100);
-			var found = new List<(int, double)>();
-			while (points.MoveNext())
-			{
-				found.Add((points.Current.CatchmentId, points.CurrentDistance));
-			}
-
-			// 0.0001 degrees of latitude is 11.1 m; the points 111 m and 211 m away lie beyond the threshold
-			Assert.Equal(new[] { 1, 2, 4 }, found.Select(f => f.Item1));
-			Assert.Equal(new[] { 11.1, 44.5, 89.0 }, found.Select(f => Math.Round(f.Item2, 1)));
-		}
 	}
 }

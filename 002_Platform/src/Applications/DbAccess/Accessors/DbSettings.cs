@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using Newtonsoft.Json;
 using Risk.Platform.DbAccess.Connections;
-using Risk.Platform.Standard;
 
 namespace Risk.Platform.DbAccess.Accessors
 {

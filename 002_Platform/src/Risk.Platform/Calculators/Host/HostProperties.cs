@@ -2,11 +2,11 @@ using System;
 
 namespace Risk.Platform.Data
 {
-    /// <summary>
-    /// Properties a host attaches to the losses of a location
-    /// </summary>
-    [Serializable]
-    public abstract class HostProperties
-    {
-    }
+	/// <summary>
+	/// Properties a host attaches to the losses of a location
+	/// </summary>
+	[Serializable]
+	public abstract class HostProperties
+	{
+	}
 }

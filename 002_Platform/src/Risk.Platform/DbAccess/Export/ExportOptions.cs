@@ -31,7 +31,11 @@ namespace Risk.Platform.DbAccess.Export
         /// <summary>
         /// Something canceled
         /// </summary>
-        ExportCancelled = -4
+        ExportCancelled = -4,
+        /// <summary>
+        /// An operation was attempted to export zero portfolios
+        /// </summary>
+        ExportListEmpty = -5
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ using System.Data;
 namespace Risk.Platform.DbAccess.Calculators
 {
     using Risk.Platform.Logic;
-    using Risk.Platform.Logic.BreakdownEntities;
 
     using Host;
 
