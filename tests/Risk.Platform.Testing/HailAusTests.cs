@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Risk.Platform.DbAccess;
 using Risk.Platform.DbAccess.Calculators;
 using Risk.Platform.DbAccess.Calculators.Host;
 using Risk.Platform.DbAccess.Connections;
@@ -73,8 +72,7 @@ namespace Risk.Platform.Testing
             Assert.Equal(new[] { "1" }, rows.Select(r => r.ItemId).Distinct());
 
             // a SQLite result of the flat-file run holds its loss table and no summaries, which need the exposure table
-            var parameters = TestWorld.Parameters(EnumPeril.Hail);
-            var calculator = LossCalculators.GetLossCalculator(TestWorld.HailHazard.Value, new ConduitService(EnumDbBrand.FlatFileReader, items), TestWorld.Spec(ModelDescriptor.HailAUS, parameters));
+            var calculator = LossCalculators.GetLossCalculator(TestWorld.HailHazard.Value, new ConduitService(EnumDbBrand.FlatFileReader, items), TestWorld.Spec(ModelDescriptor.HailAUS, TestWorld.Parameters(EnumPeril.Hail)));
             var result = new ConduitService(EnumDbBrand.Sqlite, TestWorld.ConnectionString(Path.Combine(Path.GetDirectoryName(items), "result.db")));
             calculator.SetResultConduit(result);
             var output = calculator.Start(CancellationToken.None);
