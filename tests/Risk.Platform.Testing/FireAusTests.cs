@@ -53,14 +53,15 @@ namespace Risk.Platform.Testing
 </PMML>";
 
         // Every item sits at latitude -33.8605, in footprint row 2388, in its own 0.001 degree feature cell:
-        // vrg id, longitude, tree distance [km], grass within 20 m. Footprint column = (lon - 112.915) / 0.01.
-        private static readonly (int Vrg, double Lon, double TreeDist, int Grass)[] Cells =
+        // vrg id, longitude, tree distance [km], grass within 20 m, direction to the trees [degrees].
+        // Footprint column = (lon - 112.915) / 0.01.
+        private static readonly (int Vrg, double Lon, double TreeDist, int Grass, int TreeDir)[] Cells =
         {
-            (1, 150.0205, 0.005, 0), // column 3710, burnt by fire 1, trees 5 m away
-            (2, 150.5005, 0.005, 0), // column 3758, no fire anywhere near
-            (3, 150.0405, 1.0, 0),   // column 3712, burnt, no trees or grass near
-            (4, 150.0105, 0.005, 0), // column 3709, beside the burnt column 3710
-            (5, 150.0605, 0.03, 1),  // column 3714, burnt, grass within 20 m
+            (1, 150.0205, 0.005, 0, 0),   // column 3710, burnt by fire 1, trees 5 m away to the north
+            (2, 150.5005, 0.005, 0, 0),   // column 3758, no fire anywhere near
+            (3, 150.0405, 1.0, 0, 0),     // column 3712, burnt, no trees or grass near
+            (4, 150.0105, 0.005, 0, 180), // column 3709, beside the burnt column 3710, trees to the south
+            (5, 150.0605, 0.03, 1, 0),    // column 3714, burnt, grass within 20 m
         };
 
         private static readonly Lazy<ConduitService> Hazard = new Lazy<ConduitService>(() =>
@@ -71,9 +72,9 @@ namespace Risk.Platform.Testing
                 "CREATE TABLE predictors_dist_to_bush (vrg_id INTEGER, sub_id INTEGER, tree_dist REAL, tree_dir INTEGER, within_20m_grass INTEGER);" +
                 "CREATE TABLE predictors_bldg_density (vrg_id INTEGER, bldg_dist REAL);" +
                 "CREATE TABLE predictors_aspect_slope (vrg_id INTEGER, sub_id INTEGER, half_aspect INTEGER, full_slope REAL);" +
-                // the trees of cell 1 stand upslope (slope facing south, trees to the north), those of cell 4 downslope
+                // both slopes face south: the trees of cell 1 stand upslope, those of cell 4 downslope
                 "CREATE TABLE predictors_others (vrg_id INTEGER, area_tree_100m INTEGER, area_tree_1km INTEGER, area_grass_100m INTEGER, area_grass_1km INTEGER, half_aspect INTEGER, slope REAL, dem_tpi REAL, dem_sv REAL, dem_std REAL);" +
-                "INSERT INTO predictors_others VALUES (1, 10, 100, 0, 0, 90, 20, 0, 0, 0), (4, 10, 100, 0, 0, 0, 20, 0, 0, 0);" +
+                "INSERT INTO predictors_others VALUES (1, 10, 100, 0, 0, 90, 20, 0, 0, 0), (4, 10, 100, 0, 0, 90, 20, 0, 0, 0);" +
                 "CREATE TABLE footprint_absolute (year_num INTEGER, fire_id INTEGER, x INTEGER, y INTEGER);" +
                 "INSERT INTO footprint_absolute VALUES (7, 1, 3710, 2388), (7, 1, 3711, 2388), (7, 1, 3712, 2388), (7, 1, 3714, 2388);" +
                 "CREATE TABLE fireaus_event_info (year_num INTEGER, fire_id INTEGER, event_id INTEGER); INSERT INTO fireaus_event_info VALUES (7, 1, 1);" +
@@ -83,7 +84,7 @@ namespace Risk.Platform.Testing
             {
                 sql.Append($"INSERT INTO bushfire_vrg VALUES ('c{c.Vrg}', -33.8605, {c.Lon}, {c.Vrg}, 0.001);");
                 for (var sub = 0; sub < 25; sub++)
-                    sql.Append($"INSERT INTO predictors_dist_to_bush VALUES ({c.Vrg}, {sub}, {c.TreeDist}, 0, {c.Grass});");
+                    sql.Append($"INSERT INTO predictors_dist_to_bush VALUES ({c.Vrg}, {sub}, {c.TreeDist}, {c.TreeDir}, {c.Grass});");
             }
             var hazard = TestWorld.ModelDatabase(ModelDescriptor.FireAUS, sql.ToString());
             File.WriteAllText(Path.Combine(TestWorld.HazardPath, "fireaus", "vulnerability_rf_pmml_within_ba_no_x_y_250_trees.pmml"), Pmml);

@@ -14,11 +14,12 @@ namespace Risk.Platform.Testing
     {
         private const string Header = "best_res,loc_id,lob_id,latitude,longitude,country_code,state,address_type,address_id,catchment_type,catchment_id,fine_type,fine_id,med_type,med_id,lrg_type,lrg_id,zone_type,zone_id,props\n";
 
+        private static double Sigmoid(double a, double b, double c, double size) => a / (1 + Math.Exp(-b * (size - c)));
+
         // Residential building: mean damage ratio times the mean claims ratio of the hail size, times the lognormal's mean factor
         private static double ResidentialBuilding(double size)
         {
-            double Sigmoid(double a, double b, double c) => a / (1 + Math.Exp(-b * (size - c)));
-            return size < 3 ? 0 : Sigmoid(0.074, 0.65, 6.6) * (Sigmoid(0.57, 0.96, 8.1) + Sigmoid(1.00, 0.76, 6.3)) / 2 * Math.Exp(0.4 * 0.4 / 2);
+            return size < 3 ? 0 : Sigmoid(0.074, 0.65, 6.6, size) * (Sigmoid(0.57, 0.96, 8.1, size) + Sigmoid(1.00, 0.76, 6.3, size)) / 2 * Math.Exp(0.4 * 0.4 / 2);
         }
 
         [Fact]
@@ -55,6 +56,32 @@ namespace Risk.Platform.Testing
             Assert.Equal(3, rows.First(r => r.ItemId == "5").EventId);
             // motor losses come from the cars in the postcode; they have no spread, so every sample is the mean
             Assert.All(rows.Where(r => r.ItemId == "6" && r.Sidx > 0), r => Assert.Equal(Mean("6"), r.Loss, 3));
+
+            // a later run over events 2 to 3 gets none of the storms of the first run's range
+            var parameters = TestWorld.Parameters(EnumPeril.Hail);
+            parameters.MinEventId = 2;
+            parameters.MaxEventId = 3;
+            Assert.Equal(new[] { 3 }, TestWorld.RunOasis(TestWorld.HailHazard.Value, items, parameters).Select(r => r.EventId).Distinct());
+        }
+
+        [Fact]
+        public void AnalyticalRowsDeductByTheirOwnClaimsRatio()
+        {
+            // storm 1's 6 cm stones on a building and on a motor cover in postcode 2000, each with a deductible of 1,000
+            var items = TestWorld.OasisItems(Header +
+                "7,1,1,-33.87,151.21,au,NSW,,,,,,,,,,,,,\"{\"\"YearBuilt\"\":1990}\"\n" +
+                "7,2,1,-33.87,151.21,au,NSW,,,,,,,1,2000,,,,,\"{\"\"YearBuilt\"\":1990}\"\n",
+                "origin_file_line,peril_id,cover_id,value,deductible,scale_id,limit,currency\n1,,1,500000,1000,1,,AUD\n2,,4,50000,1000,1,,AUD\n");
+            var calculator = LossCalculators.GetLossCalculator(TestWorld.HailHazard.Value, new ConduitService(EnumDbBrand.FlatFileReader, items), TestWorld.Spec(ModelDescriptor.HailAUS, TestWorld.Parameters(EnumPeril.Hail)));
+            var result = new ConduitService(EnumDbBrand.Sqlite, TestWorld.ConnectionString(Path.Combine(Path.GetDirectoryName(items), "result.db")));
+            calculator.SetResultConduit(result);
+            Assert.Equal(EnumCalculationResult.Success, calculator.Start(CancellationToken.None).CompletionStatus);
+            double Deducted(string locId, int sample) => Convert.ToDouble(TestWorld.Query(result, $"SELECT groundup - gross FROM u_lossoasis WHERE loc_id = '{locId}' AND sample_id = {sample}")[0][0]);
+
+            // the spread row deducts by the spread of the claims ratio, uniform between the lower and upper claims curves
+            Assert.Equal(1000 * (Sigmoid(1.00, 0.76, 6.3, 6) - Sigmoid(0.57, 0.96, 8.1, 6)) / Math.Sqrt(12), Deducted("1", -2), 1);
+            // the car park fills for certain, so the mean row's claiming cars are the samples' ones
+            Assert.Equal(Deducted("2", 1), Deducted("2", -1), 1);
         }
 
         [Fact]

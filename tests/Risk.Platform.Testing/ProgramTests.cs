@@ -72,7 +72,7 @@ namespace Risk.Platform.Testing
         [InlineData("-o -c missing.json", "Risk.Platform is not ready. Some necessary config may be missing!")]
         public void AStartWithoutModeOrConfigIsLoggedAndCreatesNothing(string args, string logged)
         {
-            Assert.Equal(0, Run((args + " -l run.log").Split(' ')));
+            Assert.Equal(1, Run((args + " -l run.log").Split(' ')));
 
             Assert.Contains(logged, File.ReadAllText(Log));
             Assert.Empty(Directory.GetFiles(Work));

@@ -13,7 +13,7 @@ namespace Risk.Platform.Testing
     public class QuakeAusTests
     {
         // Grid: base cell (5,15) divided; its SW quarter is cell 101 (quantile rows), its NE quarter cell 102 (none).
-        // Postcode 2000 has age 0 and age 1 rows of structure type 0 and market ratios post 1 : pre 3.
+        // Postcode 2002 has age 0 and age 1 rows of structure type 0 and market ratios post 1 : pre 3.
         private static readonly Lazy<ConduitService> World = new Lazy<ConduitService>(() =>
         {
             var folder = Path.Combine(TestWorld.HazardPath, ModelDescriptor.QuakeAUS.CodeName);
@@ -25,14 +25,14 @@ namespace Risk.Platform.Testing
                 $"CREATE TABLE quakeaus_postcode_50k (postcode INTEGER, lob INTEGER, structure_type INTEGER, age INTEGER, cover INTEGER, event_id INTEGER, {quantiles});" +
                 "INSERT INTO quakeaus_cell_id_id_50k VALUES " + Row(101, 10, 0, 1, 0.10, 0.005) + "," + Row(101, 10, 0, 2, 0.10, 0.005) + "," +
                 Row(101, 10, 1, 1, 0.30, 0.005) + "," + Row(101, 34, 0, 1, 0.90, 0) + ";" +
-                "INSERT INTO quakeaus_postcode_50k VALUES " + Row(2000, 0, 0, 1, 0.2, 0) + "," + Row(2000, 0, 1, 1, 0.6, 0) + ";");
+                "INSERT INTO quakeaus_postcode_50k VALUES " + Row(2002, 0, 0, 1, 0.2, 0) + "," + Row(2002, 0, 1, 1, 0.6, 0) + ";");
             TestWorld.Execute(new ConduitService(EnumDbBrand.Sqlite, TestWorld.ConnectionString(Path.Combine(folder, "quakeaus6grid.s3db"))),
                 "CREATE TABLE grid (cell_id_id INTEGER, latitude REAL, longitude REAL, size REAL);" +
                 "INSERT INTO grid VALUES (101, -33.48151598, 151.83990092, 1.28), (102, -32.20151598, 153.11990092, 1.28);" +
                 "CREATE TABLE grid_id_id (id INTEGER, cellid TEXT);");
             TestWorld.Execute(new ConduitService(EnumDbBrand.Sqlite, TestWorld.ConnectionString(Path.Combine(folder, "quakeaus6market_v2_5.s3db"))),
                 "CREATE TABLE postcode_ratios (postcode INTEGER, lob INTEGER, age INTEGER, structure_type INTEGER, ratio REAL);" +
-                "INSERT INTO postcode_ratios VALUES (2000, 1, 0, 0, 1), (2000, 1, 1, 0, 3);" +
+                "INSERT INTO postcode_ratios VALUES (2002, 1, 0, 0, 1), (2002, 1, 1, 0, 3);" +
                 "CREATE TABLE cell_ratios (cell_id_id INTEGER, lob INTEGER, age INTEGER, structure_type INTEGER, ratio REAL);" +
                 "INSERT INTO cell_ratios VALUES (101, 1, 0, 0, 0), (101, 1, 1, 0, 0);");
             return hazard;
@@ -50,7 +50,7 @@ namespace Risk.Platform.Testing
             const string header = "best_res,loc_id,lob_id,latitude,longitude,country_code,state,address_type,address_id,catchment_type,catchment_id,fine_type,fine_id,med_type,med_id,lrg_type,lrg_id,zone_type,zone_id,props\n";
             var items = TestWorld.OasisItems(header +
                 "7,1,1,-33.87,151.21,au,NSW,,,,,,,,,,,,,\"{\"\"StructureType\"\":10,\"\"PrePostRatio\"\":0}\"\n" +    // cell 101, age 0 rows
-                "1,2,1,,,au,NSW,,,,,,,1,1001,,,,,\"{\"\"StructureType\"\":0,\"\"PrePostRatio\"\":-1}\"\n" +         // unknown: 1001 -> 2000, market pre ratio 0.75
+                "1,2,1,,,au,NSW,,,,,,,1,1001,,,,,\"{\"\"StructureType\"\":0,\"\"PrePostRatio\"\":-1}\"\n" +         // unknown: 1001 -> 2002, market pre ratio 0.75
                 "7,3,1,-32.0,153.0,au,NSW,,,,,,,,,,,,,\"{\"\"StructureType\"\":10,\"\"PrePostRatio\"\":0}\"\n" +         // cell 102, no hazard rows
                 "7,4,1,-33.87,151.21,au,NSW,,,,,,,,,,,,,\"{\"\"StructureType\"\":10,\"\"PrePostRatio\"\":0.5}\"\n" +     // cell 101, half pre, half post
                 "7,5,1,-33.87,151.21,au,NSW,,,,,,,,,,,,,\"{\"\"StructureType\"\":0,\"\"PrePostRatio\"\":0}\"\n",         // no market share of type 0: masonry veneer

@@ -44,10 +44,10 @@ namespace Risk.Platform.Testing
             Shared = new ConduitService(EnumDbBrand.Sqlite, ConnectionString(Path.Combine(Root, "syvavodbAUS_v2_6.db")));
             Countries.SharedDatabaseConduit = Shared;
 
-            // every geographic postcode stands for itself; the delivery postcode 1001 belongs to 2000
+            // every other postcode stands for itself; the delivery postcode 1001 belongs to 2002, which no mail goes to
             var concordance = new StringBuilder("CREATE TABLE rf_postcode_concordance (postcode_delivery INTEGER, postcode INTEGER);");
-            concordance.Append("INSERT INTO rf_postcode_concordance VALUES (1001, 2000)");
-            for (var postcode = 200; postcode < 10000; postcode++) if (postcode != 1001) concordance.Append($",({postcode},{postcode})");
+            concordance.Append("INSERT INTO rf_postcode_concordance VALUES (1001, 2002)");
+            for (var postcode = 200; postcode < 10000; postcode++) if (postcode != 1001 && postcode != 2002) concordance.Append($",({postcode},{postcode})");
             Execute(Shared, concordance + ";");
         }
 

@@ -15,7 +15,7 @@ namespace Risk.Platform.Core {
         {
             var filename = String.Format(@"Data Source=C:\Users\devuser\Devs\tmp\userdb.db;Version=3;");
             var dbversion = new DbVersion(new Risk.Platform.DbAccess.Connections.ConduitService
-                                    (Risk.Platform.DbAccess.Connections.EnumDbBrand.SQLite, filename).GetConduit());
+                                    (Risk.Platform.DbAccess.Connections.EnumDbBrand.Sqlite, filename).GetConduit());
             var create = dbversion.CreateDatabase("userdb");
         }
 

@@ -69,9 +69,7 @@ namespace Risk.Platform.DbAccess.Calculators
             _events[_length].Month = month;
             _events[_length].Hour = hour;
             _events[_length].IsWeekday = isWeekday;
-            _events[_length].HailComponents[0].Fraction = 1;
-            _events[_length].HailComponents[0].Postcode = postcode;
-            _events[_length].HailComponents[0].Sweep = sweep;
+            _events[_length].HailComponents = new List<HailComponent> { new HailComponent { Fraction = 1, Postcode = postcode, Sweep = sweep } };
             _length++;
         }
 

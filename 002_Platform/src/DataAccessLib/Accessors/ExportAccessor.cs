@@ -188,7 +188,7 @@ namespace Risk.Platform.DbAccess.Accessors
 		private List<string> FindPropsColumns(string exposureTable)
 		{
 			var ret = new List<string>();
-			const int ColSearchSize = 5;
+			const int ColSearchSize = 7;
 			string colSearchSampleSql = "select props from " + exposureTable + " where props <> '{}'";
 			using (DbCommand colSearch = DbConn.GetCommand(colSearchSampleSql))
 			{
@@ -470,7 +470,7 @@ namespace Risk.Platform.DbAccess.Accessors
 
 		public int GetExposureDataTableNumRows(string exposureTableName, ExposureFilterParams filterParams)
 		{
-			string sql = "SELECT count(*) " + _exportSql;
+			string sql = "SELECT count(*) " + _exportSql + Accessor.UniExposureFilters(filterParams, " where ", true);
 			object numLocs;
 			using (DbCommand cmd = DbConn.GetCommand(sql))
 			{

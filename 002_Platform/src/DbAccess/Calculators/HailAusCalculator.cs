@@ -18,10 +18,10 @@ namespace Risk.Platform.DbAccess.Calculators
 
         private static readonly Lazy<bool> HaveLocalFiles = new Lazy<bool>(() => VerifyLocalStore(EnumPeril.Hail, "au"));
 
-        private static readonly ConcurrentDictionary<int, ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>> PostcodeCache = new ConcurrentDictionary<int, ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>>();
-        private static readonly ConcurrentDictionary<int, ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>> CrestaCache = new ConcurrentDictionary<int, ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>>();
-        private static readonly ConcurrentDictionary<int, ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>> IcaZoneCache = new ConcurrentDictionary<int, ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>>();
-        private static readonly ConcurrentDictionary<int, List<HailHazardLatLon>> SubgridCache = new ConcurrentDictionary<int, List<HailHazardLatLon>>();
+        private static readonly ConcurrentDictionary<(int, int, int), ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>> PostcodeCache = new ConcurrentDictionary<(int, int, int), ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>>();
+        private static readonly ConcurrentDictionary<(int, int, int), ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>> CrestaCache = new ConcurrentDictionary<(int, int, int), ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>>();
+        private static readonly ConcurrentDictionary<(int, int, int), ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>> IcaZoneCache = new ConcurrentDictionary<(int, int, int), ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>>();
+        private static readonly ConcurrentDictionary<(int, int, int), List<HailHazardLatLon>> SubgridCache = new ConcurrentDictionary<(int, int, int), List<HailHazardLatLon>>();
 
 
         // regionId, lob_id, postcode, frac
@@ -273,7 +273,7 @@ namespace Risk.Platform.DbAccess.Calculators
         private static IEnumerable<HailHazardLatLon> RetrieveLatLonBaseHazard(ConduitBase conn, int subGridId, int minEventId, int maxEventId)
         {
             List<HailHazardLatLon> ret;
-            if (SubgridCache.TryGetValue(subGridId, out ret))
+            if (SubgridCache.TryGetValue((subGridId, minEventId, maxEventId), out ret))
             {
                 return ret;
             }
@@ -320,7 +320,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
             if (subGridId > 0)
             {
-                SubgridCache.TryAdd(subGridId, ret);
+                SubgridCache.TryAdd((subGridId, minEventId, maxEventId), ret);
             }
 
 
@@ -357,7 +357,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
             ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>> dict;
             List<HailHazardRegion> ret;
-            if (cache.TryGetValue(geoRegion, out dict) && dict.TryGetValue(lob, out ret))
+            if (cache.TryGetValue((geoRegion, minEventId, maxEventId), out dict) && dict.TryGetValue(lob, out ret))
             {
                 return ret;
             }
@@ -402,7 +402,7 @@ namespace Risk.Platform.DbAccess.Calculators
             }
 
             ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>> newDict;
-            if (cache.TryGetValue(geoRegion, out newDict))
+            if (cache.TryGetValue((geoRegion, minEventId, maxEventId), out newDict))
             {
                 newDict.TryAdd(lob, ret);
             }
@@ -410,7 +410,7 @@ namespace Risk.Platform.DbAccess.Calculators
             {
                 newDict = new ConcurrentDictionary<EnumLineOfBusiness, List<HailHazardRegion>>();
                 newDict.TryAdd(lob, ret);
-                cache.TryAdd(geoRegion, newDict);
+                cache.TryAdd((geoRegion, minEventId, maxEventId), newDict);
             }
 
             return ret;

@@ -19,7 +19,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
 		protected static Logger Logger = LogManager.GetLogger("StructureLossCalculator");
 
-		private readonly Dictionary<int, decimal> _aadYearList = new Dictionary<int, decimal>();
+		private readonly Dictionary<(string, int, int), decimal> _aadYearList = new Dictionary<(string, int, int), decimal>();
 		private readonly string _layerTable;
 		private readonly ConduitBase _dbConnection;
 		private readonly int _noYears;
@@ -423,7 +423,7 @@ namespace Risk.Platform.DbAccess.Calculators
 			}
 			finally
 			{
-				_dbConnection.Close();
+				_dbConnection?.Close();
 			}
 		}
 
@@ -588,7 +588,7 @@ namespace Risk.Platform.DbAccess.Calculators
 					{
 						loss = ApplyDeductibleExcessLimit(loss, absoluteDeductible, percentDeductible, excess, limit, maxDeductible,
 														  minDeductible,
-														  franchise, aad, yearNum);
+														  franchise, aad, (Convert.ToString(aggregate["agg_id"]), sampleId, yearNum));
 					}
 					if (notFilterSame)
 					{
@@ -626,7 +626,7 @@ namespace Risk.Platform.DbAccess.Calculators
 		}
 
 		private decimal ApplyDeductibleExcessLimit(decimal loss, decimal absoluteDeductible, decimal percentDeductible, decimal excess, decimal limit,
-											   decimal maxDeductible, decimal minDeductible, decimal franchise, decimal aad, int yearNum)
+											   decimal maxDeductible, decimal minDeductible, decimal franchise, decimal aad, (string, int, int) aadKey)
 		{
 
 			if (franchise > 0)
@@ -665,16 +665,16 @@ namespace Risk.Platform.DbAccess.Calculators
 				return postDeductibleLimitLoss;
 			}
 
-			if (!_aadYearList.ContainsKey(yearNum))
+			if (!_aadYearList.ContainsKey(aadKey))
 			{
-				_aadYearList.Add(yearNum, aad);
+				_aadYearList.Add(aadKey, aad);
 			}
 
-			var newAggregateAggXsLossRemainder = Math.Max(0, _aadYearList[yearNum] - postDeductibleLimitLoss);
+			var newAggregateAggXsLossRemainder = Math.Max(0, _aadYearList[aadKey] - postDeductibleLimitLoss);
 
-			postDeductibleLimitLoss -= Math.Max(0, _aadYearList[yearNum] - newAggregateAggXsLossRemainder);
+			postDeductibleLimitLoss -= Math.Max(0, _aadYearList[aadKey] - newAggregateAggXsLossRemainder);
 
-			_aadYearList[yearNum] = newAggregateAggXsLossRemainder;
+			_aadYearList[aadKey] = newAggregateAggXsLossRemainder;
 
 			return postDeductibleLimitLoss;
 		}

@@ -96,7 +96,7 @@ namespace Risk.Platform.DbAccess.Calculators
                                                     : t.dmgParams.AnalyticalClaimsMeanMean * t.band.Coverage,
                         
                         AnalyticalClaimsRatioVar = (cover.CoverId != EnumCover.Motor) ? 
-                                                    t.dist.AnalyticalClaimsRatioMean * t.band.Coverage * t.band.Coverage
+                                                    t.dist.AnalyticalClaimsRatioVar * t.band.Coverage * t.band.Coverage
                                                     : t.dmgParams.AnalyticalClaimsMeanVar * t.band.Coverage * t.band.Coverage,
                         
                         AnalyticalDamageRatioMean = t.dist.AnalyticalDamageRatioMean * t.band.Coverage,
@@ -463,8 +463,8 @@ namespace Risk.Platform.DbAccess.Calculators
                 else
                     numCars *= sf2[hour];
 
-                numCars += carsTot;
                 var numCarsAnalyticalMean = numCars + carsTotNA;
+                numCars += carsTot;
                 var numCarsAnalyticalVar = carsTotAnalyticalVar;
                 var numTotCars = attr.NumAgeClass.Select(n => numCars * n / totalNum).ToList();
                 var numTotCarsAnalyticalMean = attr.NumAgeClass.Select(n => numCarsAnalyticalMean * n / totalNum).ToList();
@@ -500,7 +500,7 @@ namespace Risk.Platform.DbAccess.Calculators
                     ClaimsLower = 1f,
                     ClaimsUpper = 1f,
                     AnalyticalDamageMeanMean = streak * muCarsAgeAnalyticalMean / orig,
-                    AnalyticalDamageMeanVar = muCars * (muCarsAgeClassAnalyticalVar / orig) * (muCars / orig),
+                    AnalyticalDamageMeanVar = streak * (muCarsAgeClassAnalyticalVar / orig) * (streak / orig),
                     AnalyticalClaimsMeanMean = streak * tScaledAnalyticalMean / totalNum,
                     AnalyticalClaimsMeanVar = streak*streak*tScaledAnalyticalVar/(totalNum*totalNum) } ;
             }

@@ -597,15 +597,21 @@ namespace Risk.Platform.DbAccess
                     case EnumExportType.AalResultRows:
                         return "aal" + Result.Id;
                     case EnumExportType.AnnualsResultRows:
-                        return "ann" + Result.Id;
+                        return "ann" + (StructureAggregate == null ? (Result != null ? Result.Id.ToString() : "rp" + ResultPack.Id) : "sa" + StructureAggregate.Id);
                     case EnumExportType.ExportReportExcel:
-                        return "xr" + Result.Id;
+                        return "xr" + (StructureAggregate == null ? (Result != null ? Result.Id.ToString() : "rp" + ResultPack.Id) : "sa" + StructureAggregate.Id);
                     case EnumExportType.ExportPortfolioExcel:
                         return "xp" + Portfolio.Id;
                     case EnumExportType.ExportPortfolioPackExcel:
                         return "xpp" + PortfolioPack.Id;
                     case EnumExportType.ExportImporterErrors:
                         return "i" + Errors.GetHashCode();
+                    case EnumExportType.RegionalResultRows:
+                        return "rg" + Result.Id;
+                    case EnumExportType.StructureAalResultRows:
+                        return "saal" + StructureAggregate.Id;
+                    case EnumExportType.AggregateAalResultRows:
+                        return "rpaal" + ResultPack.Id;
                     default:
                         throw new ArgumentOutOfRangeException();
                 }

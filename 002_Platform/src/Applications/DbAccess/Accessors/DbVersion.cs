@@ -221,8 +221,8 @@ namespace Risk.Platform.DbAccess.Accessors
             var sql = "select * from [" + (dbName ?? string.Empty).Replace("]", "]]") + "]." +
                       "INFORMATION_SCHEMA.Tables where TABLE_TYPE = 'BASE TABLE' or TABLE_TYPE = 'VIEW' order by TABLE_TYPE, TABLE_NAME";
             using (var command = _dbConn.GetCommand(sql))
+            using (var reader = command.ExecuteReader())
             {
-                var reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     result.Add(new SqlTableInfo

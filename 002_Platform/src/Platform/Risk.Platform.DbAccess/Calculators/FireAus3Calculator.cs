@@ -333,7 +333,7 @@ namespace Risk.Platform.DbAccess.Calculators
             if (PredictorsDistToBush.Value.ContainsKey(celId))
             {
                 _featurePairs["tree_dist"] = 1000 * PredictorsDistToBush.Value[celId].tree_dist[subId];
-                _featurePairs["tree_dir"] = 1000 * PredictorsDistToBush.Value[celId].tree_dir[subId];
+                _featurePairs["tree_dir"] = PredictorsDistToBush.Value[celId].tree_dir[subId];
                 _featurePairs["within_20m_grass"] = PredictorsDistToBush.Value[celId].within_20m_grass[subId];
             }
             foreach (var kv in _featurePairs)

@@ -101,7 +101,7 @@ namespace Risk.Platform.DbAccess.Import
                     {
                         var raw = _columns.Select(column => column.Equals(DoNotImport.Header)
                                     ? null
-                                    : Convert.ToString(reader[ColumnMapping.FirstOrDefault(x => x.Value == column || (x.Key == column && x.Value.Equals(FilterColumn.Header))).Key]))
+                                    : Convert.ToString(reader[ColumnMapping == null ? column : ColumnMapping.FirstOrDefault(x => x.Value == column || (x.Key == column && x.Value.Equals(FilterColumn.Header))).Key]))
                                    .ToList();
 
                         string locationKey;

@@ -422,7 +422,7 @@ namespace Risk.Platform.DbAccess.Accessors
 
             string sqlCoverInsert = " insert into " + newCoverTableName + " select  b.loc_id,\r\n                   a.cover_id,\r\n                   b.peril_id,\r\n                   a.frac_tsi*b.value value,\r\n                   a.currency,\r\n                   a.frac_tsi*b.deductible deductible,\r\n                   a.frac_tsi*b.limit limit,\r\n                   null scale_id,\r\n" +
                                    "                    (a.origin_mult - 1) * " + unknownRowsCount + " + row_ord origin_file_line " +
-                                   " from " + tempPostcodeFractionTable + " a  join (select dense_rank() over (order by origin_file_line) row_ord, loc_id, cover_id, peril_id, value, deductible, limit, currency from " + unknownCoverTableName + ") b on a.cover_id = b.cover_id and a.currency = b.currency";
+                                   " from " + tempPostcodeFractionTable + " a  join (select dense_rank() over (order by c.origin_file_line) row_ord, c.loc_id, cover_id, peril_id, value, deductible, limit, currency, lob_id, country_code from " + unknownCoverTableName + " c join " + unknownAggregateTableName + " e on c.origin_file_line = e.origin_file_line) b on a.cover_id = b.cover_id and a.currency = b.currency and a.lob_id = b.lob_id and a.country_code = b.country_code";
             using (DbCommand cmdInsert2 = DbConn.GetCommand(sqlCoverInsert))
             {
                 cmdInsert2.CommandTimeout = DistributeUnknownsTimeout;

@@ -181,7 +181,7 @@ namespace Risk.Platform.DbAccess
         /// </summary>
         public int MaxEventId { get; set; }
         #endregion
-        public CalculationParameters Clone()
+        public virtual CalculationParameters Clone()
         {
             return new CalculationParameters(null)
             {
@@ -212,6 +212,7 @@ namespace Risk.Platform.DbAccess
                 OverrideYearBuilt = this.OverrideYearBuilt,
                 PrePostRatioOverride = this.PrePostRatioOverride,
                 ReportLossByCover = this.ReportLossByCover,
+                ReportLossTIV = this.ReportLossTIV,
                 RequestedBreakdowns = this.RequestedBreakdowns,
                 Seed = this.Seed,
                 StaticMotorVehicles = this.StaticMotorVehicles,
@@ -280,5 +281,10 @@ namespace Risk.Platform.DbAccess
         public IEnumerable<string> VolcanoSelection { get; set; }
 
         public bool AllVolcanoesSelected { get; set; }
+
+        public override CalculationParameters Clone()
+        {
+            return (CalculationParameters)MemberwiseClone();
+        }
     }
 }

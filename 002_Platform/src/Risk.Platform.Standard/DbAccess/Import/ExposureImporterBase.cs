@@ -162,7 +162,7 @@ namespace Risk.Platform.DbAccess.Import
                     NoRowsImported = DbAccessor.GetRowCount(unknownPortTableName),
                     Note = "Method of distributing unknown locations: " +
                            ImportUnknownModeLookup.ToDisplayString(importUnknownMode),
-                    BaseCurrency = importWorkSpace.Currencies.Single(c => c.Value == importWorkSpace.Currencies.Values.Max()).Key
+                    BaseCurrency = importWorkSpace.Currencies.OrderByDescending(c => c.Value).Select(c => c.Key).FirstOrDefault() ?? _targetBaseCurrency
                 });
             }
 
@@ -293,20 +293,20 @@ namespace Risk.Platform.DbAccess.Import
             foreach (var p in (EnumDeductibleLimitType[])Enum.GetValues(typeof(EnumDeductibleLimitType)))
             {
                 if (
-                    p.ToString().ToLower() == deductibleType.ToLower()
-                    && p.ToString().ToLower() == limitType.ToLower()
+                    p.ToString().ToLower() == deductibleType?.ToLower()
+                    && p.ToString().ToLower() == limitType?.ToLower()
                     )
                 {
                     AddCoverVal(filterValue, (byte) p, curKey, 0, currency, originFileLine, ws_ded, ws_lim);
                     break;
                 }
 
-                if (p.ToString().ToLower() == limitType.ToLower())
+                if (p.ToString().ToLower() == limitType?.ToLower())
                 {
                     AddCoverVal(filterValue, (byte)p, curKey, 0, currency, originFileLine, null, ws_lim);
                 }
 
-                if (p.ToString().ToLower() == deductibleType.ToLower())
+                if (p.ToString().ToLower() == deductibleType?.ToLower())
                 {
                     AddCoverVal(filterValue, (byte)p, curKey, 0, currency, originFileLine, ws_ded, null);
                 }

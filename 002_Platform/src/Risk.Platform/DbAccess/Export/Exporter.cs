@@ -619,6 +619,7 @@ namespace Risk.Platform.DbAccess.Export
                   for (var j = 0; j < dtb.Columns.Count; j++)
                   {
                       var item = Convert.ToString(dtb.Rows[i][j]);
+                      if (item.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0) item = "\"" + item.Replace("\"", "\"\"") + "\"";
                       rows.Append(item);
                       if (j != dtb.Columns.Count - 1)
                           rows.Append(",");

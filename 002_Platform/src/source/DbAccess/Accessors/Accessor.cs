@@ -678,7 +678,7 @@ namespace Risk.Platform.DbAccess.Accessors
 			FillDataTable(str, dataTable, DelayedViewTimeOut);
 
 			// get number of records that satisfy criteria
-			str = @"SELECT count(*) FROM " + databaseTableName + " WHERE gross >= " + lossFilter.MinGross;
+			str = @"SELECT count(*) FROM " + databaseTableName + CurrencyRateSql(res.Id, false, DbConn.DbConnection.Database) + " AND sample_id = 1 AND gross * rate >= " + lossFilter.MinGross;
 			using (var command = DbConn.GetCommand(str))
 			{
 				command.CommandTimeout = DelayedViewTimeOut;
@@ -695,7 +695,7 @@ namespace Risk.Platform.DbAccess.Accessors
 			FillDataTable(sql, dataTable, DelayedViewTimeOut);
 
 			// get number of records that satisfy criteria
-			sql = @"SELECT count(*) FROM " + databaseTableName + " WHERE gross >= " + lossFilter.MinGross;
+			sql = @"SELECT count(*) FROM " + databaseTableName + AggEvtCacheSuffix + " WHERE sample_id = 1 AND gross >= " + lossFilter.MinGross;
 			using (var command = DbConn.GetCommand(sql))
 			{
 				command.CommandTimeout = DelayedViewTimeOut;
@@ -971,7 +971,7 @@ namespace Risk.Platform.DbAccess.Accessors
 					{
 						var regId = Convert.ToString(reader["reg_id"]);
 						var aalGross = Convert.ToDecimal(reader["aal_gross"]);
-						var groupId = ModelId(Convert.ToInt32(reader["sub_id"]), Convert.ToString(reader["country_code"]));
+						var groupId = breakdownMethod == EnumResultPackBreakdown.ByPortfolio ? Convert.ToInt32(reader["sub_id"]) : ModelId(Convert.ToInt32(reader["sub_id"]), Convert.ToString(reader["country_code"]));
 						var subName = subIds[groupId];
 
 						AggregateAalResult res;
@@ -1008,9 +1008,9 @@ namespace Risk.Platform.DbAccess.Accessors
 
 			//total row
 			var totalRow = new List<AggregateAalDatum>();
-			var aggTypeIds = extracts.Select(aa => (int) aa.PerilType);
+			var aggTypeIds = extracts.Select(aa => ModelId((int) aa.PerilType, aa.CountryCode)).Distinct();
 			if (breakdownMethod == EnumResultPackBreakdown.ByPortfolio)
-				aggTypeIds = extracts.Select(aa => aa.PortfolioId);
+				aggTypeIds = extracts.Select(aa => aa.PortfolioId).Distinct();
 			foreach (var typeInx in aggTypeIds)
 			{
 				var colTotAal = ret.Sum(g => (g.GroupedAals.SingleOrDefault(ga => ga.GroupId == typeInx)?.Aal ?? 0));
@@ -1705,7 +1705,7 @@ namespace Risk.Platform.DbAccess.Accessors
 				FROM t JOIN u1 ON t.event_id = u1.event_id WHERE t_gross_rank BETWEEN " + minRank + " AND " + maxRank + "), ";
 			str += " w AS (SELECT UPPER(country_code) country_code, w1.reg_id AS " + targetResolution + @", aal_gross, agg_id 
 				FROM 
-				 (SELECT country_code, reg_id , SUM(gross)/" + 50000 + @" aal_gross, agg_id
+				 (SELECT country_code, reg_id , SUM(gross)/" + simulationYears + @" aal_gross, agg_id
 				 FROM v1 GROUP BY reg_id, agg_id, country_code) w1 
 				) ";
 			var idList = GetInitialAggregateIdList(structureAggregate.Structure.LayerTable);
@@ -1800,15 +1800,15 @@ namespace Risk.Platform.DbAccess.Accessors
 					}
 					if (!reader["min_deductible"].Equals(DBNull.Value))
 					{
-						layerInfo.Limit = Convert.ToDecimal(reader["min_deductible"]);
+						layerInfo.MinimumDeductible = Convert.ToDecimal(reader["min_deductible"]);
 					}
 					if (!reader["max_deductible"].Equals(DBNull.Value))
 					{
-						layerInfo.Limit = Convert.ToDecimal(reader["max_deductible"]);
+						layerInfo.MaximumDeductible = Convert.ToDecimal(reader["max_deductible"]);
 					}
 					if (!reader["franchise"].Equals(DBNull.Value))
 					{
-						layerInfo.Limit = Convert.ToDecimal(reader["franchise"]);
+						layerInfo.Franchise = Convert.ToDecimal(reader["franchise"]);
 					}
 					retNodes.Add(layerInfo);
 				}

@@ -24,16 +24,15 @@ namespace Risk.Platform.DbAccess.Accessors
 				Resolution = enumResolution,
 				Name = name
 			};
-			var sql = @"SELECT  SUM(p.rows) rows, sum(reserved_page_count) * 8 res_size
+			var sql = @"SELECT  SUM(CASE WHEN p.index_id IN (0, 1) THEN p.rows END) rows, sum(reserved_page_count) * 8 res_size
                     FROM sys.partitions AS p
                     INNER JOIN sys.tables AS t
                     ON p.[object_id] = t.[object_id]
                   INNER JOIN sys.schemas AS s
                   ON t.[schema_id] = s.[schema_id]
                   join sys.dm_db_partition_stats ps
-                  on p.object_id = ps.object_id
-                  WHERE p.index_id IN (0, 1) --heap or clustered index
-                  AND t.name = N'" + SqlText(name) + @"' AND s.name = N'dbo'";
+                  on p.partition_id = ps.partition_id --rows of the heap or clustered index, pages of every index
+                  WHERE t.name = N'" + SqlText(name) + @"' AND s.name = N'dbo'";
 			try
 			{
 				using (var command = dbConn.GetCommand(sql))

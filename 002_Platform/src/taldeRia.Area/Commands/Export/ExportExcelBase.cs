@@ -397,7 +397,7 @@ namespace Risk.Platform.DbAccess.Export
         {
             var cell = new Cell { CellReference = header + index };
             if (cellFormat != null) cell.StyleIndex = cellFormat;
-            var cellValue = new CellValue { Text = number.ToString() };
+            var cellValue = new CellValue { Text = number is DateTime date ? date.ToOADate().ToString(CultureInfo.InvariantCulture) : Convert.ToString(number, CultureInfo.InvariantCulture) };
             cell.Append(cellValue);
             return cell;
         }
@@ -417,7 +417,7 @@ namespace Risk.Platform.DbAccess.Export
         {
             var cell = new Cell { CellReference = header + index };
             if (cellFormat != null) cell.StyleIndex = cellFormat;
-            var cellValue = new CellValue { Text = number.ToString() };
+            var cellValue = new CellValue { Text = number.ToString(CultureInfo.InvariantCulture) };
             cell.Append(cellValue);
 
             return cell;

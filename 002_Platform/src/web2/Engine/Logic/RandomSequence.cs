@@ -33,6 +33,7 @@ namespace Risk.Platform.Logic
         public void ResetRandom()
         {
             _sequence = new Random(_seed);
+            _hasDeviate = false;
         }
         public double NextDouble()
         {

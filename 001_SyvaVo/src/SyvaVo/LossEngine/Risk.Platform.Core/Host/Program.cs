@@ -65,14 +65,12 @@ namespace Risk.Platform.Core
                 switch (_mode)
                 {
                     case "oasis":
-                        RunOasisMode();
-                        break;
+                        return RunOasisMode() ? 0 : 1;
 
                     default:
                         Logger.Error("Please choose execution mode. Supported modes are: oasis");
-                        break;
+                        return 1;
                 }
-                return 0;
             }
             catch (OptionException ex)
             {
@@ -86,7 +84,7 @@ namespace Risk.Platform.Core
             }
         }
 
-        public static void RunOasisMode()
+        public static bool RunOasisMode()
         {
             HostCalculator<OasisLMFParameters> oasisHost = null;
 
@@ -110,10 +108,12 @@ namespace Risk.Platform.Core
                 Logger.Info("Event batch from " + oasisHost.Parameters.ExternalParameters.MinEventId + " to " + oasisHost.Parameters.ExternalParameters.MaxEventId);
                 oasisHost.Run();
                 Logger.Info("Execution successful! results are stored in: " + oasisHost.Parameters.ExternalParameters.ResultConduit.ConnectionString);
+                return true;
             }
             else
             {
                 Logger.Error("Risk.Platform is not ready. Some necessary config may be missing!");
+                return false;
             }
         }
     }

@@ -2162,7 +2162,7 @@ namespace Risk.Platform.Logic
 
 		public static Type ColumnType(string columnId)
 		{
-			var resCol = ResolutionColumns.Values.SingleOrDefault(n => n.Descriptor.DbColumnName == columnId);
+			var resCol = ResolutionColumns.Values.FirstOrDefault(n => n.Descriptor.DbColumnName == columnId);
 			if (resCol != null) return resCol.InputFormat.TargetType;
 
 			var otherCol = OtherColumns.SingleOrDefault(o => o.ColumnId == columnId);

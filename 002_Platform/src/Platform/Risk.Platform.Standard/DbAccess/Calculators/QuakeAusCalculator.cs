@@ -192,7 +192,7 @@ namespace Risk.Platform.DbAccess.Calculators
 					var oldPc = UniLossCalculatorBase.AusGeoPostcode(exposure.MedId.Value);
 					if (oldPc == 0)
 						UniLossCalculatorBase.Logger.Error($"Trying to use an unknown postcode in QuakeAUS: {exposure.MedId.Value} Origin file line: {exposure.OriginFileLine}");
-					key = AusGeoPostcode(oldPc);
+					key = oldPc;
 					break;
 				case EnumResolution.Cresta:
 					cresta = "cresta";
