@@ -98,10 +98,10 @@ namespace Risk.Platform.Core
             var hailAUS = "syvavodbHAILAUS_v2_6.db";
 
             string connectionString = $"Data Source={Path.Join(Parameters.ExternalParameters.RiskPlatformData, Path.Join(hazardFolderName, "hailaus"), hailAUS)};Version=3;DateTimeFormat=Ticks;";
-            var hasil = new ConduitService(EnumDbBrand.Sqlite, connectionString);
-            Countries.PerilsDatabaseConduit = hasil;
+            var hailConduit = new ConduitService(EnumDbBrand.Sqlite, connectionString);
+            Countries.PerilsDatabaseConduit = hailConduit;
             Countries.SetSuplementalPerilDatabase("au", EnumPeril.Hail, hailAUS);
-            Countries.PerilsDependentDatabaseConduits[ModelDescriptor.HailAUS] = hasil;
+            Countries.PerilsDependentDatabaseConduits[ModelDescriptor.HailAUS] = hailConduit;
 
             var exposure = GetExposureConduit();
             var result = GetResultConduit();
@@ -153,7 +153,7 @@ namespace Risk.Platform.Core
             };
 
             //Perform calculation
-            jobSpec.Calculator = LossCalculators.GetLossCalculator(hasil, exposure, calcsSpec);
+            jobSpec.Calculator = LossCalculators.GetLossCalculator(hailConduit, exposure, calcsSpec);
             ((UniLossCalculatorBase)jobSpec.Calculator).SetResultConduit(result);
             var cancel = new CancellationToken();
 

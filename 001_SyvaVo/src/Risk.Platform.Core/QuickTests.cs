@@ -13,9 +13,9 @@ namespace Risk.Platform.Core {
         /// </summary>
         public static void SimpleTest()
         {
-            var filename = String.Format(@"Data Source=C:\Users\devuser\Devs\tmp\userdb.db;Version=3;");
+            var connectionString = String.Format(@"Data Source=C:\Users\devuser\Devs\tmp\userdb.db;Version=3;");
             var dbversion = new DbVersion(new Risk.Platform.DbAccess.Connections.ConduitService
-                                    (Risk.Platform.DbAccess.Connections.EnumDbBrand.Sqlite, filename).GetConduit());
+                                    (Risk.Platform.DbAccess.Connections.EnumDbBrand.Sqlite, connectionString).GetConduit());
             var create = dbversion.CreateDatabase("userdb");
         }
 
