@@ -9,9 +9,9 @@ namespace Risk.Platform.Logic
         public int NumYears;
         public int RefDepths;
 
-        public CalculationParameters(EnumPeril peril, int referenceDepths, int secs, int numYears) {
+        public CalculationParameters(EnumPeril peril, int referenceDepths, int yearSetId, int numYears) {
             Peril = peril;
-            YearSetId = secs;
+            YearSetId = yearSetId;
             NumYears = numYears;
             RefDepths = referenceDepths;
         }
