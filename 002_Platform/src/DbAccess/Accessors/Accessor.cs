@@ -115,17 +115,17 @@ namespace Risk.Platform.DbAccess.Accessors
 											  Covers = new List<CoverDetailsView>()
 										  };
 
-			var scalar = 0.0;
+			var baseRate = 0.0;
 			using (var comm1 = DbConn.GetCommand("select rate from base_currency where currency = '" + SqlText(baseCurrency) + "'"))
 			{
-				scalar = Convert.ToDouble(comm1.ExecuteScalar());
+				baseRate = Convert.ToDouble(comm1.ExecuteScalar());
 			}
 
 			exposureDetailsView.LocId = reg_id;
 			exposureDetailsView.UsingResolution = ResolutionLookup.ToDisplayString(filterParams.Resolution);
 			var sql =
-				"SELECT UPPER(country_code) country_code, cover_id, peril_id, sum(value * rate)/" + scalar + " sum_insured, sum(deductible * rate)/" + scalar
-				+ " deductible, sum(limit * rate)/" + scalar
+				"SELECT UPPER(country_code) country_code, cover_id, peril_id, sum(value * rate)/" + baseRate + " sum_insured, sum(deductible * rate)/" + baseRate
+				+ " deductible, sum(limit * rate)/" + baseRate
 				+ " limit ";
 			sql = sql + " FROM "
 				  + TableNameConversions.ExposureToAggregateTableName(exposureTableName, filterParams.Resolution)
@@ -147,9 +147,8 @@ namespace Risk.Platform.DbAccess.Accessors
 											   {
 												   CoverLine = CoverLookup.ToDisplayString((EnumCover)Convert.ToByte(reader["cover_id"]))
 											   };
-						var currencyTest = baseCurrency;
-						var locale = CultureInfo.CreateSpecificCulture(Currency.Lookup[currencyTest].Locale);
-						exposureDetailsView.Currency = currencyTest;
+						var locale = CultureInfo.CreateSpecificCulture(Currency.Lookup[baseCurrency].Locale);
+						exposureDetailsView.Currency = baseCurrency;
 						var hazardName = reader["peril_id"] != DBNull.Value
 											 ? "for " + PerilHelper.GetPerilName((EnumPeril)Convert.ToByte(reader["peril_id"]))
 											 : string.Empty;
@@ -234,8 +233,8 @@ namespace Risk.Platform.DbAccess.Accessors
 						retexp.OriginFileLine = Convert.ToInt32(reader["origin_file_line"]);
 						retexp.Props = Convert.ToString(reader["props"]);
 						retexp.State = Convert.ToString(reader["state"]);
-						var currencyTest = Convert.ToString(reader["currency"]);
-						var locale = CultureInfo.CreateSpecificCulture(Currency.Lookup[currencyTest].Locale);
+						var currency = Convert.ToString(reader["currency"]);
+						var locale = CultureInfo.CreateSpecificCulture(Currency.Lookup[currency].Locale);
 						var testCover = Convert.ToByte(reader["cover_id"]);
 						if (((byte[])Enum.GetValues(typeof(EnumCover))).Contains(testCover))
 						{
@@ -243,7 +242,7 @@ namespace Risk.Platform.DbAccess.Accessors
 											{
 												CoverLine = CoverLookup.ToDisplayString((EnumCover)testCover)
 											};
-							retexp.Currency = currencyTest;
+							retexp.Currency = currency;
 							retexp.BaseCurrency = baseCurrency;
 							var hazardName = reader["peril_id"] != DBNull.Value
 												 ? "for " + PerilHelper.GetPerilName((EnumPeril)Convert.ToByte(reader["peril_id"]))
