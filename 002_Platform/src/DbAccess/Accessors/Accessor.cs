@@ -705,15 +705,13 @@ namespace Risk.Platform.DbAccess.Accessors
 
 		public string YearNumJoin(string countryCode, EnumPeril hazardId, string descriptorId)
 		{
-			var join = " select '" + countryCode + "' country_code, " + (int)hazardId + " hazard_id, event_id, year_num from " + EventSets.GetSpecific(hazardId, countryCode, descriptorId).YearTable;
-			return join;
+			return " select '" + countryCode + "' country_code, " + (int)hazardId + " hazard_id, event_id, year_num from " + EventSets.GetSpecific(hazardId, countryCode, descriptorId).YearTable;
 		}
 
 		public string YearNumJoin(IEnumerable<EventSetDescriptor> eventSetList)
 		{
-			var yearNumJoin = string.Join(" union ",
+			return string.Join(" union ",
 											 eventSetList.Select(es => YearNumJoin(es.CountryCode, es.Peril, es.DescriptorId)));
-			return yearNumJoin;
 		}
 
 		public List<CurrencyRate> CurrenciesList()
@@ -807,12 +805,12 @@ namespace Risk.Platform.DbAccess.Accessors
 			{
 				const string GetNumRealisations = "SELECT ISNULL(MAX(sample_id),0) FROM {0} WHERE sample_id > 0";
 				var sql = string.Format(GetNumRealisations, tableName);
-				var numLossYears = 1;
+				var numSamples = 1;
 				using (var command = DbConn.GetCommand(sql))
 				{
-					numLossYears = Convert.ToInt32(command.ExecuteScalar());
+					numSamples = Convert.ToInt32(command.ExecuteScalar());
 				}
-				return numLossYears;
+				return numSamples;
 			}
 			catch (Exception)
 			{
@@ -936,7 +934,7 @@ namespace Risk.Platform.DbAccess.Accessors
 		private string AggregateAalBreakdownSql(EnumResultPackBreakdown breakdownMethod, AggregateAalInfo ai, EnumResolution targetRes)
 		{
 			var numSims = (decimal) GetNumSampleInLossTable(TableNameConversions.LossToSummaryTableName(ai.LossTableName, targetRes));
-			var sql = " SELECT reg_id, " +
+			return " SELECT reg_id, " +
 					(breakdownMethod == EnumResultPackBreakdown.ByPeril ? (int)ai.PerilType : ai.PortfolioId) + @" sub_id, "
 					+ "'" + ai.CountryCode + @"' country_code " +
 					  @", currency " +
@@ -945,7 +943,6 @@ namespace Risk.Platform.DbAccess.Accessors
 					  @" groundup/" + numSims + @" groundup" +
 					  @" FROM " + TableNameConversions.LossToSummaryTableName(ai.LossTableName, targetRes) +
 					  @" WHERE sample_id > 0 ";
-			return sql;
 		}
 
 		private static string AalBreakdownCacheTableName(string resultPackTableName, EnumResolution targetRes, EnumResultPackBreakdown breakdownMethod)
@@ -994,7 +991,7 @@ namespace Risk.Platform.DbAccess.Accessors
 						{
 							datum = new AggregateAalDatum
 										  {
-											  GroupId = (int)groupId,
+											  GroupId = groupId,
 											  GroupName = subName
 										  };
 							res.GroupedAals.Add(datum);
@@ -1042,7 +1039,6 @@ namespace Risk.Platform.DbAccess.Accessors
 				foreach (var dr in dt.Rows.Cast<DataRow>())
 				{
 					var regId = Convert.ToString(dr[targetRes.ToString()]);
-					var regName = regId;
 					var aalGross = Convert.ToDecimal(dr["aal_gross"]) * peril.Weight;
 					var groupId = breakdownMethod == EnumResultPackBreakdown.ByPeril ? (int)peril.PerilType : peril.PortfolioId;
 					var subName = breakdownMethod == EnumResultPackBreakdown.ByPeril ? PerilHelper.GetPerilModelName(peril.PerilType, peril.CountryCode) : peril.PortfolioName;
@@ -1053,7 +1049,7 @@ namespace Risk.Platform.DbAccess.Accessors
 						res = new AggregateAalResult
 								  {
 									  RegionId = regId,
-									  RegionName = regName,
+									  RegionName = regId,
 									  GroupedAals = new List<AggregateAalDatum>()
 								  };
 						aggResultSets.Add(regId, res);
