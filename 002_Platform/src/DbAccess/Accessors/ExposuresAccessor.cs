@@ -296,10 +296,10 @@ namespace Risk.Platform.DbAccess.Accessors
         {
             foreach (var countryCode in Countries.InstalledDb)
             {
-                foreach (EnumPeril eLimitPeril in PerilHelper.GetPerilsForCountry(countryCode))
+                foreach (EnumPeril peril in PerilHelper.GetPerilsForCountry(countryCode))
                 {
-                    byte mask = (byte)Math.Pow(2, PerilHelper.GetPerilAccountedIndex(eLimitPeril, countryCode));
-                    SetModelledFlag(dbConn, trans, countryCode, eLimitPeril, exposureTableName, mask);
+                    byte mask = (byte)Math.Pow(2, PerilHelper.GetPerilAccountedIndex(peril, countryCode));
+                    SetModelledFlag(dbConn, trans, countryCode, peril, exposureTableName, mask);
                 }
             }
         }
