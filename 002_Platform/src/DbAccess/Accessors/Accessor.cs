@@ -115,17 +115,17 @@ namespace Risk.Platform.DbAccess.Accessors
 											  Covers = new List<CoverDetailsView>()
 										  };
 
-			var scalar = 0.0;
+			var baseRate = 0.0;
 			using (var comm1 = DbConn.GetCommand("select rate from base_currency where currency = '" + SqlText(baseCurrency) + "'"))
 			{
-				scalar = Convert.ToDouble(comm1.ExecuteScalar());
+				baseRate = Convert.ToDouble(comm1.ExecuteScalar());
 			}
 
 			exposureDetailsView.LocId = reg_id;
 			exposureDetailsView.UsingResolution = ResolutionLookup.ToDisplayString(filterParams.Resolution);
 			var sql =
-				"SELECT UPPER(country_code) country_code, cover_id, peril_id, sum(value * rate)/" + scalar + " sum_insured, sum(deductible * rate)/" + scalar
-				+ " deductible, sum(limit * rate)/" + scalar
+				"SELECT UPPER(country_code) country_code, cover_id, peril_id, sum(value * rate)/" + baseRate + " sum_insured, sum(deductible * rate)/" + baseRate
+				+ " deductible, sum(limit * rate)/" + baseRate
 				+ " limit ";
 			sql = sql + " FROM "
 				  + TableNameConversions.ExposureToAggregateTableName(exposureTableName, filterParams.Resolution)
@@ -147,9 +147,8 @@ namespace Risk.Platform.DbAccess.Accessors
 											   {
 												   CoverLine = CoverLookup.ToDisplayString((EnumCover)Convert.ToByte(reader["cover_id"]))
 											   };
-						var currencyTest = baseCurrency;
-						var locale = CultureInfo.CreateSpecificCulture(Currency.Lookup[currencyTest].Locale);
-						exposureDetailsView.Currency = currencyTest;
+						var locale = CultureInfo.CreateSpecificCulture(Currency.Lookup[baseCurrency].Locale);
+						exposureDetailsView.Currency = baseCurrency;
 						var hazardName = reader["peril_id"] != DBNull.Value
 											 ? "for " + PerilHelper.GetPerilName((EnumPeril)Convert.ToByte(reader["peril_id"]))
 											 : string.Empty;
@@ -234,8 +233,8 @@ namespace Risk.Platform.DbAccess.Accessors
 						retexp.OriginFileLine = Convert.ToInt32(reader["origin_file_line"]);
 						retexp.Props = Convert.ToString(reader["props"]);
 						retexp.State = Convert.ToString(reader["state"]);
-						var currencyTest = Convert.ToString(reader["currency"]);
-						var locale = CultureInfo.CreateSpecificCulture(Currency.Lookup[currencyTest].Locale);
+						var currency = Convert.ToString(reader["currency"]);
+						var locale = CultureInfo.CreateSpecificCulture(Currency.Lookup[currency].Locale);
 						var testCover = Convert.ToByte(reader["cover_id"]);
 						if (((byte[])Enum.GetValues(typeof(EnumCover))).Contains(testCover))
 						{
@@ -243,7 +242,7 @@ namespace Risk.Platform.DbAccess.Accessors
 											{
 												CoverLine = CoverLookup.ToDisplayString((EnumCover)testCover)
 											};
-							retexp.Currency = currencyTest;
+							retexp.Currency = currency;
 							retexp.BaseCurrency = baseCurrency;
 							var hazardName = reader["peril_id"] != DBNull.Value
 												 ? "for " + PerilHelper.GetPerilName((EnumPeril)Convert.ToByte(reader["peril_id"]))
@@ -706,15 +705,13 @@ namespace Risk.Platform.DbAccess.Accessors
 
 		public string YearNumJoin(string countryCode, EnumPeril hazardId, string descriptorId)
 		{
-			var join = " select '" + countryCode + "' country_code, " + (int)hazardId + " hazard_id, event_id, year_num from " + EventSets.GetSpecific(hazardId, countryCode, descriptorId).YearTable;
-			return join;
+			return " select '" + countryCode + "' country_code, " + (int)hazardId + " hazard_id, event_id, year_num from " + EventSets.GetSpecific(hazardId, countryCode, descriptorId).YearTable;
 		}
 
 		public string YearNumJoin(IEnumerable<EventSetDescriptor> eventSetList)
 		{
-			var yearNumJoin = string.Join(" union ",
+			return string.Join(" union ",
 											 eventSetList.Select(es => YearNumJoin(es.CountryCode, es.Peril, es.DescriptorId)));
-			return yearNumJoin;
 		}
 
 		public List<CurrencyRate> CurrenciesList()
@@ -808,12 +805,12 @@ namespace Risk.Platform.DbAccess.Accessors
 			{
 				const string GetNumRealisations = "SELECT ISNULL(MAX(sample_id),0) FROM {0} WHERE sample_id > 0";
 				var sql = string.Format(GetNumRealisations, tableName);
-				var numLossYears = 1;
+				var numSamples = 1;
 				using (var command = DbConn.GetCommand(sql))
 				{
-					numLossYears = Convert.ToInt32(command.ExecuteScalar());
+					numSamples = Convert.ToInt32(command.ExecuteScalar());
 				}
-				return numLossYears;
+				return numSamples;
 			}
 			catch (Exception)
 			{
@@ -937,7 +934,7 @@ namespace Risk.Platform.DbAccess.Accessors
 		private string AggregateAalBreakdownSql(EnumResultPackBreakdown breakdownMethod, AggregateAalInfo ai, EnumResolution targetRes)
 		{
 			var numSims = (decimal) GetNumSampleInLossTable(TableNameConversions.LossToSummaryTableName(ai.LossTableName, targetRes));
-			var sql = " SELECT reg_id, " +
+			return " SELECT reg_id, " +
 					(breakdownMethod == EnumResultPackBreakdown.ByPeril ? (int)ai.PerilType : ai.PortfolioId) + @" sub_id, "
 					+ "'" + ai.CountryCode + @"' country_code " +
 					  @", currency " +
@@ -946,7 +943,6 @@ namespace Risk.Platform.DbAccess.Accessors
 					  @" groundup/" + numSims + @" groundup" +
 					  @" FROM " + TableNameConversions.LossToSummaryTableName(ai.LossTableName, targetRes) +
 					  @" WHERE sample_id > 0 ";
-			return sql;
 		}
 
 		private static string AalBreakdownCacheTableName(string resultPackTableName, EnumResolution targetRes, EnumResultPackBreakdown breakdownMethod)
@@ -995,7 +991,7 @@ namespace Risk.Platform.DbAccess.Accessors
 						{
 							datum = new AggregateAalDatum
 										  {
-											  GroupId = (int)groupId,
+											  GroupId = groupId,
 											  GroupName = subName
 										  };
 							res.GroupedAals.Add(datum);
@@ -1043,7 +1039,6 @@ namespace Risk.Platform.DbAccess.Accessors
 				foreach (var dr in dt.Rows.Cast<DataRow>())
 				{
 					var regId = Convert.ToString(dr[targetRes.ToString()]);
-					var regName = regId;
 					var aalGross = Convert.ToDecimal(dr["aal_gross"]) * peril.Weight;
 					var groupId = breakdownMethod == EnumResultPackBreakdown.ByPeril ? (int)peril.PerilType : peril.PortfolioId;
 					var subName = breakdownMethod == EnumResultPackBreakdown.ByPeril ? PerilHelper.GetPerilModelName(peril.PerilType, peril.CountryCode) : peril.PortfolioName;
@@ -1054,7 +1049,7 @@ namespace Risk.Platform.DbAccess.Accessors
 						res = new AggregateAalResult
 								  {
 									  RegionId = regId,
-									  RegionName = regName,
+									  RegionName = regId,
 									  GroupedAals = new List<AggregateAalDatum>()
 								  };
 						aggResultSets.Add(regId, res);
