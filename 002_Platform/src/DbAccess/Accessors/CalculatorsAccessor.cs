@@ -17,7 +17,7 @@ namespace Risk.Platform.DbAccess.Accessors
     {
         private readonly Creator _creator;
         private readonly ConduitService _conduit;
-        public static string UniExposurePrefix = "u_loss";
+        public static string UniLossPrefix = "u_loss";
 
         public static readonly Dictionary<string, List<EnumResolution>> SummariesToDo =
             new Dictionary<string, List<EnumResolution>>
@@ -160,7 +160,7 @@ namespace Risk.Platform.DbAccess.Accessors
 
         public static string LossTableName(string resultsTag)
         {
-            return UniExposurePrefix + resultsTag;
+            return UniLossPrefix + resultsTag;
         }
 
         public void DeleteUniLossTables(string tableName)
@@ -396,10 +396,10 @@ namespace Risk.Platform.DbAccess.Accessors
 
         public void CleanupPartialResults(string resultsTag, ConcurrentBag<string> tags)
         {
-            var script = tags.Select(tag => LossTableName(resultsTag + tag));
-            foreach (var sql in script)
+            var tableNames = tags.Select(tag => LossTableName(resultsTag + tag));
+            foreach (var tableName in tableNames)
             {
-                using (var cmd = DbConn.GetCommand(DbConn.DropTableSql(sql)))
+                using (var cmd = DbConn.GetCommand(DbConn.DropTableSql(tableName)))
                 {
                     cmd.ExecuteNonQuery();
                 }
