@@ -344,13 +344,13 @@ namespace Risk.Platform.DbAccess.Accessors
 
         protected string DisaggregationJoin(string countryCode, EnumResolution fromRes, EnumResolution toRes)
         {
-            var smk = DbConnection.MakeMultipartIdentifier(Countries.ModelDb[countryCode], ResolutionLookup.ToDbColumnName(fromRes) + "_to_" + ResolutionLookup.ToDbColumnName(toRes));
+            var mappingTable = DbConnection.MakeMultipartIdentifier(Countries.ModelDb[countryCode], ResolutionLookup.ToDbColumnName(fromRes) + "_to_" + ResolutionLookup.ToDbColumnName(toRes));
             if (countryCode == "nz")
             {
-                return smk + " c on e." + ResolutionLookup.ToUniScaleId(fromRes) + " = c." + ResolutionLookup.ToDbColumnName(fromRes);
+                return mappingTable + " c on e." + ResolutionLookup.ToUniScaleId(fromRes) + " = c." + ResolutionLookup.ToDbColumnName(fromRes);
             }
 
-            return smk + " c on e." + ResolutionLookup.ToUniScaleId(fromRes) + " = c." + ResolutionLookup.ToDbColumnName(fromRes) + "  and (e.lob_id = c.lob_id or (c.lobs&POWER(2,e.lob_id) = 0 and c.lob_id = 0)) ";
+            return mappingTable + " c on e." + ResolutionLookup.ToUniScaleId(fromRes) + " = c." + ResolutionLookup.ToDbColumnName(fromRes) + "  and (e.lob_id = c.lob_id or (c.lobs&POWER(2,e.lob_id) = 0 and c.lob_id = 0)) ";
         }
 
         internal void CreateUniExposureSummaryTable(string exposureTableName, EnumResolution resolution)

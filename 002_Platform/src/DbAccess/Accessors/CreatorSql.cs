@@ -285,9 +285,9 @@ namespace Risk.Platform.DbAccess.Accessors
                          "                            [modelled] [smallint] NULL,\r\n" +
                          "                            [peril_id] [tinyint] NULL,\r\n" +
                        "                        )";
-            using (DbCommand createUniPostcodeSummaryTable = DbConnection.GetCommand(sqlScript))
+            using (DbCommand createAggregateTable = DbConnection.GetCommand(sqlScript))
             {
-                createUniPostcodeSummaryTable.ExecuteNonQuery();
+                createAggregateTable.ExecuteNonQuery();
             }
 
             foreach (var countryCode in Countries.InstalledDb)
