@@ -77,12 +77,11 @@ namespace Risk.Platform.DbAccess.Calculators
 
                 if (_isInvalid)
                 {
-                    var res = new CalculationCompleteOutput
+                    return new CalculationCompleteOutput
                     {
                         CompletionStatus = EnumCalculationResult.Invalid,
                         ErrorInfo = _invalidErrorInfo
                     };
-                    return res;
                 }
 
                 ProgressReporter.ReportProgress(50);
@@ -122,12 +121,11 @@ namespace Risk.Platform.DbAccess.Calculators
                     _dbAccess.DeleteAggregateResults(aggName);
                 }
 
-                var res = new CalculationCompleteOutput
+                return new CalculationCompleteOutput
                 {
                     CompletionStatus = EnumCalculationResult.DatabaseException,
                     ErrorInfo = Status
                 };
-                return res;
             }
             catch (Exception ex)
             {
@@ -140,12 +138,11 @@ namespace Risk.Platform.DbAccess.Calculators
                 if (ex is OperationCanceledException)
                 {
                     Status = Status + "Cancel " + ex.Message;
-                    var res = new CalculationCompleteOutput
+                    return new CalculationCompleteOutput
                     {
                         CompletionStatus = EnumCalculationResult.Cancelled,
                         ErrorInfo = Status
                     };
-                    return res;
                 }
 
                 Logger.Error(ex, "AggregateLossCalculator Calculation Exception");
