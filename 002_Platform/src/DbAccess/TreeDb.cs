@@ -74,13 +74,11 @@ namespace Risk.Platform.DbAccess
         }
         public IEnumerable<Folder> GetRootFolders()
         {
-            var res = _mpEntities.Folders.Where(f => f.Parent == null && f.Id != TrashFolder.Id);
-            return res;
+            return _mpEntities.Folders.Where(f => f.Parent == null && f.Id != TrashFolder.Id);
         }
         public IEnumerable<PortfolioPack> GetRootPortfolioPacks()
         {
-            var res = _mpEntities.PortfolioPacks.Where(p => p.Folder == null && p.Id != TrashPortfolioPack.Id);
-            return res;
+            return _mpEntities.PortfolioPacks.Where(p => p.Folder == null && p.Id != TrashPortfolioPack.Id);
         }
         public IEnumerable<ResultPack> GetRootResultPacks()
         {
@@ -155,7 +153,7 @@ namespace Risk.Platform.DbAccess
         public void SetImportComplete(Portfolio portfolio, ImportCompleteOutput importResults)
         {
             portfolio.ImportDuration = (int?) importResults.ImportDuration.TotalSeconds;
-            portfolio.NoRows = (long?) importResults.NoRowsImported;
+            portfolio.NoRows = importResults.NoRowsImported;
             portfolio.StateId = (int)EnumState.Imported;
             portfolio.ResolutionId = (byte) importResults.ImportedResolution;
             portfolio.ExposureTableName = importResults.ReferenceTableName;
