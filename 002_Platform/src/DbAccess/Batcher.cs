@@ -356,23 +356,23 @@ namespace Risk.Platform.DbAccess
                         PerilType = job.CalculationType,
                     };
 
-                    CalculationJobSpec currentPeril = job;
+                    CalculationJobSpec currentJob = job;
 
-                    IProgressReporter progressReporter = GetProgressReporter(currentPeril.NotificationObject);
+                    IProgressReporter progressReporter = GetProgressReporter(currentJob.NotificationObject);
 
-                    currentPeril.Calculator.ProgressReporter = progressReporter;
+                    currentJob.Calculator.ProgressReporter = progressReporter;
 
                     Task<CalculationCompleteOutput> task = _trackableTasks
                         .StartNew(() =>
                         {
-                            if (currentPeril.NotReadyResultaIds != null)
-                                Task.WaitAll(WaitForResultsToBeReady(currentPeril.NotReadyResultaIds).ToArray()); 
-                            return currentPeril.Calculator.Start(currentPeril.CancelToken.Token);
+                            if (currentJob.NotReadyResultaIds != null)
+                                Task.WaitAll(WaitForResultsToBeReady(currentJob.NotReadyResultaIds).ToArray()); 
+                            return currentJob.Calculator.Start(currentJob.CancelToken.Token);
                         },
-                            currentPeril.CancelToken, pName);
+                            currentJob.CancelToken, pName);
 
                     calculationJob.TaskToWaitOn = progressReporter.RegisterSucceededHandler(task,
-                        currentPeril.NotificationObject.CalculationComplete);
+                        currentJob.NotificationObject.CalculationComplete);
 
                     _calculations.Add(calculationJob);
                 }
