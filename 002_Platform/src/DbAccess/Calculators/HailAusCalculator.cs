@@ -29,23 +29,20 @@ namespace Risk.Platform.DbAccess.Calculators
             CrestaFracs = new Lazy<Dictionary<int, Dictionary<EnumLineOfBusiness, Dictionary<int, double>>>>(delegate
               {
                   ConduitBase cb = Countries.SharedDatabaseConduit.GetConduit();
-                  var ret = LoadZoneFracs(cb, "cresta");
-                  return ret;
+                  return LoadZoneFracs(cb, "cresta");
               });
 
         private static readonly Lazy<Dictionary<int, Dictionary<EnumLineOfBusiness, Dictionary<int, double>>>>
             IcaZoneFracs = new Lazy<Dictionary<int, Dictionary<EnumLineOfBusiness, Dictionary<int, double>>>>(delegate
             {
                 ConduitBase cb = Countries.SharedDatabaseConduit.GetConduit();
-                var ret = LoadZoneFracs(cb, "ica_zone");
-                return ret;
+                return LoadZoneFracs(cb, "ica_zone");
             });
 
         private static readonly Lazy<Dictionary<int, int>> HailGridLookup = new Lazy<Dictionary<int, int>>(delegate
         {
             ConduitBase cb = Countries.PerilsDependentDatabaseConduits[ModelDescriptor.HailAUS].GetConduit();
-            var ret = LoadHailGridLookup(cb);
-            return ret;
+            return LoadHailGridLookup(cb);
         });
 
         private static readonly List<List<float>> CarStreaks = new List<List<float>>(3)
@@ -104,10 +101,9 @@ namespace Risk.Platform.DbAccess.Calculators
                     Interlocked.Increment(ref TotalRowsWithNoEvent);
                 }
 
-                var e = exposure;
                 foreach (var h in hail)
                 {
-                    _damage.Sample(h, e, losses, Parameters);
+                    _damage.Sample(h, exposure, losses, Parameters);
                 }
             }
             conduit.Close();
@@ -125,11 +121,10 @@ namespace Risk.Platform.DbAccess.Calculators
                     Interlocked.Increment(ref TotalRowsWithNoEvent);
                 }
 
-                var e = exposure;
                 var hostLossIndicator = false;
                 foreach (var h in hail)
                 {
-                    hostLossIndicator = _damage.SampleForHost(h, e, losses, Parameters) || hostLossIndicator;
+                    hostLossIndicator = _damage.SampleForHost(h, exposure, losses, Parameters) || hostLossIndicator;
                 }
                 if (hostLossIndicator)
                     HostCalculatorBase.CalcProgress[ModelDescriptor.HailAUS].ProcessedLocations++;
@@ -207,16 +202,16 @@ namespace Risk.Platform.DbAccess.Calculators
         private static void AddZoneStorms(ConduitBase conn, int zoneId, EnumLineOfBusiness lob, Dictionary<int, Dictionary<EnumLineOfBusiness, Dictionary<int, double>>> fracDict, List<EventHailHazard> ret, int minEventId, int maxEventId)
         {
             // Use specific postcode indicator probabilities or, failing that, all-LoB probabilities
-            Dictionary<int, double> crFracs = 
+            Dictionary<int, double> zoneFracs = 
                 !fracDict[zoneId].ContainsKey(lob) 
                     ? fracDict[zoneId][(EnumLineOfBusiness)0] 
                     : fracDict[zoneId][lob];
 
-            foreach (var postcode in crFracs.Keys)
+            foreach (var postcode in zoneFracs.Keys)
             {
                 IEnumerable<HailHazardRegion> storms = RetrieveRegionBaseHazard(conn, postcode, lob, EnumResolution.Postcode, minEventId, maxEventId);
 
-                ret.AddRange(storms.Select(s => AuHailHazard(s, crFracs[postcode])));
+                ret.AddRange(storms.Select(s => AuHailHazard(s, zoneFracs[postcode])));
             }
         }
 
@@ -485,8 +480,7 @@ namespace Risk.Platform.DbAccess.Calculators
             int innerLatId = Convert.ToInt32(Math.Truncate(10 * (latitude - minLat + 0.375) / 0.75));
             int innerLonId = Convert.ToInt32(Math.Truncate(10 * (longitude - minLon + 0.375) / 0.75));
 
-            int ret = (globalGridId * 1000) + (10 * innerLatId) + innerLonId;
-            return ret;
+            return (globalGridId * 1000) + (10 * innerLatId) + innerLonId;
         }
 
         private static EventHailHazard AuHailHazard(HailHazardRegion hazard, double fraction = 1.0)
@@ -510,13 +504,12 @@ namespace Risk.Platform.DbAccess.Calculators
             {
                 streaks = streaks.Select(s => s + (1 - s) * (1 - (hazard.Area / AreaFactorStart))).ToList();
             }
-            var ret = new HailComponent
+            return new HailComponent
                       {
                           Postcode = hazard.Region,
                           Fraction = fraction,
                           Sweep = footprintSizes.Select((s, index) => new HailSize {Size = s.StoneSize, Coverage = hazard.Coverage[index], Streak = streaks[index]}).ToList()
                       };
-            return ret;
         }
 
         private static bool IsWeekday(int month, int day)
@@ -623,7 +616,7 @@ namespace Risk.Platform.DbAccess.Calculators
                     {
                         int regionId = Convert.ToInt32(rdr[regionType]);
                         var lob = (EnumLineOfBusiness) Convert.ToInt32(rdr["lob_id"]);
-                        var cresta = Convert.ToInt32(rdr["postcode"]);
+                        var postcode = Convert.ToInt32(rdr["postcode"]);
                         var frac = Convert.ToDouble(rdr["frac"]);
                         if (!ret.ContainsKey(regionId))
                         {
@@ -633,7 +626,7 @@ namespace Risk.Platform.DbAccess.Calculators
                         {
                             ret[regionId].Add(lob, new Dictionary<int, double>());
                         }
-                        ret[regionId][lob].Add(cresta, frac);
+                        ret[regionId][lob].Add(postcode, frac);
                     }
                 }
             }
