@@ -84,8 +84,8 @@ namespace Risk.Platform.DbAccess.Calculators
 			foreach (var cover in exposure.Covers)
 			{
 				var damageRatios = CalculateClaimDamageFunc(hazard, exposure, damageParams, cover);
-				var gu = (float)(damageRatios.DamageRatio * (float)cover.Value);
-				var guMean = (float)(damageRatios.AnalyticalDamageRatioMean * (float)cover.Value);
+				var gu = damageRatios.DamageRatio * (float)cover.Value;
+				var guMean = damageRatios.AnalyticalDamageRatioMean * (float)cover.Value;
 				var guStd = (float)(Math.Sqrt(damageRatios.AnalyticalDamageRatioVar) * (double)cover.Value);
 				if (gu <= 0 && guMean <= 0) continue;
 				if (damageParams.AddExtraCosts)
@@ -159,12 +159,12 @@ namespace Risk.Platform.DbAccess.Calculators
 			};
 			foreach (var cover in exposure.Covers)
 			{
-				var cform = CalculateClaimDamage(hazard, exposure, damageParams, cover);
-				var gu = (float)(cform.DamageRatio * (float)cover.Value);
+				var damageRatios = CalculateClaimDamage(hazard, exposure, damageParams, cover);
+				var gu = damageRatios.DamageRatio * (float)cover.Value;
 				if (gu <= 0) continue;
 
 				var extra = ExtraCosts(gu, hazard, exposure, damageParams, cover);
-				var loss = new Loss { Groundup = gu, Extra = extra, ClaimRatio = cform.ClaimsRatio };
+				var loss = new Loss { Groundup = gu, Extra = extra, ClaimRatio = damageRatios.ClaimsRatio };
 				locLosss.Losses.Add(cover.CoverId, loss);
 			}
 			if (locLosss.Losses.Count <= 0) return false;
