@@ -41,7 +41,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
         public static DataTable CreateLossDataTable()
         {
-            var table = new DataTable("UniLoss")
+            return new DataTable("UniLoss")
             {
                 Columns =
                                {
@@ -54,8 +54,6 @@ namespace Risk.Platform.DbAccess.Calculators
                                    { "gross", typeof (float) }
                                }
             };
-
-            return table;
         }
 
         public static List<LocationLosses> CreateLossDataList()

@@ -86,7 +86,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
         protected UniExposure CreateExposureFromReader(IDataReader reader)
         {
-            var expo = new UniExposure()
+            return new UniExposure()
             {
                 OriginFileLine = _currentRow,
                 BestRes = (EnumResolution)Convert.ToByte(reader["best_res"]),
@@ -111,8 +111,6 @@ namespace Risk.Platform.DbAccess.Calculators
                 Covers =  new List<UniCover>(),
                 Props = JsonConvert.DeserializeObject<LocationProperties>(Convert.ToString(reader["props"]))
             };
-
-            return expo;
         }
 
         protected abstract void ReadCovers(int firstRow,  ConduitBase conn, List<UniExposure> yr);
