@@ -81,10 +81,9 @@ namespace Risk.Platform.DbAccess.Calculators
                 {
                     Interlocked.Increment(ref TotalRowsWithNoEvent);
                 }
-                var exp = exposure;
                 foreach (var windValue in windVals)
                 {
-                    _damage.Sample(windValue, exp, losses, Parameters);
+                    _damage.Sample(windValue, exposure, losses, Parameters);
                 }
             }
             dbConnection.Close();
@@ -104,11 +103,10 @@ namespace Risk.Platform.DbAccess.Calculators
                 {
                     Interlocked.Increment(ref TotalRowsWithNoEvent);
                 }
-                var exp = exposure;
                 var hostLossIndicator = false;
                 foreach (var windValue in windVals)
                 {
-                    hostLossIndicator = _damage.SampleForHost(windValue, exp, losses, Parameters) || hostLossIndicator;
+                    hostLossIndicator = _damage.SampleForHost(windValue, exposure, losses, Parameters) || hostLossIndicator;
                 }
                 if (hostLossIndicator)
                     HostCalculatorBase.CalcProgress[ModelDescriptor.CyclAUS].ProcessedLocations++;
@@ -123,8 +121,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
             var ret = new List<EventWindHazard>();
 
-            var baseResolution = (exposure.BestRes);
-            switch (baseResolution)
+            switch (exposure.BestRes)
             {
                 case EnumResolution.LatLong:
                 case EnumResolution.Address:
@@ -197,13 +194,13 @@ namespace Risk.Platform.DbAccess.Calculators
                 return EventWindHazards(conn, chosenOne.RegionId);
             }
 
-            var regionIdsvar = regFracs.Fracs.Select(c => MapCellIdToWindGridId(c.RegionId));
-            if (!regionIdsvar.Any())
+            var regionIds = regFracs.Fracs.Select(c => MapCellIdToWindGridId(c.RegionId));
+            if (!regionIds.Any())
                 return ret;
 
             var sql = "select event_id, vrg_id, open_max, local_max from ";
             sql += Countries.ModelDbName(EnumPeril.Cyclone, "au") + "cyclaus_cell_id_50k where vrg_id in (";
-            sql += string.Join(",", regionIdsvar);
+            sql += string.Join(",", regionIds);
             sql += ") order by event_id, vrg_id";
             return EventWindHazardsMulti(conn, sql, regFracs);
         }
