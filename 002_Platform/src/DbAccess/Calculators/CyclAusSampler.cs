@@ -77,7 +77,7 @@ namespace Risk.Platform.DbAccess.Calculators
 				do
 				{
 					double tau = sampler.NextGaussian(dist.Mu, dist.Sigma);
-					upperMidResult = 1.0 - CyclAusSampler.ManipulateSample((double)(1f - dist.Mean), tau, dist.NoBeta);
+					upperMidResult = 1.0 - CyclAusSampler.ManipulateSample(1f - dist.Mean, tau, dist.NoBeta);
 				}
 				while (upperMidResult < 0.0 || upperMidResult > 1.0 || double.IsNaN(upperMidResult));
 				return upperMidResult;
@@ -88,7 +88,7 @@ namespace Risk.Platform.DbAccess.Calculators
 				do
 				{
 					double tau = sampler.NextGaussian(dist.Mu, dist.Sigma);
-					lowerMidResult = CyclAusSampler.ManipulateSample((double)dist.Mean, tau, dist.NoBeta);
+					lowerMidResult = CyclAusSampler.ManipulateSample(dist.Mean, tau, dist.NoBeta);
 				}
 				while (lowerMidResult > 1.0 || lowerMidResult < 0.0 || double.IsNaN(lowerMidResult));
 				return lowerMidResult;
