@@ -136,9 +136,8 @@ namespace Risk.Platform.DbAccess.Calculators
 				if (!ehList.Any())
 					Interlocked.Increment(ref TotalRowsWithNoEvent);
 
-				var curExposure = exp;
 				foreach (var hazard in ehList)
-					_damage.Sample(hazard, curExposure, losses, Parameters);
+					_damage.Sample(hazard, exp, losses, Parameters);
 			}
 
 			conn.Close();
@@ -154,11 +153,10 @@ namespace Risk.Platform.DbAccess.Calculators
 				if (!ehList.Any())
 					Interlocked.Increment(ref TotalRowsWithNoEvent);
 
-				var curExposure = exp;
 				var anyProcessed = false;
 				foreach (var hazard in ehList)
 				{
-					anyProcessed = _damage.SampleForHost(hazard, curExposure, losses, Parameters) || anyProcessed;
+					anyProcessed = _damage.SampleForHost(hazard, exp, losses, Parameters) || anyProcessed;
 				}
 
 				if (anyProcessed)
@@ -173,7 +171,7 @@ namespace Risk.Platform.DbAccess.Calculators
 		private IEnumerable<EventShakeHazard> RetrieveShakeHazard(ConduitBase conn, UniExposure exposure)
 		{
 			var ret = new List<EventShakeHazard>();
-			string cresta;
+			string regionName;
 			int key;
 			switch (exposure.BestRes)
 			{
@@ -184,22 +182,22 @@ namespace Risk.Platform.DbAccess.Calculators
 						return ret;
 					if (quad.CellIdId == 0)
 						return ret;
-					cresta = "cell_id_id";
+					regionName = "cell_id_id";
 					key = quad.CellIdId;
 					break;
 				case EnumResolution.Postcode:
-					cresta = "postcode";
-					var oldPc = UniLossCalculatorBase.AusGeoPostcode(exposure.MedId.Value);
-					if (oldPc == 0)
+					regionName = "postcode";
+					var geoPostcode = UniLossCalculatorBase.AusGeoPostcode(exposure.MedId.Value);
+					if (geoPostcode == 0)
 						UniLossCalculatorBase.Logger.Error($"Trying to use an unknown postcode in QuakeAUS: {exposure.MedId.Value} Origin file line: {exposure.OriginFileLine}");
-					key = oldPc;
+					key = geoPostcode;
 					break;
 				case EnumResolution.Cresta:
-					cresta = "cresta";
+					regionName = "cresta";
 					key = (int)exposure.ZoneId;
 					break;
 				case EnumResolution.IcaZone:
-					cresta = "ica_zone";
+					regionName = "ica_zone";
 					key = (int)exposure.LrgId;
 					break;
 				default:
@@ -207,10 +205,10 @@ namespace Risk.Platform.DbAccess.Calculators
 						);
 			}
 
-			var sql = "select " + SelectList(exposure, cresta, key) + " from ";
-			sql += Countries.ModelDbName(EnumPeril.Quake, "au") + "quakeaus_" + cresta + "_50k q ";
-			sql += " where q." + cresta + " = " + key + " and q.lob = " + (int)(byte)exposure.LobId;
-			sql += TailConditions(exposure, cresta, key);
+			var sql = "select " + SelectList(exposure, regionName, key) + " from ";
+			sql += Countries.ModelDbName(EnumPeril.Quake, "au") + "quakeaus_" + regionName + "_50k q ";
+			sql += " where q." + regionName + " = " + key + " and q.lob = " + (int)exposure.LobId;
+			sql += TailConditions(exposure, regionName, key);
 			sql += GroupBy(exposure);
 			sql += " order by event_id, cover";
 
@@ -382,8 +380,7 @@ namespace Risk.Platform.DbAccess.Calculators
 			if (exp.Props.PrePostRatio != 0 && exp.Props.PrePostRatio != marketRatio)
 				return MixedPrePostSelect(preRatio);
 
-			var s = "cover, event_id, q0, q1, q2, q3, q4, q5, q6, q7, q8, q9, q10, q11, q12, q13, q14, q15, q16, q17, q18, q19, q20";
-			return s;
+			return "cover, event_id, q0, q1, q2, q3, q4, q5, q6, q7, q8, q9, q10, q11, q12, q13, q14, q15, q16, q17, q18, q19, q20";
 		}
 
 		/// <summary>
