@@ -12,8 +12,7 @@ namespace Risk.Platform.DbAccess.Calculators
 			var lowerDamageLoss = damageDist.Damage[lowerIndex];
 			var upperDamageLoss = damageDist.Damage[upperIndex];
 			// Linearly interpolate within this range
-			var damageLoss = lowerDamageLoss + ((float) sample - lowerBound)*(upperDamageLoss - lowerDamageLoss)/(upperBound - lowerBound);
-			return (float) damageLoss;
+			return lowerDamageLoss + ((float) sample - lowerBound)*(upperDamageLoss - lowerDamageLoss)/(upperBound - lowerBound);
 		}
 	}
 }
