@@ -94,11 +94,10 @@ namespace Risk.Platform.DbAccess.Calculators
                 if (exposure.LobId == EnumLineOfBusiness.Residential)
                 {
                     var hazardEvents = RetrieveHazard(connection, exposure);
-                    var exposure1 = exposure;
                     if (hazardEvents.Count() == 0)
                         Interlocked.Increment(ref TotalRowsWithNoEvent);
                     foreach (var hazardEvent in hazardEvents)
-                        _damage.Sample(hazardEvent, exposure1, losses, Parameters);
+                        _damage.Sample(hazardEvent, exposure, losses, Parameters);
                 }
 
             connection.Close();
@@ -121,9 +120,8 @@ namespace Risk.Platform.DbAccess.Calculators
                 if (hazardEvents.Count() == 0)
                     Interlocked.Increment(ref TotalRowsWithNoEvent);
                 var foundHazardEvents = false;
-                var exposure1 = exposure;
                 foreach (var hazardEvent in hazardEvents)
-                    foundHazardEvents |= _damage.SampleForHost(hazardEvent, exposure1, losses, Parameters);
+                    foundHazardEvents |= _damage.SampleForHost(hazardEvent, exposure, losses, Parameters);
                 if (foundHazardEvents)
                     HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeNZ].ProcessedLocations++;
                 else
@@ -142,7 +140,7 @@ namespace Risk.Platform.DbAccess.Calculators
             var results = new List<EventQuakeHazard>();
             int eventLookupKey;
             string eventLookupCol, damageTable, claimsTable;
-            var liculeFactionPotential = -1;
+            var liquefactionPotential = -1;
             var cellIdId = -1;
             switch (exposure.BestRes)
             {
@@ -164,7 +162,7 @@ namespace Risk.Platform.DbAccess.Calculators
                     eventLookupCol = "cell_id_id";
                     damageTable = "quakenz_cell_id_id_50k";
                     claimsTable = "quakenz_claims_50k";
-                    liculeFactionPotential = adProps.LiquefactionPotential;
+                    liquefactionPotential = adProps.LiquefactionPotential;
                     cellIdId = adProps.CellIdId;
                     break;
                 case EnumResolution.LatLong:
@@ -191,7 +189,7 @@ namespace Risk.Platform.DbAccess.Calculators
                         eventLookupCol = "cell_id_id";
                         damageTable = "quakenz_cell_id_id_50k";
                         claimsTable = "quakenz_claims_50k";
-                        liculeFactionPotential = latLongProps.LiquefactionPotential;
+                        liquefactionPotential = latLongProps.LiquefactionPotential;
                         cellIdId = latLongProps.CellIdId;
                         break;
                     }
@@ -289,7 +287,7 @@ namespace Risk.Platform.DbAccess.Calculators
                                     EventId = Convert.ToInt32(rd["event_id"]),
                                     Damage = new Dictionary<EnumCover, float>(),
                                     Claims = new Dictionary<EnumCover, float>(),
-                                    LiquefactionPotential = liculeFactionPotential,
+                                    LiquefactionPotential = liquefactionPotential,
                                     CellIdId = cellIdId
                                 };
                             results.Add(evResults);
