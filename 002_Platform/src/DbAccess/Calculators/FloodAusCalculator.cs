@@ -130,8 +130,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
 			foreach (var exposure in exposures)
 			{
-                var depthsDict = RetrieveDepths(conduit, exposure);
-                var events = depthsDict.ToList();
+                var events = RetrieveDepths(conduit, exposure).ToList();
 
                  if (events.Count == 0)
                 {
@@ -154,8 +153,7 @@ namespace Risk.Platform.DbAccess.Calculators
             var conduit = Conduit.GetConduit();
             foreach (var exposure in exposures)
             {
-                var depthsDict = RetrieveDepths(conduit, exposure);
-                var events = depthsDict.ToList();
+                var events = RetrieveDepths(conduit, exposure).ToList();
 
                 if (events.Count == 0)
                 {
@@ -286,7 +284,7 @@ namespace Risk.Platform.DbAccess.Calculators
 			switch (resolution)
 			{
 				case EnumResolution.LatLong:
-					return DepthInfoForLatLong((double)exposure.Latitude.Value, (double)exposure.Longitude.Value);
+					return DepthInfoForLatLong(exposure.Latitude.Value, exposure.Longitude.Value);
 				case EnumResolution.Address:
 					return new List<DepthInfo> { DepthInfoForAddressId(conn, exposure.AddressId) };
 				case EnumResolution.Postcode:
@@ -454,7 +452,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
 		private static Dictionary<int, List<FloodEventCharacteristics>> LoadFloodEventLookup(ConduitBase dbConnection)
 		{
-			var waterDepthsLookup = new Dictionary<int, List<FloodEventCharacteristics>>();
+			var floodEventLookup = new Dictionary<int, List<FloodEventCharacteristics>>();
 
 			var query = "select * from " + dbConnection.MakeMultipartIdentifier(Countries.ModelDb["au"], "floodaus_50k") +
 			            " order by catchment_id, event_id, ari";
@@ -465,9 +463,9 @@ namespace Risk.Platform.DbAccess.Calculators
 					while (reader.Read())
 					{
 						var catchment = Convert.ToInt32(reader["catchment_id"]);
-						if (!waterDepthsLookup.ContainsKey(catchment))
+						if (!floodEventLookup.ContainsKey(catchment))
 						{
-							waterDepthsLookup.Add(catchment, new List<FloodEventCharacteristics>());
+							floodEventLookup.Add(catchment, new List<FloodEventCharacteristics>());
 						}
 						var floodEvent = new FloodEventCharacteristics()
 						{
@@ -475,11 +473,11 @@ namespace Risk.Platform.DbAccess.Calculators
 							BaseAri = Convert.ToInt32(reader["ari"]),
 							Sequence = Convert.ToDouble(reader["seq"])
 						};
-						waterDepthsLookup[catchment].Add(floodEvent);
+						floodEventLookup[catchment].Add(floodEvent);
 					}
 				}
 			}
-			return waterDepthsLookup;
+			return floodEventLookup;
 		}
 
 
