@@ -98,7 +98,7 @@ namespace Risk.Platform.DbAccess.Calculators
                 while (dr.Read())
                 {
                     int cell_id = Convert.ToInt32(dr["vrg_id"]);
-                    var r = new OtherData
+                    ret[cell_id] = new OtherData
                     {
                         area_tree_100m = Convert.ToInt32(dr["area_tree_100m"]),
                         area_tree_1km = Convert.ToInt32(dr["area_tree_1km"]),
@@ -110,7 +110,6 @@ namespace Risk.Platform.DbAccess.Calculators
                         dem_sv = Convert.ToSingle(dr["dem_sv"]),
                         dem_std = Convert.ToSingle(dr["dem_std"]),
                     };
-                    ret[cell_id] = r;
                 }
             }
             return ret;
@@ -194,9 +193,7 @@ namespace Risk.Platform.DbAccess.Calculators
         protected override bool InitCalculation()
         {
             Status = "First run setup of local files. This may take a few minutes.";
-            var eventSet = HaveLocalFiles.Value;
-            
-            return eventSet;
+            return HaveLocalFiles.Value;
         }
 
         protected override void CalculateLosses(
@@ -274,12 +271,12 @@ namespace Risk.Platform.DbAccess.Calculators
                     if ((burnt || state.ToLower() != "qld") && hazards.All(h => h.EventId != event_id))
                     {
                         var @event = new EventFireHazard { EventId = event_id, FireId = fire_id, ExposureInBurnArea = burnt };
-                        float[] quartiles = new float[20];
+                        float[] quantiles = new float[20];
                         for (int i = 0; i < 20; i++)
                         {
-                            quartiles[i] = Convert.ToSingle(dr["q" + (i + 1)]);
+                            quantiles[i] = Convert.ToSingle(dr["q" + (i + 1)]);
                         }
-                        @event.FactorQuantiles = quartiles;
+                        @event.FactorQuantiles = quantiles;
                         hazards.Add(@event);
                     }
                 }
