@@ -78,8 +78,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 		}
 		private double EvaluateTreeModel(MLFeatureSet input, MLTree tree)
 		{
-			var root = tree.Root;
-			return EvaluateTreeNode(input, root);
+			return EvaluateTreeNode(input, tree.Root);
 		}
 		private double EvaluateTreeNode(MLFeatureSet input, MLNode node)
 		{
@@ -95,7 +94,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 					return EvaluateTreeNode(input, child);
 				}
 			}
-			return (double)node.Score.Value;
+			return node.Score.Value;
 		}
 		private ConcurrentBag<MLTree> ConstructForest(XmlNode xmlSegmantation, XmlNamespaceManager xmlns)
 		{
@@ -112,11 +111,10 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 		private MLTree ConstructTree(XmlNode xmlSegment, XmlNamespaceManager xmlns)
 		{
 			var xmlNode = xmlSegment.SelectSingleNode("pmml:TreeModel/pmml:Node", xmlns);
-			var xmlPredicate = xmlSegment;
 			return new MLTree()
 			{
 				Root = ConstructNode(xmlNode, xmlns),
-				Pred = ConstructPredicate(xmlPredicate, xmlns)
+				Pred = ConstructPredicate(xmlSegment, xmlns)
 			};
 		}
 		private MLNode ConstructNode(XmlNode xmlNode, XmlNamespaceManager xmlns)
