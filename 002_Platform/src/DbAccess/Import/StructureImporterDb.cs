@@ -53,7 +53,7 @@ namespace Risk.Platform.DbAccess.Import
                 }
 
                 Status = "Inserting Data into Table...";
-                var imp = (StructureValidator) Validator;
+                var structureValidator = (StructureValidator) Validator;
                 var selectStatement = "select * from [" + _sourceConduit.DbConnection.Database.Replace("]", "]]") + "].[dbo].[" + _sourceTable.Replace("]", "]]") + "]";
                 var currRow = 1;
                 var totalInserted = 0;
@@ -70,7 +70,7 @@ namespace Risk.Platform.DbAccess.Import
                             var row = _columns.Select(column => column == DoNotImport.Header ? null : Convert.ToString(reader[_columnMapping.FirstOrDefault(x => x.Value == column).Key])).ToList();
 
                             var newRow = new StructureRow { Row = dt.NewRow() };
-                            if (imp.ValidateRow(currRow, row.ToArray(), graph, newRow))
+                            if (structureValidator.ValidateRow(currRow, row.ToArray(), graph, newRow))
                             {
                                 dt.Rows.Add(newRow.Row);
                                 totalInserted++;

@@ -157,12 +157,12 @@ namespace Risk.Platform.DbAccess.Import
             {
                 EnumValidationCodes validity = EnumValidationCodes.NoError;
                 errorMessageParam = string.Empty;
-                decimal dblVal;
-                bool success = decimal.TryParse(val, out dblVal);
+                decimal decimalVal;
+                bool success = decimal.TryParse(val, out decimalVal);
 
                 if(success)
                 {
-                    SetColumn(colName, dblVal, validRow);
+                    SetColumn(colName, decimalVal, validRow);
                 }
                 else
                 {
@@ -232,10 +232,10 @@ namespace Risk.Platform.DbAccess.Import
                 return validity;
             }
 
-            private void SetColumn(string colName, decimal dblVal, IRowStore validRow)
+            private void SetColumn(string colName, decimal decimalVal, IRowStore validRow)
             {
-                validRow[colName] = dblVal;
-                DecimalParams[colName] = dblVal;
+                validRow[colName] = decimalVal;
+                DecimalParams[colName] = decimalVal;
             }
 
             private void SetColumn(string colName, bool boolVal, IRowStore validRow)
