@@ -370,14 +370,12 @@ namespace Risk.Platform.DbAccess.Import
             dr["currency"] = currency;
             if (ded != null)
             {
-                decimal? dedVal = ded * value / tsi;
-                dr["deductible"] = dedVal;
+                dr["deductible"] = ded * value / tsi;
             }
 
             if (limit != null)
             {
-                decimal? limVal = limit * value / tsi;
-                dr["limit"] = limVal;
+                dr["limit"] = limit * value / tsi;
             }
             
             dr["origin_file_line"] = fileLine;
@@ -559,9 +557,7 @@ namespace Risk.Platform.DbAccess.Import
         {
             var columns = GetColumns(header, delimiter);
 
-            var errorFormats = ExposureValidator.CheckColumns(columns);
-            
-            return errorFormats;
+            return ExposureValidator.CheckColumns(columns);
         }
     }
 

@@ -62,8 +62,7 @@ namespace Risk.Platform.DbAccess.Import
                 {
                     if (errCode == ValidatorBase.EnumValidationCodes.OK)
                         continue;
-                    var typeFilter = errCode;
-                    var cnt = ErrorList.Count(e => e.Type == typeFilter);
+                    var cnt = ErrorList.Count(e => e.Type == errCode);
                     if (cnt > 0)
                     {
                         var erWarCat = cnt == 1

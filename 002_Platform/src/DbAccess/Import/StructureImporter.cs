@@ -93,7 +93,7 @@ namespace Risk.Platform.DbAccess.Import
                             dtbStructure.Clear();
                             Status = "Inserting Data into Table...";
                         }
-                        var newProg = (int)(((double)(rowIndex) / (double)FileRowCount) * 100);
+                        var newProg = (int)(((double)rowIndex / FileRowCount) * 100);
                         if (newProg > Progress)
                         {
                             Progress = newProg;
