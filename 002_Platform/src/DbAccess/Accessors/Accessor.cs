@@ -1582,7 +1582,7 @@ namespace Risk.Platform.DbAccess.Accessors
 			, EnumResultPackBreakdown breakdown, int sample_id = 1)
 		{
 			CreateAnnualAggregateGraphCache(eventLossTableName, resultPackId, numYears, breakdown);
-			var str = " select * from " + eventLossTableName + "_angraphc where sample_id = " + sample_id +
+			var str = " select * from " + eventLossTableName + GraphAggCacheSuffix + " where sample_id = " + sample_id +
 					  " order by breakdown_group_id, ari desc;";
 
 			FillDataTable(str, reportDataTable, DelayedViewTimeOut);
