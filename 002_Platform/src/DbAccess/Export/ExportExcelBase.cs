@@ -372,16 +372,16 @@ namespace Risk.Platform.DbAccess.Export
             return decimal.Parse(value.Substring(0, value.Length - 1)) / 100;
         }
 
-        protected static Cell CreateEmptyCell(string rowLetter, UInt32 columnNumber, UInt32Value cellFormat)
+        protected static Cell CreateEmptyCell(string columnLetter, UInt32 rowNumber, UInt32Value cellFormat)
         {
-            var cell = new Cell { DataType = CellValues.InlineString, CellReference = rowLetter + columnNumber, StyleIndex = cellFormat };
+            var cell = new Cell { DataType = CellValues.InlineString, CellReference = columnLetter + rowNumber, StyleIndex = cellFormat };
             return cell;
         }
 
-        protected static Cell CreateTextCell(string rowLetter, UInt32 columnNumber, string text,
+        protected static Cell CreateTextCell(string columnLetter, UInt32 rowNumber, string text,
             UInt32Value cellFormat = null)
         {
-            var cell = new Cell { DataType = CellValues.InlineString, CellReference = rowLetter + columnNumber };
+            var cell = new Cell { DataType = CellValues.InlineString, CellReference = columnLetter + rowNumber };
             if (cellFormat != null) cell.StyleIndex = cellFormat;
             var inlineString = new InlineString();
             var t = new Text { Text = text };
@@ -440,18 +440,18 @@ namespace Risk.Platform.DbAccess.Export
 
             foreach (DataRow item in dtbLoss.Rows)
             {
-                int rinx = 1;
+                int col = 1;
                 for (int i = 0; i < dtbLoss.Columns.Count; i++)
                 {
                     Object value = item[i];
                     if (value is string)
                     {
-                        row.Append(CreateTextCell(GetExcelColumnName(rinx), GenerateRowsInx, value.ToString()));
+                        row.Append(CreateTextCell(GetExcelColumnName(col), GenerateRowsInx, value.ToString()));
                     }
                     else
-                    { row.Append(CreateNumberCell(GetExcelColumnName(rinx), GenerateRowsInx, value)); }
+                    { row.Append(CreateNumberCell(GetExcelColumnName(col), GenerateRowsInx, value)); }
 
-                    rinx++;
+                    col++;
                 }
 
                 sheetData.Append(row);
@@ -470,18 +470,18 @@ namespace Risk.Platform.DbAccess.Export
             foreach (DataRow item in dataTable.Rows)
             {
                 writer.WriteStartElement(row);
-                var rinx = 1;
+                var col = 1;
 
                 for (int icol = 0; icol < dataTable.Columns.Count; icol++)
                 {
                     var value = item[icol];
                     if (value is string)
                     {
-                        writer.WriteElement(CreateTextCell(GetExcelColumnName(rinx), GenerateRowsInx, value.ToString()));
+                        writer.WriteElement(CreateTextCell(GetExcelColumnName(col), GenerateRowsInx, value.ToString()));
                     }
-                    else { writer.WriteElement(CreateNumberCell(GetExcelColumnName(rinx), GenerateRowsInx, value)); }
+                    else { writer.WriteElement(CreateNumberCell(GetExcelColumnName(col), GenerateRowsInx, value)); }
 
-                    rinx++;
+                    col++;
                 }
 
                 writer.WriteEndElement();
