@@ -165,7 +165,7 @@ namespace Risk.Platform.DbAccess.Export
             writer.WriteEndElement();
             writer.WriteEndElement();
             writer.Close();
-            return (int)numRowsToGet;
+            return numRowsToGet;
         }
 
         /// <summary>
