@@ -471,7 +471,7 @@ namespace Risk.Platform.DbAccess.Export
 
             for (int iName = 0; iName < seriesNames.Count(); iName++)
             {
-                var ss = CreateChartSeries(sheetNameForChartData, GetExcelColumnName(iName * 5 + 3), GetExcelColumnName(iName * 5 + 2), (uint)iName, seriesNames[iName]);
+                var ss = CreateChartSeries(sheetNameForChartData, GetExcelColumnName(iName * SeriesCellWidth + 3), GetExcelColumnName(iName * SeriesCellWidth + 2), (uint)iName, seriesNames[iName]);
                 scatterChart1.Append(ss);
             }
 
@@ -729,10 +729,10 @@ namespace Risk.Platform.DbAccess.Export
             int i = 0;
             for (int j = 0; j < graphData.Count(); j++)
             {
-                row.Append(CreateTextCell(GetExcelColumnName(i * 5 + 1), inx, "Rank"));
-                row.Append(CreateTextCell(GetExcelColumnName(i * 5 + 2), inx, "Gross"));
-                row.Append(CreateTextCell(GetExcelColumnName(i * 5 + 3), inx, "ARI"));
-                row.Append(CreateTextCell(GetExcelColumnName(i * 5 + 4), inx, "EP"));
+                row.Append(CreateTextCell(GetExcelColumnName(i * SeriesCellWidth + 1), inx, "Rank"));
+                row.Append(CreateTextCell(GetExcelColumnName(i * SeriesCellWidth + 2), inx, "Gross"));
+                row.Append(CreateTextCell(GetExcelColumnName(i * SeriesCellWidth + 3), inx, "ARI"));
+                row.Append(CreateTextCell(GetExcelColumnName(i * SeriesCellWidth + 4), inx, "EP"));
                 i++;
             }
             sheetData.Append(row);
@@ -751,10 +751,10 @@ namespace Risk.Platform.DbAccess.Export
                     {
                         var item = thisGraphData[rowNum];
 
-                        row.Append(CreateNumberCell(GetExcelColumnName(i * 5 + 1), inx, item.Rank));
-                        row.Append(CreateNumberCell(GetExcelColumnName(i * 5 + 2), inx, item.Gross));
-                        row.Append(CreateNumberCell(GetExcelColumnName(i * 5 + 3), inx, item.Ari));
-                        row.Append(CreateNumberCell(GetExcelColumnName(i * 5 + 4), inx, item.Ep));
+                        row.Append(CreateNumberCell(GetExcelColumnName(i * SeriesCellWidth + 1), inx, item.Rank));
+                        row.Append(CreateNumberCell(GetExcelColumnName(i * SeriesCellWidth + 2), inx, item.Gross));
+                        row.Append(CreateNumberCell(GetExcelColumnName(i * SeriesCellWidth + 3), inx, item.Ari));
+                        row.Append(CreateNumberCell(GetExcelColumnName(i * SeriesCellWidth + 4), inx, item.Ep));
                     }
                     i++;
                 }
