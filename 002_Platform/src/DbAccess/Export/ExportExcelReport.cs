@@ -166,17 +166,17 @@ namespace Risk.Platform.DbAccess.Export
                         DrawingsPart drawingPart = summaryWorkSheetPart.AddNewPart<DrawingsPart>("rId6");
                         GenerateDrawingsPart1Content(drawingPart, "rId5", "Chart 2", firstNextRow + 1, firstNextRow + SpaceForGraph);
                         ChartPart chartPart = drawingPart.AddNewPart<ChartPart>("rId5");
-                        List<string> seriesThing;
+                        List<string> annualsSeriesNames;
                         if (_reportData.PerilType == EnumPeril.MultiPeril)
                         {
-                            seriesThing = new List<string> { "OEP", "AEP" };
+                            annualsSeriesNames = new List<string> { "OEP", "AEP" };
                         }
                         else
                         {
-                            seriesThing = _reportData.SeriesNames.Select(ss => ss + " AEP").ToList();
-                            seriesThing.AddRange(_reportData.SeriesNames.Select(ss => ss + " OEP"));
+                            annualsSeriesNames = _reportData.SeriesNames.Select(ss => ss + " AEP").ToList();
+                            annualsSeriesNames.AddRange(_reportData.SeriesNames.Select(ss => ss + " OEP"));
                         }
-                        GenerateChart(chartPart, "Annuals Data", seriesThing, _reportData.ChartAnnualMaxLoss);
+                        GenerateChart(chartPart, "Annuals Data", annualsSeriesNames, _reportData.ChartAnnualMaxLoss);
 
                         Status = "Writing Annuals Data";
                         WorksheetPart annualsDataWorksheetPart = workbookPart.AddNewPart<WorksheetPart>();
@@ -882,17 +882,17 @@ namespace Risk.Platform.DbAccess.Export
             }
         }
 
-        private void PutAnnualCols(List<decimal> ariSummary, int rowStart, Row row, uint rinx)
+        private void PutAnnualCols(List<decimal> ariSummary, int startCol, Row row, uint rinx)
         {
-            int inx = rowStart;
+            int inx = startCol;
             foreach (var item in ariSummary)
             {
                 UInt32Value cellFmt;
-                if (inx == rowStart)
+                if (inx == startCol)
                 {
                     cellFmt = NormalIntFmt;
                 }
-                else if (inx == rowStart + 1)   //ep
+                else if (inx == startCol + 1)   //ep
                 {
                     cellFmt = null;
                 }
