@@ -514,9 +514,9 @@ namespace Risk.Platform.DbAccess.Export
             return ret;
         }
 
-        private static int WriteAnnualsDataFile(IList<PerilGraphDatum> dataList, string aepPath)
+        private static int WriteAnnualsDataFile(IList<PerilGraphDatum> dataList, string filePath)
         {
-            using (var outfile = new StreamWriter(aepPath))
+            using (var outfile = new StreamWriter(filePath))
             {
                 var heads = new List<string> { "rank", "gross", "ari", "ep" };
                 outfile.WriteLine(string.Join(",", heads));
