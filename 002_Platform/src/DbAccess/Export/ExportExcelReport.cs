@@ -166,17 +166,17 @@ namespace Risk.Platform.DbAccess.Export
                         DrawingsPart drawingPart = summaryWorkSheetPart.AddNewPart<DrawingsPart>("rId6");
                         GenerateDrawingsPart1Content(drawingPart, "rId5", "Chart 2", firstNextRow + 1, firstNextRow + SpaceForGraph);
                         ChartPart chartPart = drawingPart.AddNewPart<ChartPart>("rId5");
-                        List<string> seriesThing;
+                        List<string> annualsSeriesNames;
                         if (_reportData.PerilType == EnumPeril.MultiPeril)
                         {
-                            seriesThing = new List<string> { "OEP", "AEP" };
+                            annualsSeriesNames = new List<string> { "OEP", "AEP" };
                         }
                         else
                         {
-                            seriesThing = _reportData.SeriesNames.Select(ss => ss + " AEP").ToList();
-                            seriesThing.AddRange(_reportData.SeriesNames.Select(ss => ss + " OEP"));
+                            annualsSeriesNames = _reportData.SeriesNames.Select(ss => ss + " AEP").ToList();
+                            annualsSeriesNames.AddRange(_reportData.SeriesNames.Select(ss => ss + " OEP"));
                         }
-                        GenerateChart(chartPart, "Annuals Data", seriesThing, _reportData.ChartAnnualMaxLoss);
+                        GenerateChart(chartPart, "Annuals Data", annualsSeriesNames, _reportData.ChartAnnualMaxLoss);
 
                         Status = "Writing Annuals Data";
                         WorksheetPart annualsDataWorksheetPart = workbookPart.AddNewPart<WorksheetPart>();
@@ -471,7 +471,7 @@ namespace Risk.Platform.DbAccess.Export
 
             for (int iName = 0; iName < seriesNames.Count(); iName++)
             {
-                var ss = CreateChartSeries(sheetNameForChartData, GetExcelColumnName(iName * 5 + 3), GetExcelColumnName(iName * 5 + 2), (uint)iName, seriesNames[iName]);
+                var ss = CreateChartSeries(sheetNameForChartData, GetExcelColumnName(iName * SeriesCellWidth + 3), GetExcelColumnName(iName * SeriesCellWidth + 2), (uint)iName, seriesNames[iName]);
                 scatterChart1.Append(ss);
             }
 
@@ -729,10 +729,10 @@ namespace Risk.Platform.DbAccess.Export
             int i = 0;
             for (int j = 0; j < graphData.Count(); j++)
             {
-                row.Append(CreateTextCell(GetExcelColumnName(i * 5 + 1), inx, "Rank"));
-                row.Append(CreateTextCell(GetExcelColumnName(i * 5 + 2), inx, "Gross"));
-                row.Append(CreateTextCell(GetExcelColumnName(i * 5 + 3), inx, "ARI"));
-                row.Append(CreateTextCell(GetExcelColumnName(i * 5 + 4), inx, "EP"));
+                row.Append(CreateTextCell(GetExcelColumnName(i * SeriesCellWidth + 1), inx, "Rank"));
+                row.Append(CreateTextCell(GetExcelColumnName(i * SeriesCellWidth + 2), inx, "Gross"));
+                row.Append(CreateTextCell(GetExcelColumnName(i * SeriesCellWidth + 3), inx, "ARI"));
+                row.Append(CreateTextCell(GetExcelColumnName(i * SeriesCellWidth + 4), inx, "EP"));
                 i++;
             }
             sheetData.Append(row);
@@ -751,10 +751,10 @@ namespace Risk.Platform.DbAccess.Export
                     {
                         var item = thisGraphData[rowNum];
 
-                        row.Append(CreateNumberCell(GetExcelColumnName(i * 5 + 1), inx, item.Rank));
-                        row.Append(CreateNumberCell(GetExcelColumnName(i * 5 + 2), inx, item.Gross));
-                        row.Append(CreateNumberCell(GetExcelColumnName(i * 5 + 3), inx, item.Ari));
-                        row.Append(CreateNumberCell(GetExcelColumnName(i * 5 + 4), inx, item.Ep));
+                        row.Append(CreateNumberCell(GetExcelColumnName(i * SeriesCellWidth + 1), inx, item.Rank));
+                        row.Append(CreateNumberCell(GetExcelColumnName(i * SeriesCellWidth + 2), inx, item.Gross));
+                        row.Append(CreateNumberCell(GetExcelColumnName(i * SeriesCellWidth + 3), inx, item.Ari));
+                        row.Append(CreateNumberCell(GetExcelColumnName(i * SeriesCellWidth + 4), inx, item.Ep));
                     }
                     i++;
                 }
@@ -882,17 +882,17 @@ namespace Risk.Platform.DbAccess.Export
             }
         }
 
-        private void PutAnnualCols(List<decimal> ariSummary, int rowStart, Row row, uint rinx)
+        private void PutAnnualCols(List<decimal> ariSummary, int startCol, Row row, uint rinx)
         {
-            int inx = rowStart;
+            int inx = startCol;
             foreach (var item in ariSummary)
             {
                 UInt32Value cellFmt;
-                if (inx == rowStart)
+                if (inx == startCol)
                 {
                     cellFmt = NormalIntFmt;
                 }
-                else if (inx == rowStart + 1)   //ep
+                else if (inx == startCol + 1)   //ep
                 {
                     cellFmt = null;
                 }
