@@ -51,12 +51,12 @@ namespace Risk.Platform.Logic
 
         private int LongInx(double longitude)
         {
-            return (int) ((longitude - _minLong + _baseSize)/(2*_baseSize));
+            return (int) Math.Floor((longitude - _minLong + _baseSize)/(2*_baseSize));
         }
 
         private int LatInx(double latitude)
         {
-            return (int) ((latitude - _minLat + _baseSize)/(2*_baseSize));
+            return (int) Math.Floor((latitude - _minLat + _baseSize)/(2*_baseSize));
         }
 
         internal void Load(int cellIdId, double latitude, double longitude, double size)

@@ -71,49 +71,61 @@ namespace Risk.Platform.DbAccess.Calculators
         protected override void CalculateLosses(IEnumerable<UniExposure> exposures, UniLossBuffer losses)
         {
             var dbConnection = this.Conduit.GetConduit();
-            foreach (var exposure in exposures)
+            try
             {
-                _rf = new RandomFuncParams(exposure.LocId, EnumCover.Building, exposure.LobId, DummyEventId,
-                    EnumPeril.Cyclone, "au", Parameters.Seed, 1);
+                foreach (var exposure in exposures)
+                {
+                    _rf = new RandomFuncParams(exposure.LocId, EnumCover.Building, exposure.LobId, DummyEventId,
+                        EnumPeril.Cyclone, "au", Parameters.Seed, 1);
 
-                IList<EventWindHazard> windVals = RetrieveWinds(dbConnection, exposure);
-                if (windVals.Count() == 0)
-                {
-                    Interlocked.Increment(ref TotalRowsWithNoEvent);
-                }
-                foreach (var windValue in windVals)
-                {
-                    _damage.Sample(windValue, exposure, losses, Parameters);
+                    IList<EventWindHazard> windVals = RetrieveWinds(dbConnection, exposure);
+                    if (windVals.Count() == 0)
+                    {
+                        Interlocked.Increment(ref TotalRowsWithNoEvent);
+                    }
+                    foreach (var windValue in windVals)
+                    {
+                        _damage.Sample(windValue, exposure, losses, Parameters);
+                    }
                 }
             }
-            dbConnection.Close();
+            finally
+            {
+                dbConnection.Close();
+            }
         }
 
         protected override void CalculateLossesForHost(IEnumerable<UniExposure> exposures,
             List<Host.LocationLosses> losses)
         {
             var dbConnection = this.Conduit.GetConduit();
-            foreach (var exposure in exposures)
+            try
             {
-                _rf = new RandomFuncParams(exposure.LocId, EnumCover.Building, exposure.LobId, DummyEventId,
-                    EnumPeril.Cyclone, "au", Parameters.Seed, 1);
+                foreach (var exposure in exposures)
+                {
+                    _rf = new RandomFuncParams(exposure.LocId, EnumCover.Building, exposure.LobId, DummyEventId,
+                        EnumPeril.Cyclone, "au", Parameters.Seed, 1);
 
-                IList<EventWindHazard> windVals = RetrieveWinds(dbConnection, exposure);
-                if (windVals.Count() == 0)
-                {
-                    Interlocked.Increment(ref TotalRowsWithNoEvent);
+                    IList<EventWindHazard> windVals = RetrieveWinds(dbConnection, exposure);
+                    if (windVals.Count() == 0)
+                    {
+                        Interlocked.Increment(ref TotalRowsWithNoEvent);
+                    }
+                    var hostLossIndicator = false;
+                    foreach (var windValue in windVals)
+                    {
+                        hostLossIndicator = _damage.SampleForHost(windValue, exposure, losses, Parameters) || hostLossIndicator;
+                    }
+                    if (hostLossIndicator)
+                        Interlocked.Increment(ref HostCalculatorBase.CalcProgress[ModelDescriptor.CyclAUS].ProcessedLocations);
+                    else
+                        Interlocked.Increment(ref HostCalculatorBase.CalcProgress[ModelDescriptor.CyclAUS].SkippedLocations);
                 }
-                var hostLossIndicator = false;
-                foreach (var windValue in windVals)
-                {
-                    hostLossIndicator = _damage.SampleForHost(windValue, exposure, losses, Parameters) || hostLossIndicator;
-                }
-                if (hostLossIndicator)
-                    HostCalculatorBase.CalcProgress[ModelDescriptor.CyclAUS].ProcessedLocations++;
-                else
-                    HostCalculatorBase.CalcProgress[ModelDescriptor.CyclAUS].SkippedLocations++;
             }
-            dbConnection.Close();
+            finally
+            {
+                dbConnection.Close();
+            }
         }
 
         private IList<EventWindHazard> RetrieveWinds(ConduitBase conn, UniExposure exposure)
@@ -153,7 +165,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
         private IList<EventWindHazard> CrestaHazards(ConduitBase conn, UniExposure exposure, List<EventWindHazard> ret)
         {
-            if (!CrestaVrgFractions.Value[exposure.ZoneId.Value].ContainsKey(exposure.LobId))
+            if (!CrestaVrgFractions.Value.ContainsKey(exposure.ZoneId.Value) || !CrestaVrgFractions.Value[exposure.ZoneId.Value].ContainsKey(exposure.LobId))
                 return ret;
             var regFracs = CrestaVrgFractions.Value[exposure.ZoneId.Value][exposure.LobId];
             return EventWindHazards(conn, regFracs, ret);
@@ -161,7 +173,7 @@ namespace Risk.Platform.DbAccess.Calculators
 
         private IList<EventWindHazard> IcaZoneHazards(ConduitBase conn, UniExposure exposure, List<EventWindHazard> ret)
         {
-            if (!IcaZoneVrgFractions.Value[exposure.LrgId.Value].ContainsKey(exposure.LobId))
+            if (!IcaZoneVrgFractions.Value.ContainsKey(exposure.LrgId.Value) || !IcaZoneVrgFractions.Value[exposure.LrgId.Value].ContainsKey(exposure.LobId))
                 return ret;
             var regFracs = IcaZoneVrgFractions.Value[exposure.LrgId.Value][exposure.LobId];
             return EventWindHazards(conn, regFracs, ret);

@@ -201,21 +201,28 @@ namespace Risk.Platform.DbAccess.Calculators
             UniLossBuffer losses)
         {
             ConduitBase conn = Conduit.GetConduit();
-            foreach (var exposure in exposures)
+            try
             {
-                exposure.Features = RetreiveFeature(exposure);
-                if (((BushfireFeatureSet)exposure.Features).NoLoss)
-                    continue;
-                var events = RetrieveFires(conn, exposure);
-                if (events.Count() == 0)
-                    Interlocked.Increment(ref TotalRowsWithNoEvent);
-                foreach (var @event in events)
+                foreach (var exposure in exposures)
                 {
-                    var features = (BushfireFeatureSet)exposure.Features;
-                    features.CategoricalFeatures["within_ba"] = @event.ExposureInBurnArea ? 1 : 0;
-                    exposure.Features = features;
-                    _damage.Sample(@event, exposure, losses, Parameters);
+                    exposure.Features = RetreiveFeature(exposure);
+                    if (((BushfireFeatureSet)exposure.Features).NoLoss)
+                        continue;
+                    var events = RetrieveFires(conn, exposure);
+                    if (events.Count() == 0)
+                        Interlocked.Increment(ref TotalRowsWithNoEvent);
+                    foreach (var @event in events)
+                    {
+                        var features = (BushfireFeatureSet)exposure.Features;
+                        features.CategoricalFeatures["within_ba"] = @event.ExposureInBurnArea ? 1 : 0;
+                        exposure.Features = features;
+                        _damage.Sample(@event, exposure, losses, Parameters);
+                    }
                 }
+            }
+            finally
+            {
+                conn.Close();
             }
         }
 

@@ -17,7 +17,7 @@ namespace Risk.Platform.DbAccess.Calculators
             CalculationParameters damageParams, UniCover cover)
         {
             RfVulnerability.OverrideAggregationMethod(EnumEnsembleAggregationMethod.Average);
-            var randomParams = new RandomFuncParams(exposure.LocId, cover.CoverId, exposure.LobId, hazard.EventId, EnumPeril.Cyclone, "au", damageParams.Seed);
+            var randomParams = new RandomFuncParams(exposure.LocId, cover.CoverId, exposure.LobId, hazard.EventId, EnumPeril.Bushfire, "au", damageParams.Seed);
             var randomSequence = new RandomFuncSequence(_randomFunc, randomParams);
             double lossProbability = FireAus3FireDamage.RfVulnerability.Compute(exposure.Features, 1);
             var uniform = randomSequence.NextDouble();

@@ -128,53 +128,64 @@ namespace Risk.Platform.DbAccess.Calculators
 		{
             var conduit = Conduit.GetConduit();
 
-			foreach (var exposure in exposures)
+			try
 			{
-                var events = RetrieveDepths(conduit, exposure).ToList();
-
-                 if (events.Count == 0)
-                {
-                    Interlocked.Increment(ref TotalRowsWithNoEvent);
-                    continue;
-                }
-
-                foreach (EventDepthHazard eventHazard in events)
+				foreach (var exposure in exposures)
 				{
-                    _damage.Sample(eventHazard, exposure, losses, Parameters);
+	                var events = RetrieveDepths(conduit, exposure).ToList();
+
+	                 if (events.Count == 0)
+	                {
+	                    Interlocked.Increment(ref TotalRowsWithNoEvent);
+	                    continue;
+	                }
+
+	                foreach (EventDepthHazard eventHazard in events)
+					{
+	                    _damage.Sample(eventHazard, exposure, losses, Parameters);
+					}
 				}
 			}
-
-            conduit.Close();
+			finally
+			{
+				conduit.Close();
+			}
         }
 
 
 		protected override void CalculateLossesForHost(IEnumerable<UniExposure> exposures, List<Host.LocationLosses> losses)
 		{
             var conduit = Conduit.GetConduit();
-            foreach (var exposure in exposures)
-            {
-                var events = RetrieveDepths(conduit, exposure).ToList();
+			try
+			{
+	            foreach (var exposure in exposures)
+	            {
+	                var events = RetrieveDepths(conduit, exposure).ToList();
 
-                if (events.Count == 0)
-                {
-                    Interlocked.Increment(ref TotalRowsWithNoEvent);
-                }
-                bool calculated = false;
+	                if (events.Count == 0)
+	                {
+	                    Interlocked.Increment(ref TotalRowsWithNoEvent);
+	                }
+	                bool calculated = false;
 
-                foreach (EventDepthHazard eventHazard in events)
-                {
-                    calculated = _damage.SampleForHost(eventHazard, exposure, losses, Parameters) | calculated;
-                }
-                if (calculated)
-                {
-                    Host.HostCalculatorBase.CalcProgress[ModelDescriptor.FloodAUS].ProcessedLocations++;
-                }
-                else
-                {
-                    Host.HostCalculatorBase.CalcProgress[ModelDescriptor.FloodAUS].SkippedLocations++;
-                }
-            }
-            conduit.Close();
+	                foreach (EventDepthHazard eventHazard in events)
+	                {
+	                    calculated = _damage.SampleForHost(eventHazard, exposure, losses, Parameters) | calculated;
+	                }
+	                if (calculated)
+	                {
+	                    Interlocked.Increment(ref Host.HostCalculatorBase.CalcProgress[ModelDescriptor.FloodAUS].ProcessedLocations);
+	                }
+	                else
+	                {
+	                    Interlocked.Increment(ref Host.HostCalculatorBase.CalcProgress[ModelDescriptor.FloodAUS].SkippedLocations);
+	                }
+	            }
+			}
+			finally
+			{
+				conduit.Close();
+			}
 		}
 
 

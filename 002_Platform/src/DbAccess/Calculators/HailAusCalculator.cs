@@ -93,45 +93,57 @@ namespace Risk.Platform.DbAccess.Calculators
         {
             ConduitBase conduit = Conduit.GetConduit();
            
-            foreach (UniExposure exposure in exposures)
+            try
             {
-                IList<EventHailHazard> hail = RetrieveHailSizes(conduit, exposure, Parameters.MinEventId, Parameters.MaxEventId);
-                if (!hail.Any())
+                foreach (UniExposure exposure in exposures)
                 {
-                    Interlocked.Increment(ref TotalRowsWithNoEvent);
-                }
+                    IList<EventHailHazard> hail = RetrieveHailSizes(conduit, exposure, Parameters.MinEventId, Parameters.MaxEventId);
+                    if (!hail.Any())
+                    {
+                        Interlocked.Increment(ref TotalRowsWithNoEvent);
+                    }
 
-                foreach (var h in hail)
-                {
-                    _damage.Sample(h, exposure, losses, Parameters);
+                    foreach (var h in hail)
+                    {
+                        _damage.Sample(h, exposure, losses, Parameters);
+                    }
                 }
             }
-            conduit.Close();
+            finally
+            {
+                conduit.Close();
+            }
         }
       
         protected override void CalculateLossesForHost(IEnumerable<UniExposure> exposures, List<LocationLosses> losses)
         {
             ConduitBase conduit = Conduit.GetConduit();
 
-            foreach (UniExposure exposure in exposures)
+            try
             {
-                IList<EventHailHazard> hail = RetrieveHailSizes(conduit, exposure, Parameters.MinEventId, Parameters.MaxEventId);
-                if (!hail.Any())
+                foreach (UniExposure exposure in exposures)
                 {
-                    Interlocked.Increment(ref TotalRowsWithNoEvent);
-                }
+                    IList<EventHailHazard> hail = RetrieveHailSizes(conduit, exposure, Parameters.MinEventId, Parameters.MaxEventId);
+                    if (!hail.Any())
+                    {
+                        Interlocked.Increment(ref TotalRowsWithNoEvent);
+                    }
 
-                var hostLossIndicator = false;
-                foreach (var h in hail)
-                {
-                    hostLossIndicator = _damage.SampleForHost(h, exposure, losses, Parameters) || hostLossIndicator;
+                    var hostLossIndicator = false;
+                    foreach (var h in hail)
+                    {
+                        hostLossIndicator = _damage.SampleForHost(h, exposure, losses, Parameters) || hostLossIndicator;
+                    }
+                    if (hostLossIndicator)
+                        Interlocked.Increment(ref HostCalculatorBase.CalcProgress[ModelDescriptor.HailAUS].ProcessedLocations);
+                    else
+                        Interlocked.Increment(ref HostCalculatorBase.CalcProgress[ModelDescriptor.HailAUS].SkippedLocations);
                 }
-                if (hostLossIndicator)
-                    HostCalculatorBase.CalcProgress[ModelDescriptor.HailAUS].ProcessedLocations++;
-                else
-                    HostCalculatorBase.CalcProgress[ModelDescriptor.HailAUS].SkippedLocations++;
             }
-            conduit.Close();
+            finally
+            {
+                conduit.Close();
+            }
         }
 
         private static IList<EventHailHazard> RetrieveHailSizes(ConduitBase conn, UniExposure exposure, int minEventId, int maxEventId)

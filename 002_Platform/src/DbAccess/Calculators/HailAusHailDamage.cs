@@ -381,7 +381,7 @@ namespace Risk.Platform.DbAccess.Calculators
                 AnalyticalClaimsRatioMean = branchProb1,
                 AnalyticalClaimsRatioVar = (float)(branchProb2),
                 AnalyticalDamageRatioMean = branchProb1 * dist.Mean,
-                AnalyticalDamageRatioVar = dist.Mean * (float)(branchProb2) };
+                AnalyticalDamageRatioVar = dist.Mean * dist.Mean * (float)(branchProb2) };
             var exponentialBit = (float)Math.Exp((dist.Sigma * dist.Sigma) / 2);
             var exponentialBit2 = exponentialBit * exponentialBit * (exponentialBit * exponentialBit - 1);
             var branchVal1B = dist.AnalyticalDamageMeanMean * exponentialBit;

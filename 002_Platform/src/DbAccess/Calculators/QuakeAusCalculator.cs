@@ -130,42 +130,52 @@ namespace Risk.Platform.DbAccess.Calculators
 		{
 			var conn = Conduit.GetConduit();
             
-			foreach (var exp in exposures)
+			try
 			{
-				var ehList = RetrieveShakeHazard(conn, exp);
-				if (!ehList.Any())
-					Interlocked.Increment(ref TotalRowsWithNoEvent);
+				foreach (var exp in exposures)
+				{
+					var ehList = RetrieveShakeHazard(conn, exp);
+					if (!ehList.Any())
+						Interlocked.Increment(ref TotalRowsWithNoEvent);
 
-				foreach (var hazard in ehList)
-					_damage.Sample(hazard, exp, losses, Parameters);
+					foreach (var hazard in ehList)
+						_damage.Sample(hazard, exp, losses, Parameters);
+				}
 			}
-
-			conn.Close();
+			finally
+			{
+				conn.Close();
+			}
 		}
 
 		protected override void CalculateLossesForHost(IEnumerable<UniExposure> exposures, List<Host.LocationLosses> losses)
 		{
 			var conn = Conduit.GetConduit();
 
-			foreach (var exp in exposures)
+			try
 			{
-				var ehList = RetrieveShakeHazard(conn, exp);
-				if (!ehList.Any())
-					Interlocked.Increment(ref TotalRowsWithNoEvent);
-
-				var anyProcessed = false;
-				foreach (var hazard in ehList)
+				foreach (var exp in exposures)
 				{
-					anyProcessed = _damage.SampleForHost(hazard, exp, losses, Parameters) || anyProcessed;
+					var ehList = RetrieveShakeHazard(conn, exp);
+					if (!ehList.Any())
+						Interlocked.Increment(ref TotalRowsWithNoEvent);
+
+					var anyProcessed = false;
+					foreach (var hazard in ehList)
+					{
+						anyProcessed = _damage.SampleForHost(hazard, exp, losses, Parameters) || anyProcessed;
+					}
+
+					if (anyProcessed)
+						Interlocked.Increment(ref HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeAUS].ProcessedLocations);
+					else
+						Interlocked.Increment(ref HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeAUS].SkippedLocations);
 				}
-
-				if (anyProcessed)
-					HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeAUS].ProcessedLocations += 1;
-				else
-					HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeAUS].SkippedLocations += 1;
 			}
-
-			conn.Close();
+			finally
+			{
+				conn.Close();
+			}
 		}
 
 		private IEnumerable<EventShakeHazard> RetrieveShakeHazard(ConduitBase conn, UniExposure exposure)

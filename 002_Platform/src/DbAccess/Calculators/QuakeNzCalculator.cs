@@ -90,45 +90,55 @@ namespace Risk.Platform.DbAccess.Calculators
         {
             var connection = Conduit.GetConduit();
 
-            foreach (var exposure in exposures)
-                if (exposure.LobId == EnumLineOfBusiness.Residential)
-                {
-                    var hazardEvents = RetrieveHazard(connection, exposure);
-                    if (hazardEvents.Count() == 0)
-                        Interlocked.Increment(ref TotalRowsWithNoEvent);
-                    foreach (var hazardEvent in hazardEvents)
-                        _damage.Sample(hazardEvent, exposure, losses, Parameters);
-                }
-
-            connection.Close();
+            try
+            {
+                foreach (var exposure in exposures)
+                    if (exposure.LobId == EnumLineOfBusiness.Residential)
+                    {
+                        var hazardEvents = RetrieveHazard(connection, exposure);
+                        if (hazardEvents.Count() == 0)
+                            Interlocked.Increment(ref TotalRowsWithNoEvent);
+                        foreach (var hazardEvent in hazardEvents)
+                            _damage.Sample(hazardEvent, exposure, losses, Parameters);
+                    }
+            }
+            finally
+            {
+                connection.Close();
+            }
         }
 
         protected override void CalculateLossesForHost(IEnumerable<UniExposure> exposures, List<LocationLosses> losses)
         {
             var connection = Conduit.GetConduit();
 
-            foreach (var exposure in exposures)
+            try
             {
-                if (exposure.LobId != EnumLineOfBusiness.Residential)
+                foreach (var exposure in exposures)
                 {
-                    Logger.Warn(string.Format("LocationSID {0} (line {1}) is {2}. QuakeNZ only supports residential occupancy as of version 2.0", exposure.LocId,
-                                              exposure.OriginFileLine, exposure.LobId));
-                    continue;
+                    if (exposure.LobId != EnumLineOfBusiness.Residential)
+                    {
+                        Logger.Warn(string.Format("LocationSID {0} (line {1}) is {2}. QuakeNZ only supports residential occupancy as of version 2.0", exposure.LocId,
+                                                  exposure.OriginFileLine, exposure.LobId));
+                        continue;
+                    }
+
+                    var hazardEvents = RetrieveHazard(connection, exposure);
+                    if (hazardEvents.Count() == 0)
+                        Interlocked.Increment(ref TotalRowsWithNoEvent);
+                    var foundHazardEvents = false;
+                    foreach (var hazardEvent in hazardEvents)
+                        foundHazardEvents |= _damage.SampleForHost(hazardEvent, exposure, losses, Parameters);
+                    if (foundHazardEvents)
+                        Interlocked.Increment(ref HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeNZ].ProcessedLocations);
+                    else
+                        Interlocked.Increment(ref HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeNZ].SkippedLocations);
                 }
-
-                var hazardEvents = RetrieveHazard(connection, exposure);
-                if (hazardEvents.Count() == 0)
-                    Interlocked.Increment(ref TotalRowsWithNoEvent);
-                var foundHazardEvents = false;
-                foreach (var hazardEvent in hazardEvents)
-                    foundHazardEvents |= _damage.SampleForHost(hazardEvent, exposure, losses, Parameters);
-                if (foundHazardEvents)
-                    HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeNZ].ProcessedLocations++;
-                else
-                    HostCalculatorBase.CalcProgress[ModelDescriptor.QuakeNZ].SkippedLocations++;
             }
-
-            connection.Close();
+            finally
+            {
+                connection.Close();
+            }
         }
 
         /// <summary>

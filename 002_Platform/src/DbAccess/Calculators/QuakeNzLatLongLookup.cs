@@ -463,8 +463,8 @@ namespace Risk.Platform.DbAccess.Calculators
             var quadTree = new QuadTree(32, 46, 2004976.243, 5313399.647, 16000);
 
             dbConnection.Open();
-            var command = new SQLiteCommand("PRAGMA key = \"YOUR_DATABASE_KEY\";", dbConnection);
-            command.ExecuteNonQuery();
+            using (var command = new SQLiteCommand("PRAGMA key = \"YOUR_DATABASE_KEY\";", dbConnection))
+                command.ExecuteNonQuery();
 
             using (var cmd = new SQLiteCommand("select * from grid", dbConnection))
             {

@@ -332,6 +332,7 @@ namespace Risk.Platform.DbAccess.Calculators
 								_dbAccess.DeleteStructureAggregateTables(lossTableName);
 							}
 							DropTempTable(_tempAggIdTableName);
+							DeleteAllOutNodesTable();
 							return new CalculationCompleteOutput
 							{
 								CompletionStatus = EnumCalculationResult.GeneralException,

@@ -230,11 +230,14 @@ namespace Risk.Platform.DbAccess.Calculators
             var userStore = LocalStorage.GetUserStore?.Invoke();
             if (!Directory.Exists(localFolder) && userStore != null && Directory.Exists(Path.Combine(userStore, codeName)))
             {
-                Directory.CreateDirectory(localFolder);
+                // copied beside it first, so that the folder appears only once every file is in it
+                var copyFolder = localFolder + ".copy";
+                Directory.CreateDirectory(copyFolder);
                 foreach (var file in Directory.GetFiles(Path.Combine(userStore, codeName)))
                 {
-                    File.Copy(file, Path.Combine(localFolder, Path.GetFileName(file)));
+                    File.Copy(file, Path.Combine(copyFolder, Path.GetFileName(file)), true);
                 }
+                Directory.Move(copyFolder, localFolder);
             }
             if (Directory.Exists(localFolder)) return true;
             Logger.Error("Local files of " + codeName + " not found in " + localFolder);

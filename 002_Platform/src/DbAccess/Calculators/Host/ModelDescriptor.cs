@@ -92,7 +92,7 @@ namespace Risk.Platform.DbAccess.Calculators.Host
 
 		public override int GetHashCode()
 		{
-			return Peril.GetHashCode() ^ Country.GetHashCode();
+			return Peril.GetHashCode() ^ Country.ToLower().GetHashCode();
 		}
 
 		public override string ToString()

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using System.Threading.Tasks;
 
@@ -124,7 +125,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 			var score = xmlNode.Attributes["score"];
 			if (score != null)
 			{
-				node.Score = Convert.ToDouble(score.Value);
+				node.Score = Convert.ToDouble(score.Value, CultureInfo.InvariantCulture);
 			}
 			var xmlChildren = xmlNode.SelectNodes("pmml:Node", xmlns);
 			foreach (XmlNode child in xmlChildren)
@@ -169,7 +170,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 						{
 							Var = MLVulnerability.NormaliseVarName(var.Value),
 							Op = Comparison.Equal,
-							Val = Convert.ToDouble(value.Value),
+							Val = Convert.ToDouble(value.Value, CultureInfo.InvariantCulture),
 							FeatureType = EnumFeatureType.Numerical
 						};
 					case "notEqual":
@@ -177,7 +178,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 						{
 							Var = MLVulnerability.NormaliseVarName(var.Value),
 							Op = Comparison.NotEqual,
-							Val = Convert.ToDouble(value.Value),
+							Val = Convert.ToDouble(value.Value, CultureInfo.InvariantCulture),
 							FeatureType = EnumFeatureType.Numerical
 						};
 					case "lessThan":
@@ -185,7 +186,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 						{
 							Var = MLVulnerability.NormaliseVarName(var.Value),
 							Op = Comparison.LessThan,
-							Val = Convert.ToDouble(value.Value),
+							Val = Convert.ToDouble(value.Value, CultureInfo.InvariantCulture),
 							FeatureType = EnumFeatureType.Numerical
 						};
 					case "lessOrEqual":
@@ -193,7 +194,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 						{
 							Var = MLVulnerability.NormaliseVarName(var.Value),
 							Op = Comparison.LessOrEqual,
-							Val = Convert.ToDouble(value.Value),
+							Val = Convert.ToDouble(value.Value, CultureInfo.InvariantCulture),
 							FeatureType = EnumFeatureType.Numerical
 						};
 					case "greaterThan":
@@ -201,7 +202,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 						{
 							Var = MLVulnerability.NormaliseVarName(var.Value),
 							Op = Comparison.GreaterThan,
-							Val = Convert.ToDouble(value.Value),
+							Val = Convert.ToDouble(value.Value, CultureInfo.InvariantCulture),
 							FeatureType = EnumFeatureType.Numerical
 						};
 					case "greaterOrEqual":
@@ -209,7 +210,7 @@ namespace Risk.Platform.DbAccess.Calculators.ML
 						{
 							Var = MLVulnerability.NormaliseVarName(var.Value),
 							Op = Comparison.GreaterOrEqual,
-							Val = Convert.ToDouble(value.Value),
+							Val = Convert.ToDouble(value.Value, CultureInfo.InvariantCulture),
 							FeatureType = EnumFeatureType.Numerical
 						};
 				}

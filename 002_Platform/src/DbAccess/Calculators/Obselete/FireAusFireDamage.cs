@@ -71,7 +71,7 @@ namespace Risk.Platform.DbAccess.Calculators.Obselete
       }
 
       var randomFuncParams = new RandomFuncParams(exposure.LocId,
-        cover.CoverId, exposure.LobId, hazard.EventId, EnumPeril.Cyclone,
+        cover.CoverId, exposure.LobId, hazard.EventId, EnumPeril.Bushfire,
         "au", damageParams.Seed, iterationRestriction: 0);
 
       var damageRatio = SampleDamageRatio(new RandomFuncSequence(_randomFunc, randomFuncParams),
@@ -233,6 +233,7 @@ namespace Risk.Platform.DbAccess.Calculators.Obselete
           }
         }
       }
+      conn.Close();
       return cellCounts;
     }
 
