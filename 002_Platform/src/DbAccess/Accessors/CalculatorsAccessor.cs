@@ -38,7 +38,7 @@ namespace Risk.Platform.DbAccess.Accessors
         {
             _conduit = conduitService;
 
-            _creator = Creator.Get(DbConn);
+            _creator = creator ?? Creator.Get(DbConn);
         }
 
         #region Exchange Rates
@@ -250,30 +250,36 @@ namespace Risk.Platform.DbAccess.Accessors
             }
             var conduit = _conduit.GetConduit();
             conduit.Open(false);
-            using (var cmd = new SQLiteCommand(((SQLiteConnection)conduit.DbConnection)))
+            try
             {
-                using (var transaction =conduit.GetTransaction())
+                using (var cmd = new SQLiteCommand(((SQLiteConnection)conduit.DbConnection)))
                 {
-                    while (batchLosses.Read())
+                    using (var transaction =conduit.GetTransaction())
                     {
-                        cmd.CommandText = $"INSERT INTO {tableName} VALUES (@event_id,@origin_id,@loc_id,@currency,@groundup,@gross,@year_num,@sample_id) ;";
-                        cmd.Parameters.Clear();
-                        cmd.Parameters.Add(new SQLiteParameter("@origin_id", batchLosses.GetValue(batchLosses.GetOrdinal("origin_id"))));
-                        cmd.Parameters.Add(new SQLiteParameter("@event_id", batchLosses.GetValue(batchLosses.GetOrdinal("event_id"))));
-                        cmd.Parameters.Add(new SQLiteParameter("@loc_id", batchLosses.GetValue(batchLosses.GetOrdinal("loc_id"))));
-                        cmd.Parameters.Add(new SQLiteParameter("@currency", batchLosses.GetValue(batchLosses.GetOrdinal("currency"))));
-                        cmd.Parameters.Add(new SQLiteParameter("@groundup", (float)batchLosses.GetValue(batchLosses.GetOrdinal("groundup"))));
-                        cmd.Parameters.Add(new SQLiteParameter("@gross", batchLosses.GetValue(batchLosses.GetOrdinal("gross"))));
-                        cmd.Parameters.Add(new SQLiteParameter("@year_num", batchLosses.GetValue(batchLosses.GetOrdinal("year_num"))));
-                        cmd.Parameters.Add(new SQLiteParameter("@sample_id", batchLosses.GetValue(batchLosses.GetOrdinal("sample_id"))));
-                        cmd.ExecuteNonQuery();
+                        while (batchLosses.Read())
+                        {
+                            cmd.CommandText = $"INSERT INTO {tableName} VALUES (@event_id,@origin_id,@loc_id,@currency,@groundup,@gross,@year_num,@sample_id) ;";
+                            cmd.Parameters.Clear();
+                            cmd.Parameters.Add(new SQLiteParameter("@origin_id", batchLosses.GetValue(batchLosses.GetOrdinal("origin_id"))));
+                            cmd.Parameters.Add(new SQLiteParameter("@event_id", batchLosses.GetValue(batchLosses.GetOrdinal("event_id"))));
+                            cmd.Parameters.Add(new SQLiteParameter("@loc_id", batchLosses.GetValue(batchLosses.GetOrdinal("loc_id"))));
+                            cmd.Parameters.Add(new SQLiteParameter("@currency", batchLosses.GetValue(batchLosses.GetOrdinal("currency"))));
+                            cmd.Parameters.Add(new SQLiteParameter("@groundup", (float)batchLosses.GetValue(batchLosses.GetOrdinal("groundup"))));
+                            cmd.Parameters.Add(new SQLiteParameter("@gross", batchLosses.GetValue(batchLosses.GetOrdinal("gross"))));
+                            cmd.Parameters.Add(new SQLiteParameter("@year_num", batchLosses.GetValue(batchLosses.GetOrdinal("year_num"))));
+                            cmd.Parameters.Add(new SQLiteParameter("@sample_id", batchLosses.GetValue(batchLosses.GetOrdinal("sample_id"))));
+                            cmd.ExecuteNonQuery();
 
+                        }
+                        transaction.Commit();
                     }
-                    transaction.Commit();
-                }
 
+                }
             }
-            conduit.Close();
+            finally
+            {
+                conduit.Close();
+            }
         }
 
         private void FlushLossesToSqlDb(UniLossBuffer batchLosses, string tableName)

@@ -198,9 +198,11 @@ namespace Risk.Platform.DbAccess.Accessors
             ddlSql += " ( id " + DbConnection.GetAutoIncrementPhrase() + ", ";
             ddlSql += string.Join(",", ColumnStore.StructureColumns.Select(sc => sc.Descriptor.DbColumnName + " " + sc.Descriptor.DbColumnType));
             ddlSql += " );";
-            DbCommand createStructureExposureCommand = DbConnection.GetCommand(ddlSql);
-            createStructureExposureCommand.Transaction = trans;
-            createStructureExposureCommand.ExecuteNonQuery();
+            using (DbCommand createStructureExposureCommand = DbConnection.GetCommand(ddlSql))
+            {
+                createStructureExposureCommand.Transaction = trans;
+                createStructureExposureCommand.ExecuteNonQuery();
+            }
             return tableName;
         }
 
@@ -250,9 +252,11 @@ namespace Risk.Platform.DbAccess.Accessors
         "	                        [scale_id] [tinyint] NULL,\r\n" +
         "	                        [origin_file_line] [int] NOT NULL\r\n" +
     "                        )";
-            var createUniCoverageTable = DbConnection.GetCommand(colSql);
-            createUniCoverageTable.Transaction = trans;
-            createUniCoverageTable.ExecuteNonQuery();
+            using (var createUniCoverageTable = DbConnection.GetCommand(colSql))
+            {
+                createUniCoverageTable.Transaction = trans;
+                createUniCoverageTable.ExecuteNonQuery();
+            }
         }
 
         protected override void CreateUniExposureSummaryTable()
@@ -347,8 +351,8 @@ namespace Risk.Platform.DbAccess.Accessors
                 sql += " , [" + s + "] [real] SPARSE ";
             }
             sql += ")";
-            var createUniLossTable = DbConnection.GetCommand(sql);
-            createUniLossTable.ExecuteNonQuery();
+            using (var createUniLossTable = DbConnection.GetCommand(sql))
+                createUniLossTable.ExecuteNonQuery();
         }
 
         internal override void PurgeIncompletePartialResults(string tablePrefix)

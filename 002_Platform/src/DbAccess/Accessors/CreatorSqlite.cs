@@ -81,8 +81,8 @@ namespace Risk.Platform.DbAccess.Accessors
                 
                 createTableSql += ");";
 
-            var createTableCmd = DbConnection.GetCommand(createTableSql);
-            createTableCmd.ExecuteNonQuery();
+            using (var createTableCmd = DbConnection.GetCommand(createTableSql))
+                createTableCmd.ExecuteNonQuery();
         }
 
         protected override string CreateSummaryTableSql(string lossTable, EnumResolution summaryLevel)

@@ -136,36 +136,37 @@ namespace Risk.Platform.DbAccess.Accessors
         {
             try
             {
-                var trans = _dbConn.GetTransaction();
+                using (var trans = _dbConn.GetTransaction())
+                {
+                    var sql = "CREATE TABLE test_table (testCol VARCHAR(15), testCol2 VARCHAR(15));";
+                    var dbcmd = _dbConn.GetCommand(sql);
+                    dbcmd.Transaction = trans;
+                    dbcmd.ExecuteNonQuery();
 
-                var sql = "CREATE TABLE test_table (testCol VARCHAR(15), testCol2 VARCHAR(15));";
-                var dbcmd = _dbConn.GetCommand(sql);
-                dbcmd.Transaction = trans;
-                dbcmd.ExecuteNonQuery();
+                    sql = "INSERT INTO test_table(testCol, testCol2) VALUES ('t1', 't2') ;";
+                    dbcmd = _dbConn.GetCommand(sql);
+                    dbcmd.Transaction = trans;
+                    dbcmd.ExecuteNonQuery();
 
-                sql = "INSERT INTO test_table(testCol, testCol2) VALUES ('t1', 't2') ;";
-                dbcmd = _dbConn.GetCommand(sql);
-                dbcmd.Transaction = trans;
-                dbcmd.ExecuteNonQuery();
+                    sql = "UPDATE test_table set testCol = 't3', testCol2 = 't4'";
+                    dbcmd = _dbConn.GetCommand(sql);
+                    dbcmd.Transaction = trans;
+                    dbcmd.ExecuteNonQuery();
 
-                sql = "UPDATE test_table set testCol = 't3', testCol2 = 't4'";
-                dbcmd = _dbConn.GetCommand(sql);
-                dbcmd.Transaction = trans;
-                dbcmd.ExecuteNonQuery();
+                    sql = "DELETE FROM test_table WHERE testCol = 't3'";
+                    dbcmd = _dbConn.GetCommand(sql);
+                    dbcmd.Transaction = trans;
+                    dbcmd.ExecuteNonQuery();
 
-                sql = "DELETE FROM test_table WHERE testCol = 't3'";
-                dbcmd = _dbConn.GetCommand(sql);
-                dbcmd.Transaction = trans;
-                dbcmd.ExecuteNonQuery();
+                    sql = "DROP TABLE test_table";
+                    dbcmd = _dbConn.GetCommand(sql);
+                    dbcmd.Transaction = trans;
+                    dbcmd.ExecuteNonQuery();
 
-                sql = "DROP TABLE test_table";
-                dbcmd = _dbConn.GetCommand(sql);
-                dbcmd.Transaction = trans;
-                dbcmd.ExecuteNonQuery();
+                    trans.Commit();
 
-                trans.Commit();
-
-                return true;
+                    return true;
+                }
             }
             catch (DbException err)
             {
@@ -296,12 +297,14 @@ namespace Risk.Platform.DbAccess.Accessors
             {
                 using (var cmd = _dbConn.GetCommand(sql))
                 {
-                    var reader = cmd.ExecuteReader();
-                    while (reader.Read())
+                    using (var reader = cmd.ExecuteReader())
                     {
-                        specs += "Logical core count: " + reader["cpu_count"] + ", ";
-                        specs += "Physical Installed RAM: " +
-                                (Convert.ToInt32(reader["physical_memory_kb"]) / 1024.0) / 1024.0;
+                        while (reader.Read())
+                        {
+                            specs += "Logical core count: " + reader["cpu_count"] + ", ";
+                            specs += "Physical Installed RAM: " +
+                                    (Convert.ToInt32(reader["physical_memory_kb"]) / 1024.0) / 1024.0;
+                        }
                     }
                 }
             }

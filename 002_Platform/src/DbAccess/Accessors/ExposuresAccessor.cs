@@ -235,6 +235,7 @@ namespace Risk.Platform.DbAccess.Accessors
                 catch (DbException e)
                 {
                     AccessorBase.Logger.Error(e, "Problem inserting to unknown aggregate table");
+                    throw;
                 }
             }
 
@@ -253,6 +254,7 @@ namespace Risk.Platform.DbAccess.Accessors
                 catch (DbException e)
                 {
                     AccessorBase.Logger.Error(e, "Problem inserting to unknown aggregate table");
+                    throw;
                 }
             }
 
@@ -272,6 +274,7 @@ namespace Risk.Platform.DbAccess.Accessors
                 catch (DbException e)
                 {
                     AccessorBase.Logger.Error(e, "Problem deleting from unknown aggregate table");
+                    throw;
                 }
             }
 
@@ -288,6 +291,7 @@ namespace Risk.Platform.DbAccess.Accessors
                 catch (DbException e)
                 {
                     AccessorBase.Logger.Error(e, "Problem deleting from unknown aggregate table");
+                    throw;
                 }
             }
         }
