@@ -29,7 +29,7 @@ namespace Risk.Platform.DbAccess.Export
         /// </summary>
         UnknownException = -5,
 
-       DatabaseError = -6,
+       DatabaseError = -8,
 
         /// <summary>
         /// A permissions error was detected when writing out to the file system.

@@ -140,32 +140,38 @@ namespace Risk.Platform.DbAccess.Export
         {
             int skipRows = 0;
             OpenXmlWriter writer = OpenXmlWriter.Create(worksheetPart);
-            writer.WriteStartElement(new Worksheet());
-            writer.WriteStartElement(new SheetData());
-
-            var numRowsToGet = _exportAccessor.GetExposureDataTableNumRows(_portfolioData.ExposureTableName, _portfolioData.Filters);
-            if (numRowsToGet == 0)
+            try
             {
-                numRowsToGet = 1;
+                writer.WriteStartElement(new Worksheet());
+                writer.WriteStartElement(new SheetData());
+
+                var numRowsToGet = _exportAccessor.GetExposureDataTableNumRows(_portfolioData.ExposureTableName, _portfolioData.Filters);
+                if (numRowsToGet == 0)
+                {
+                    numRowsToGet = 1;
+                }
+
+                GenerateRowsInx = 1;
+
+                System.Data.DataTable dataTable = _exportAccessor.GetExposureDataTable(_portfolioData.ExposureTableName, _portfolioData.Filters, LargeExportChunkSize, skipRows);
+                WriteHeadersRow(writer, dataTable);
+                bool done = WriteRowsFromDataTable(writer, dataTable);
+                while (!done)
+                {
+                    CancelToken.ThrowIfCancellationRequested();
+                    skipRows += LargeExportChunkSize;
+                    dataTable = _exportAccessor.GetExposureDataTable(_portfolioData.ExposureTableName, _portfolioData.Filters, LargeExportChunkSize, skipRows);
+                    done = WriteRowsFromDataTable(writer, dataTable);
+                    Progress = System.Math.Min(85, 5 + 80 * System.Math.Min(skipRows, numRowsToGet) / numRowsToGet);
+                }
+                writer.WriteEndElement();
+                writer.WriteEndElement();
             }
-
-            GenerateRowsInx = 1;
-
-            System.Data.DataTable dataTable = _exportAccessor.GetExposureDataTable(_portfolioData.ExposureTableName, _portfolioData.Filters, LargeExportChunkSize, skipRows);
-            WriteHeadersRow(writer, dataTable);
-            bool done = WriteRowsFromDataTable(writer, dataTable);
-            while (!done)
+            finally
             {
-                CancelToken.ThrowIfCancellationRequested();
-                skipRows += LargeExportChunkSize;
-                dataTable = _exportAccessor.GetExposureDataTable(_portfolioData.ExposureTableName, _portfolioData.Filters, LargeExportChunkSize, skipRows);
-                done = WriteRowsFromDataTable(writer, dataTable);
-                Progress = System.Math.Min(85, 5 + 80 * System.Math.Min(skipRows, numRowsToGet) / numRowsToGet);
+                writer.Close();
             }
-            writer.WriteEndElement();
-            writer.WriteEndElement();
-            writer.Close();
-            return numRowsToGet;
+            return (int)GenerateRowsInx - 2;
         }
 
         /// <summary>

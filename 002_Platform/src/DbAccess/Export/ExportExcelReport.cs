@@ -339,36 +339,42 @@ namespace Risk.Platform.DbAccess.Export
             int offset = 0;
 
             OpenXmlWriter writer = OpenXmlWriter.Create(worksheetPart);
-            writer.WriteStartElement(new Worksheet());
-            writer.WriteStartElement(new SheetData());
-
-            var totalEventRows = DbAccessor.GetRowCount(_reportData.EventTableName);
-            if (totalEventRows == 0)
+            try
             {
-                totalEventRows = 1;
+                writer.WriteStartElement(new Worksheet());
+                writer.WriteStartElement(new SheetData());
+
+                var totalEventRows = DbAccessor.GetRowCount(_reportData.EventTableName);
+                if (totalEventRows == 0)
+                {
+                    totalEventRows = 1;
+                }
+
+                GenerateRowsInx = 1;
+                //Write first chunk and use the columns from that data table to created the headers.
+                DataTable dataTable = getDataTableRows(_reportData.EventTableName, offset, LargeExportChunkSize);
+                WriteHeadersRow(writer, dataTable);
+                bool isEof = WriteRowsFromDataTable(writer, dataTable);
+
+                while (!isEof)
+                {
+                    CancelToken.ThrowIfCancellationRequested();
+
+                    offset += LargeExportChunkSize;
+                    dataTable = getDataTableRows(_reportData.EventTableName, offset, LargeExportChunkSize);
+                    isEof = WriteRowsFromDataTable(writer, dataTable);
+                    Progress = Math.Min(85, (5 + (80 * Math.Min(offset, totalEventRows)) / totalEventRows));
+                }
+
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+            }
+            finally
+            {
+                writer.Close();
             }
 
-            GenerateRowsInx = 1;
-            //Write first chunk and use the columns from that data table to created the headers.
-            DataTable dataTable = getDataTableRows(_reportData.EventTableName, offset, LargeExportChunkSize);
-            WriteHeadersRow(writer, dataTable);
-            bool isEof = WriteRowsFromDataTable(writer, dataTable);
-
-            while (!isEof)
-            {
-                CancelToken.ThrowIfCancellationRequested();
-
-                offset += LargeExportChunkSize;
-                dataTable = getDataTableRows(_reportData.EventTableName, offset, LargeExportChunkSize);
-                isEof = WriteRowsFromDataTable(writer, dataTable);
-                Progress = Math.Min(85, (5 + (80 * Math.Min(offset, totalEventRows)) / totalEventRows));
-            }
-
-            writer.WriteEndElement();
-            writer.WriteEndElement();
-            writer.Close();
-
-            return totalEventRows;
+            return (int)GenerateRowsInx - 2;
         }
 
         private void GenerateDrawingsPart1Content(DrawingsPart drawingsPart1, string chartRefIdString, string chartName, uint graphFirstRow, uint graphLastRow)

@@ -299,8 +299,6 @@ namespace Risk.Platform.DbAccess.Export
             using (var outfile = new StreamWriter(destFilePath))
             {
                 numEvents = _dbAccessor.GetRowCount(eventTableName);
-                if (numEvents == 0) // don't divide by zero
-                    numEvents = 1;
                 var maxRecords = 100000;
                 var startRecord = 0;
                 var lines = ExportEventsToCsvString(getDataTableRows, eventTableName, true, startRecord, maxRecords);
@@ -310,7 +308,7 @@ namespace Risk.Platform.DbAccess.Export
                     outfile.Write(lines);
                     startRecord += maxRecords;
                     lines = ExportEventsToCsvString(getDataTableRows, eventTableName, false, startRecord, maxRecords);
-                    Progress = Math.Min(100,  _curProgress + 100 * Math.Min(startRecord, numEvents) / numEvents);
+                    Progress = Math.Min(100,  _curProgress + 100 * Math.Min(startRecord, numEvents) / Math.Max(1, numEvents));
                 }
 
             }
@@ -506,11 +504,11 @@ namespace Risk.Platform.DbAccess.Export
                 ret.NumRowsExported = WriteAnnualsDataFile(annualsData[0], oepPath);
                 WriteAnnualsDataFile(annualsData[1], aepPath);
                 ret.Description = "Aggregate AAL results exported to ";
-                ret.ExportFilePath = destFilePath;
+                ret.ExportFilePath = aepPath;
                 ret.Status = EnumExportStatus.Success;
             }
-            catch (DbException e) { HandleDatabaseException(ret, e, destFilePath); }
-            catch (Exception e) { HandleOtherException(ret, e, destFilePath); }
+            catch (DbException e) { if (File.Exists(oepPath)) File.Delete(oepPath); HandleDatabaseException(ret, e, aepPath); }
+            catch (Exception e) { if (File.Exists(oepPath)) File.Delete(oepPath); HandleOtherException(ret, e, aepPath); }
             return ret;
         }
 
@@ -523,8 +521,7 @@ namespace Risk.Platform.DbAccess.Export
                 var sb = new StringBuilder();
                 foreach (var anEvent in dataList)
                 {
-                    sb.AppendLine(anEvent.Rank + "," + anEvent.Gross + ","
-                                  + anEvent.Ari + "," + anEvent.Ep);
+                    sb.AppendLine(FormattableString.Invariant($"{anEvent.Rank},{anEvent.Gross},{anEvent.Ari},{anEvent.Ep}"));
                 }
 
                 outfile.Write(sb.ToString());
