@@ -14,12 +14,6 @@ namespace Risk.Platform.DbAccess
         public Task<T> StartNew<T>(Func<T> func, CancellationTokenSource ct,string description)
         {
             Task<T> t = ct==null?Task.Factory.StartNew(func):Task.Factory.StartNew(func, ct.Token);
-            t.ContinueWith(x =>
-                               {
-                                   TaskInfo z;
-                                   _trackableTasks.TryRemove(t.Id, out z);
-                               });
-
             var taskInfo = new TaskInfo
                 {
                     Description = description, 
@@ -27,18 +21,17 @@ namespace Risk.Platform.DbAccess
                     CancelToken = ct
                 };
             _trackableTasks.TryAdd(t.Id, taskInfo);
+            t.ContinueWith(x =>
+                               {
+                                   TaskInfo z;
+                                   _trackableTasks.TryRemove(t.Id, out z);
+                               });
             return t;
         }
 
         public Task StartNew(Action func, CancellationTokenSource ct, string description)
         {
             Task t = ct == null ? Task.Factory.StartNew(func) : Task.Factory.StartNew(func, ct.Token);
-            t.ContinueWith(x =>
-            {
-                TaskInfo z;
-                _trackableTasks.TryRemove(t.Id, out z);
-            });
-
             var taskInfo = new TaskInfo
             {
                 Description = description,
@@ -46,6 +39,11 @@ namespace Risk.Platform.DbAccess
                 CancelToken = ct
             };
             _trackableTasks.TryAdd(t.Id, taskInfo);
+            t.ContinueWith(x =>
+            {
+                TaskInfo z;
+                _trackableTasks.TryRemove(t.Id, out z);
+            });
             return t;
         }
 

@@ -211,7 +211,7 @@ namespace Risk.Platform.DbAccess
 
             if (IsParameterOverridden(cp.OverridePrePostRatio))
             {
-                overStr += cp.PrePostRatioOverride;
+                overStr += "\r\nPre-Post Ratio : " + GetParamOverrideDescription(cp.OverridePrePostRatio) + cp.PrePostRatioOverride;
             }
             overStr += "\r\n";
 
@@ -243,7 +243,7 @@ namespace Risk.Platform.DbAccess
             var settingsEncoder = new DataContractJsonSerializer(typeof(T));
             var ms = new MemoryStream();
             settingsEncoder.WriteObject(ms, settings);
-            var json = Encoding.Default.GetString(ms.ToArray());
+            var json = Encoding.UTF8.GetString(ms.ToArray());
             ms.Close();
             return json;
         }

@@ -34,13 +34,15 @@ namespace Risk.Platform.Logic
                 dist = ClosestString.WeightedEditDistance(First.Header, Second);
             }
 
+            var header = _ignoreCase ? First.Header.ToLower() : First.Header;
+            var second = _ignoreCase ? Second.ToLower() : Second;
             foreach (var acronym in _acronyms)
             {
-                dist = Math.Min(dist, ClosestString.WeightedEditDistance(First.Header.Replace(acronym.Key, acronym.Value), Second));
+                dist = Math.Min(dist, ClosestString.WeightedEditDistance(header.Replace(acronym.Key, acronym.Value), second));
 
                 foreach (var nextAcronym in _acronyms)
                 {
-                    dist = Math.Min(dist, ClosestString.WeightedEditDistance(First.Header.Replace(acronym.Key, acronym.Value).Replace(nextAcronym.Key, nextAcronym.Value), Second));
+                    dist = Math.Min(dist, ClosestString.WeightedEditDistance(header.Replace(acronym.Key, acronym.Value).Replace(nextAcronym.Key, nextAcronym.Value), second));
                 }
             }
 

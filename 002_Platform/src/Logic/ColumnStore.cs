@@ -1183,7 +1183,7 @@ namespace Risk.Platform.Logic
 				Format = new GridFormat
 				{
 					StringFormat = @"{0:C0}",
-					TextAlignment = "Y"
+					TextAlignment = "Right"
 				}
 			},
 

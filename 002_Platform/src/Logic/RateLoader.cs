@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -78,7 +79,7 @@ namespace Risk.Platform.Logic
                     .Select(x => new CurrencyRate
                     {
                         Currency = (string) x.Attribute("currency"),
-                        Rate = double.Parse((string) x.Attribute("rate"))
+                        Rate = double.Parse((string) x.Attribute("rate"), CultureInfo.InvariantCulture)
                     })
                     .ToList();
 
@@ -104,7 +105,7 @@ namespace Risk.Platform.Logic
                     .Select(x => new CurrencyRate
                     {
                         Currency = x.Elements("targetCurrency").Single().Value,
-                        Rate = double.Parse(x.Elements("exchangeRate").Single().Value)
+                        Rate = double.Parse(x.Elements("exchangeRate").Single().Value, CultureInfo.InvariantCulture)
                     })
                     .ToList();
 

@@ -55,6 +55,7 @@ namespace Risk.Platform.DbAccess.Import
 
                 if (initStatus != EnumImportStatus.Success)
                 {
+                    importOutput.ImportStatus = initStatus;
                     importOutput.ErrorInfo = Status;
 
                     return importOutput;
@@ -71,6 +72,7 @@ namespace Risk.Platform.DbAccess.Import
 
                     foreach (ImportWorkSpace importWorkSpace in _filterValueDict.Values.Where(i => i.UnknownAggregateTableName != null))
                     {
+                        DbAccessor.DeleteUnknownTable(importWorkSpace.UnknownAggregateTableName);
                         DbAccessor.DeleteUnknownTable(importWorkSpace.UnknownAggregateTableName.ExposureToCoverTableName());
                     }
                     return importOutput;

@@ -49,9 +49,10 @@ namespace Risk.Platform.DbAccess.Import
                 ImportErrors = new ImporterErrors();
                 Validator = new StructureValidator(ImportErrors);
 
-                if (SetupForInsert(null) != EnumImportStatus.Success)
+                var initStatus = SetupForInsert(null);
+                if (initStatus != EnumImportStatus.Success)
                 {
-
+                    ret.ImportStatus = initStatus;
                     ret.ErrorInfo = Status;
                     return ret;
                 }

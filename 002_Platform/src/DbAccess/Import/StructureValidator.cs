@@ -44,8 +44,8 @@ namespace Risk.Platform.DbAccess.Import
                           });
             Rules.Add(new ValidationRule<decimal?, decimal?>()
                           {
-                              IfExpr = d => d["excess"].HasValue,
-                              TestExpr = d => d["excess"] >= 0.0m,
+                              IfExpr = d => d["limit"].HasValue,
+                              TestExpr = d => d["limit"] > 0.0m,
                               FailedTestResult = EnumValidationCodes.ZeroLimit,
                               UsedInCountries = new List<string> { "au", "jp", "nz" }
                           });
